@@ -1,0 +1,5 @@
+namespace ValbeLix.Core.Models;
+
+public enum MomentVerdict { For, Undercut, Against }
+
+public enum ChapterVerdict { WentWell, CouldImprove, Quiet, Unknown }

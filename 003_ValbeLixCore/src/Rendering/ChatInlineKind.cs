@@ -1,0 +1,3 @@
+namespace ValbeLix.Core.Rendering;
+
+public enum ChatInlineKind { Text, Code, Link }
