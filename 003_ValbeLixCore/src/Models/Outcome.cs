@@ -2,4 +2,4 @@ namespace ValbeLix.Core.Models;
 
 public enum MomentVerdict { For, Undercut, Against }
 
-public enum ChapterVerdict { WentWell, CouldImprove, Quiet, Unknown }
+public enum ChapterVerdict { WentWell, CouldImprove, Quiet, Unknown, Reflect }

@@ -7,7 +7,7 @@
 // the meeting monitor can skip it silently.
 using System;
 using System.Collections.Generic;
-using System.ExceptionServices;
+using System.Runtime.ExceptionServices;
 using System.Linq;
 using System.Net;
 using System.Text.Json;

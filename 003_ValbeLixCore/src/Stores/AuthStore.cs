@@ -61,7 +61,7 @@ public sealed class AuthStore
             if (!string.IsNullOrEmpty(session.ProviderRefreshToken))
                 body["provider_refresh_token"] = session.ProviderRefreshToken;
             // Keyed on user_id, so each user keeps one row and later sign-ins update it.
-            await _client.UpsertAsync("user_google_tokens", [body], "user_id", false, ct).ConfigureAwait(false);
+            await _client.UpsertAsync("user_google_tokens", new[] { body }, "user_id", false, ct).ConfigureAwait(false);
         }
         catch (Exception ex)
         {

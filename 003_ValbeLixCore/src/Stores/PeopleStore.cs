@@ -105,7 +105,7 @@ public sealed class PeopleStore
         };
         try
         {
-            await _client.UpsertAsync("people", [row], "user_id,canonical_id", ct: ct).ConfigureAwait(false);
+            await _client.UpsertAsync("people", new[] { row }, "user_id,canonical_id", ct: ct).ConfigureAwait(false);
             // The row is read back to get its server id and version. An empty read-back is treated
             // as a failure.
             var fresh = await _client.SelectAsync<Person>(

@@ -76,7 +76,7 @@ public sealed class ProfileStore
             };
             // Upsert on id, so the call works whether or not the row exists. A failure is
             // reported, not thrown.
-            await _client.UpsertAsync("profiles", [row], "id", ct: ct).ConfigureAwait(false);
+            await _client.UpsertAsync("profiles", new[] { row }, "id", ct: ct).ConfigureAwait(false);
         }
         catch (Exception ex)
         {
