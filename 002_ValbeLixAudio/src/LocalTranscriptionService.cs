@@ -23,14 +23,14 @@ public sealed class LocalTranscriptionService : IDisposable
     public Task<IReadOnlyList<TranscriptSegment>> TranscribeAsync(
         string audioPath, string speaker, IReadOnlyList<TimeRange> muting,
         CancellationToken ct = default) =>
-        LocalAISettings.LocalEngine == LocalTranscriptionModel.Parakeet
+        LocalAISettings.LocalEngine == LocalTranscriptionModel.ParakeetV3
             ? _parakeet.TranscribeAsync(audioPath, speaker, muting, ct)
             : _whisper.TranscribeAsync(audioPath, speaker, muting, ct);
 
     public Task<IReadOnlyList<TranscriptSegment>> TranscribeWavAsync(
         byte[] wavBytes, string speaker, double offsetSeconds,
         CancellationToken ct = default) =>
-        LocalAISettings.LocalEngine == LocalTranscriptionModel.Parakeet
+        LocalAISettings.LocalEngine == LocalTranscriptionModel.ParakeetV3
             ? _parakeet.TranscribeWavAsync(wavBytes, speaker, offsetSeconds, ct)
             : _whisper.TranscribeWavAsync(wavBytes, speaker, offsetSeconds, ct);
 
@@ -43,7 +43,7 @@ public sealed class LocalTranscriptionService : IDisposable
     public void Prewarm()
     {
         // Only the Parakeet engine has a prewarm step.
-        if (LocalAISettings.LocalEngine == LocalTranscriptionModel.Parakeet) _parakeet.Prewarm();
+        if (LocalAISettings.LocalEngine == LocalTranscriptionModel.ParakeetV3) _parakeet.Prewarm();
     }
 
     public void Unload()

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using NAudio.Wave;
-using ValbeLix.Core.Audio;
 using ValbeLix.Core.Diagnostics;
 using ValbeLix.Core.Models;
 using ValbeLix.Core.Transcription;
@@ -255,9 +254,9 @@ public sealed class RecordingManager : IDisposable
         RecordingStateChanged?.Invoke(false);
 
         var ts = _timestamp!;
-        // When deleteWavs is true, the sidecars may be removed here. That is why the result below
+        // When deleteSourceWavs is true, the sidecars may be removed here. That is why the result below
         // reports each WAV path only if the file still exists.
-        var result = AudioFinalizer.Finalize(_mic.WavPath, _system.WavPath, RecordingPaths.MixedM4aPath(ts), RecordingPaths.MicOnlyM4aPath(ts), offsetWallClock, deleteWavs: !preserveSourceWavs);
+        var result = AudioFinalizer.Finalize(_mic.WavPath, _system.WavPath, RecordingPaths.MixedM4aPath(ts), RecordingPaths.MicOnlyM4aPath(ts), offsetWallClock, deleteSourceWavs: !preserveSourceWavs);
 
         // Disposal comes after Finalize because Finalize reads the WAV paths from the captures.
         _mic.Dispose(); _system.Dispose();
