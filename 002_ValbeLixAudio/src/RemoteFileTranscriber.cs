@@ -59,7 +59,7 @@ public sealed class RemoteFileTranscriber
     {
         var sampleRate = reader.WaveFormat.SampleRate;
         var channels = reader.WaveFormat.Channels;
-        var muted = AudioMuting.MutedFrames(muting, sampleRate, length);
+        var muted = AudioMuting.MutedFrames(muting ?? Array.Empty<TimeRange>(), sampleRate, length);
         var pieces = RemoteFilePiecePlanner.Plan(
             length, sampleRate, muted, (start, end) => QuietestFrame(reader, start, end));
         if (pieces.Count == 0) return Array.Empty<TranscriptSegment>();
