@@ -132,7 +132,7 @@ public sealed class LocalWhisperTranscriber : IDisposable
             reader = new WdlResamplingSampleProvider(reader, TargetSampleRate);
 
         var output = new MemoryStream();
-        using (var writer = new WaveFileWriter(output,
+        using (var writer = new WaveFileWriter(new NAudio.Utils.IgnoreDisposeStream(output),
                    new WaveFormat(TargetSampleRate, 16, 1)))
         {
             var buffer = new float[64_000];

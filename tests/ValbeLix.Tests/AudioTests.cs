@@ -62,8 +62,8 @@ public class AudioTests : IDisposable
             int? start = null;
             for (var f = 0; f * frame <= samples.Length; f++)
             {
-                var loud = (f + 1) * frame <= samples.Length
-                    && samples.Skip(f * frame).Take(frame).Max(x => Math.Abs(x)) > 0.05f;
+                var loud = false;
+                for (var i = f * frame; i < (f + 1) * frame && i < samples.Length; i++) loud |= Math.Abs(samples[i]) > 0.05f;
                 if (loud) start ??= f;
                 else if (start is { } s)
                 {
@@ -113,7 +113,7 @@ public class AudioTests : IDisposable
         }).OrderBy(p => p.Offset).ToList();
         // Pieces: [0, 60), [80, 195.125) cut in the quiet second, and [194.125, 300) re-hearing 1 s.
         Assert.Equal(new[] { 0, 80, 194.125 }, pieces.Select(p => p.Offset));
-        Assert.Equal(new[] { 60, 115.125, 105.875 }, pieces.Select(p => Math.Round(p.Seconds, 2)));
+        Assert.Equal(new[] { 60, 115.125, 105.875 }, pieces.Select(p => Math.Round(p.Seconds, 3)));
 
         // Each word once (w194 is heard by two pieces), none from the muted spans, split at pauses.
         string Words(int from, int to) => string.Join(" ", Enumerable.Range(from, to - from + 1).Select(k => $"w{k}"));
