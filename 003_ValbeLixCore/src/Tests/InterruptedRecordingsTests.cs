@@ -6,16 +6,18 @@ using Xunit;
 namespace ValbeLix.Core.Tests;
 
 /// <summary>
-/// These tests drop real marker files into the shared temp folder and let FindAll scan it, so each
-/// one deletes its marker in a finally block to keep later scans from picking up strays.
+/// These tests drop real marker files, each with its mic WAV, into a folder of their own and let
+/// FindAll scan it; each one deletes its marker in a finally block.
 /// </summary>
 public class InterruptedRecordingsTests
 {
+    // FindAll drops a marker whose audio is gone, so each marker gets a short mic WAV beside it.
+    private readonly string _folder = Directory.CreateTempSubdirectory("interrupted-recordings-").FullName;
+
     [Fact]
     public void MarkerRoundTripsCalendarIdentitySnakeCase()
     {
-        // Only the mic file name is required to parse. Neither wav exists in the temp folder, so
-        // the marker must survive FindAll on its own fields.
+        // Only the mic file name is required to parse; the mic wav is what keeps the marker.
         var marker = new InterruptedRecordings.Marker
         {
             MicFileName = "mic-20260905-091500.wav",
@@ -32,9 +34,9 @@ public class InterruptedRecordingsTests
             ScheduledEnd = DateTimeOffset.FromUnixTimeSeconds(1_764_003_630)
         };
 
-        // A fresh guid keeps parallel runs from overwriting each other's marker, and the
-        // in-progress- prefix and .json suffix are what FindAll filters on.
-        var path = Path.Combine(Path.GetTempPath(), $"in-progress-{Guid.NewGuid():N}.json");
+        // The in-progress- prefix and .json suffix are what FindAll filters on.
+        var path = Path.Combine(_folder, $"in-progress-{Guid.NewGuid():N}.json");
+        WriteMicWav(marker.MicFileName);
         try
         {
             // Serializing with default options checks that the JsonPropertyName attributes alone
@@ -47,10 +49,9 @@ public class InterruptedRecordingsTests
             Assert.Contains("\"scheduled_end\":", json);
 
             File.WriteAllText(path, json);
-            // Single() fails when the temp folder holds any other recoverable marker, so the test
-            // depends on earlier tests having cleaned up.
+            // Single() fails when the folder holds any other recoverable marker.
             var found = InterruptedRecordings.FindAll(
-                Path.GetTempPath(),
+                _folder,
                 includeLegacy: false,
                 new Dictionary<string, double>(),
                 new HashSet<string>()).Single();
@@ -88,15 +89,16 @@ public class InterruptedRecordingsTests
             """;
 
         string path = Path.Combine(
-            Path.GetTempPath(),
+            _folder,
             $"in-progress-{Guid.NewGuid():N}.json");
+        WriteMicWav("mic-20260905-091500.wav");
 
         try
         {
             File.WriteAllText(path, legacy);
 
             InterruptedRecordings.Found found = InterruptedRecordings.FindAll(
-                Path.GetTempPath(),
+                _folder,
                 includeLegacy: false,
                 new Dictionary<string, double>(),
                 new HashSet<string>()).Single();
@@ -120,5 +122,16 @@ public class InterruptedRecordingsTests
     private static void End(string? path)
     {
         InterruptedRecordings.End(path);
+    }
+
+    /// <summary>One second of 16 kHz mono 16-bit silence, a canonical 44-byte-header WAV.</summary>
+    private void WriteMicWav(string name)
+    {
+        const int dataSize = 32000;
+        using var writer = new BinaryWriter(File.Create(Path.Combine(_folder, name)));
+        writer.Write("RIFF"u8); writer.Write(36 + dataSize); writer.Write("WAVE"u8);
+        writer.Write("fmt "u8); writer.Write(16); writer.Write((short)1); writer.Write((short)1);
+        writer.Write(16000); writer.Write(32000); writer.Write((short)2); writer.Write((short)16);
+        writer.Write("data"u8); writer.Write(dataSize); writer.Write(new byte[dataSize]);
     }
 }
