@@ -1,6 +1,8 @@
 using System.Net;
 using System.Runtime.CompilerServices;
 using System.Text;
+using System.Text.Json;
+using ValbeLix.Core.Backend;
 using Xunit;
 
 // The stores and settings keep static state and read the app-data folder, so the tests run one at a time.
@@ -48,4 +50,30 @@ internal sealed class FakeHost : HttpMessageHandler
 
     public static HttpResponseMessage Json(string json, HttpStatusCode status = HttpStatusCode.OK) =>
         new(status) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
+}
+
+/// <summary>The backend as the tests reach it: a SupabaseClient on a FakeHost.</summary>
+internal static class TestBackend
+{
+    public const string Url = "https://backend.example";
+    public const string UserId = "11111111-2222-3333-4444-555555555555";
+
+    /// <summary>
+    /// Signed in the way the program starts: a session kept in the secret store and restored from it.
+    /// </summary>
+    public static SupabaseClient SignedIn(FakeHost host, ISecretStore? secrets = null)
+    {
+        secrets ??= new FileSecretStore(Path.Combine(TestAppData.Root, Guid.NewGuid().ToString("N") + ".json"));
+        secrets.Set("supabase.session", JsonSerializer.Serialize(new SupabaseSession
+        {
+            AccessToken = "access-1",
+            RefreshToken = "refresh-1",
+            ExpiresAtUnixSeconds = DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeSeconds(),
+            UserId = UserId,
+            Email = "me@example.com",
+        }));
+        var client = new SupabaseClient(new HttpClient(host), secrets, Url, "anon-key");
+        client.TryRestoreSession();
+        return client;
+    }
 }
