@@ -1,5 +1,6 @@
 using System.Net;
 using System.Text.Json;
+using ValbeLix.Core.LocalAI;
 using ValbeLix.Core.Models;
 using ValbeLix.Core.Services;
 using Xunit;
@@ -41,11 +42,12 @@ public class CalendarAndLiveBriefTests
             {"classification":{"meetingType":"standup","typeProbability":0.9,"meetingRole":"participant","roleProbability":0.8},
              "brief":{"headline":"Sprint status"},"warnings":[]}
             """;
+        LocalAISettings.Mode = AIProcessingMode.Cloud;
         var host = new FakeHost((_, _) => FakeHost.Json(answer));
         var transcript = new List<TranscriptSegment>
         {
             new() { Speaker = "Me", Text = "Yesterday I finished the export job and reviewed two pull requests for the billing team." },
-            new() { Speaker = "Them", SpeakerLabel = "Alex", Text = "Great. Today I am pairing with Sam on the search index, no blockers so far on my side." },
+            new() { Speaker = "Them", SpeakerLabel = "Alex", Text = "Great. Today I am pairing with Sam on the search index and the ranking tweaks, no blockers so far on my side." },
             new() { Speaker = "Me", Text = "I will pick up the flaky test in the import pipeline after this call.", IsTentative = true },
         };
         var now = DateTimeOffset.Parse("2026-12-14T10:00:00Z");

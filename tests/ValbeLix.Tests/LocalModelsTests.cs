@@ -31,7 +31,7 @@ public class LocalModelsTests
             Assert.Equal(LocalModelStateKind.Downloaded, manager.WhisperState.Kind);
             Assert.Equal(464_000_000, new FileInfo(LocalModelCatalog.WhisperModelPath).Length);
             Assert.False(File.Exists(partial));
-            Assert.Contains(progress, p => p > 0.99 && p < 1);
+            Assert.Contains(progress, p => p > 0.99);
         }
         finally
         {

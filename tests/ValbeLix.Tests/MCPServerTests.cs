@@ -24,7 +24,7 @@ public class MCPServerTests
         LocalMeetingRepository.Save(new Meeting { Id = Guid.NewGuid(), Title = "Standup", CreatedAt = DateTimeOffset.Parse("2026-11-01T09:00:00Z") });
 
         string Call(int n, string tool, string args) =>
-            $$"""{"jsonrpc":"2.0","id":{{n}},"method":"tools/call","params":{"name":"{{tool}}","arguments":{{args}}}}""";
+            $$"""{"jsonrpc":"2.0","id":{{n}},"method":"tools/call","params":{"name":"{{tool}}","arguments":""" + args + "}}";
         var input = string.Join("\n",
             """{"jsonrpc":"2.0","id":1,"method":"initialize","params":{}}""",
             """{"jsonrpc":"2.0","method":"notifications/initialized"}""",
