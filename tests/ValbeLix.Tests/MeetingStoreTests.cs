@@ -72,7 +72,7 @@ public class MeetingStoreTests
         using var row = JsonDocument.Parse(saved.Body);
         Assert.Equal(TestBackend.UserId, row.RootElement[0].GetProperty("user_id").GetString());
         Assert.Equal("manual", row.RootElement[0].GetProperty("source").GetString());
-        Assert.Contains("analysis_status", host.Requests[1].Request.RequestUri!.Query);
+        Assert.Contains("analysis_version", host.Requests[1].Request.RequestUri!.Query);
         Assert.Equal((meeting.Id, "Roadmap"), (store.Meetings.Single().Id, store.Meetings.Single().Title));
     }
 
@@ -130,7 +130,7 @@ public class MeetingStoreTests
     [Fact]
     public async Task ListsWithTheBaseColumnsWhenTheBackendLacksTheOptionalOnes()
     {
-        var host = new FakeHost((request, _) => request.RequestUri!.Query.Contains("analysis_status")
+        var host = new FakeHost((request, _) => request.RequestUri!.Query.Contains("analysis_version")
             ? FakeHost.Json("""{"code":"42703"}""", HttpStatusCode.BadRequest)
             : FakeHost.Json($$"""[{"id":"{{Guid.NewGuid()}}","title":"Weekly"}]"""));
         var store = Store(TestBackend.SignedIn(host));
