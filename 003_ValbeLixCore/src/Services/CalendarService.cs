@@ -214,7 +214,7 @@ public sealed class CalendarService
         }
     }
 
-    private static string LocalTimezoneId()
+    public static string LocalTimezoneId()
     {
         var tz = TimeZoneInfo.Local;
         if (tz.HasIanaId) return tz.Id;
