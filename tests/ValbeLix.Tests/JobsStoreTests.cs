@@ -18,8 +18,8 @@ public class JobsStoreTests
                 [{"id":"{{jobId}}","title":"Staff engineer","company":"Acme","status":"analyzing","version":1}]
                 """),
             ("POST", "/functions/v1/job-analyze") => FakeHost.Json("{}"),
-            ("GET", "/rest/v1/jobs") => FakeHost.Json($$"""
-                [{"id":"{{jobId}}","title":"Staff engineer","company":"Acme","status":"ready","version":2,
+            ("GET", "/rest/v1/jobs") => FakeHost.Json($$$"""
+                [{"id":"{{{jobId}}}","title":"Staff engineer","company":"Acme","status":"ready","version":2,
                   "brief_markdown":"# Acme","analysis":{"questions":[{"id":"q7","theme":"system_design","text":"Design a rate limiter."}]}}]
                 """),
             _ => new HttpResponseMessage(HttpStatusCode.NotFound)
