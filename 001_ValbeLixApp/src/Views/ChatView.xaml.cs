@@ -88,7 +88,7 @@ public partial class ChatView : UserControl
     // A chat opened to set or plan goals starts with that request in the input box.
     private void PrefillFromIntent()
     {
-        if (_services.Chat.EntryIntent is not { } intent || InputBox.Text.Length > 0) return;
+        if (_services.Chat.EntryIntent is not { } intent || InputBox.Text.Length > 0 || _services.Chat.Messages.Count > 0) return;
         InputBox.Text = intent.Kind == ChatEntryIntentKind.SetGoal
             ? "Help me set a new goal."
             : "Help me plan how to reach my goals: " + string.Join("; ", intent.GoalTitles);
