@@ -334,19 +334,17 @@ public sealed class MeetingStore
     // ---- Granola ----
 
     /// <summary>
-    /// Imports the Granola notes not yet among the meetings. In private offline mode they stay on
-    /// this PC; otherwise they are saved to the account. Repaired local meetings are saved again.
+    /// Imports the Granola notes not yet among the meetings. They stay on this PC, as the importer
+    /// builds them (no user id, source granola). Repaired local meetings are saved again.
     /// A note whose save fails is counted as failed; a queued save counts as imported.
     /// </summary>
     public async Task<GranolaImporter.ImportResult> ImportFromGranolaAsync(
         GranolaImporter granola, Action<string> status, CancellationToken ct = default)
     {
-        Guid? owner = LocalAISettings.IsOfflineMode ? null : SignedInUserId();
         var result = await granola.ImportNewAsync(Meetings, status, ct).ConfigureAwait(false);
         foreach (var meeting in result.Repaired) await SaveMeetingAsync(meeting, ct).ConfigureAwait(false);
         foreach (var meeting in result.Imported.ToList())
         {
-            if (owner is { } userId) meeting.UserId = userId;
             try { await SaveMeetingAsync(meeting, ct).ConfigureAwait(false); }
             catch (MeetingSaveQueuedException) { }
             catch (Exception ex) when (ex is not OperationCanceledException)
