@@ -265,7 +265,7 @@ public sealed class RecordingCoordinator
         if (_prompt is null)
         {
             var prompt = new MicPromptWindow(appName);
-            prompt.Accepted += () => { _prompt = null; Start(source, ev); };
+            prompt.Accepted += () => { if (_prompt != prompt) return; _prompt = null; Start(source, ev); };
             prompt.Closed += (_, _) => { if (_prompt == prompt) _prompt = null; };
             _prompt = prompt;
             prompt.Show();
@@ -279,11 +279,14 @@ public sealed class RecordingCoordinator
         }
     }
 
+    /// <summary>
+    /// Hidden, not closed: the prompt's own timer closes it later, and a window must not be
+    /// closed twice.
+    /// </summary>
     private void ClosePrompt()
     {
-        var prompt = _prompt;
+        _prompt?.Hide();
         _prompt = null;
-        prompt?.Close();
     }
 
     /// <summary>After <see cref="RecordingManager.MaxDuration"/> of recording, ask whether the meeting is still going.</summary>
@@ -295,12 +298,18 @@ public sealed class RecordingCoordinator
         var checkin = new StillRecordingPromptWindow(TimeSpan.FromSeconds(ElapsedSeconds));
         checkin.KeptRecording += () =>
         {
+            if (_checkin != checkin) return;
             Analytics.Capture(AnalyticsEvents.RecordingCheckinContinued);
-            if (IsRecording) _checkinTimer.Start();
+            _checkinTimer.Start();
         };
-        checkin.StopRequested += () => { _checkin = null; StopManualOrAuto(); };
-        checkin.TimedOut += () => { _checkin = null; Analytics.Capture(AnalyticsEvents.RecordingAutoStopped); StopManualOrAuto(); };
-        checkin.Closed += (_, _) => _checkin = null;
+        checkin.StopRequested += () => { if (_checkin == checkin) StopManualOrAuto(); };
+        checkin.TimedOut += () =>
+        {
+            if (_checkin != checkin) return;
+            Analytics.Capture(AnalyticsEvents.RecordingAutoStopped);
+            StopManualOrAuto();
+        };
+        checkin.Closed += (_, _) => { if (_checkin == checkin) _checkin = null; };
         _checkin = checkin;
         checkin.Show();
     }
@@ -311,7 +320,9 @@ public sealed class RecordingCoordinator
     {
         if (!IsRecording || _session is not { } session) return;
         _checkinTimer.Stop();
-        _checkin?.Close();
+        // Hidden like the mic prompt; it closes itself.
+        _checkin?.Hide();
+        _checkin = null;
         _finishedSeconds = _services.Recording.ElapsedSeconds;
         IsRecording = false;
         IsProcessing = true;
@@ -557,8 +568,7 @@ public sealed class RecordingCoordinator
     {
         try
         {
-            var locale = CultureInfo.CurrentCulture.Name;
-            await _services.Meetings.RunMeetingAnalysisAsync(meetingId, string.IsNullOrEmpty(locale) ? "en-US" : locale).ConfigureAwait(false);
+            await _services.Meetings.RunMeetingAnalysisAsync(meetingId, Locale).ConfigureAwait(false);
         }
         catch (Exception ex)
         {
@@ -677,6 +687,8 @@ public sealed class RecordingCoordinator
                 // One thing at a time: wait while a recording runs or is being processed.
                 while (IsRecording || IsProcessing) await Task.Delay(TimeSpan.FromSeconds(5)).ConfigureAwait(false);
                 if (!_services.Auth.IsAuthenticated) return;
+                // Saved in the meantime.
+                if (!item.SourcePaths.Any(File.Exists)) continue;
 
                 var marker = item.Marker;
                 var stamp = Path.GetFileNameWithoutExtension(marker.MicFileName).Replace("mic-", "");
