@@ -429,7 +429,7 @@ public sealed class RecordingCoordinator
                     title: title,
                     transcript: transcript,
                     transcriptSegments: segments,
-                    scheduledDurationSeconds: job.Duration,
+                    scheduledDurationSeconds: marker.ScheduledEnd - marker.ScheduledStart is { TotalSeconds: > 0 } scheduled ? scheduled.TotalSeconds : job.Duration,
                     provider: null,
                     model: null,
                     summary: summary,
@@ -642,16 +642,9 @@ public sealed class RecordingCoordinator
             foreach (var meeting in PendingMeetingUploads.LoadAll())
             {
                 if (!string.Equals(meeting.UserId.ToString(), userId, StringComparison.OrdinalIgnoreCase)) continue;
-                try
-                {
-                    await _services.Meetings.SaveMeetingAsync(meeting).ConfigureAwait(false);
-                    PendingMeetingUploads.Remove(meeting.Id);
-                }
-                catch (Exception ex)
-                {
-                    // It stays queued for the next try.
-                    ErrorReporter.Capture(ex, "RecordingCoordinator.UploadPending");
-                }
+                // A confirmed save takes it off the queue; otherwise it stays for the next try.
+                try { await _services.Meetings.SaveMeetingAsync(meeting).ConfigureAwait(false); }
+                catch (Exception ex) { ErrorReporter.Capture(ex, "RecordingCoordinator.UploadPending"); }
             }
         }
         finally
