@@ -84,7 +84,10 @@ public sealed class RecordingCoordinator
 
     // MARK: - Start
 
-    public void Start(RecordingSource source, CalendarEvent? calendarEvent = null)
+    /// <summary>The start button and Ctrl+R (App.ToggleRecording).</summary>
+    public void StartManual() => Start(RecordingSource.Manual);
+
+    private void Start(RecordingSource source, CalendarEvent? calendarEvent = null)
     {
         if (!MayRecord) return;
         ClosePrompt();
