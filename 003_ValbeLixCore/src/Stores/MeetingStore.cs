@@ -104,6 +104,9 @@ public sealed class MeetingStore
         bool? audioUploadPending,
         string? audioUploadLastError,
         DateTimeOffset? localAnalysisPendingAt,
+        string? audioFileName = null,
+        string? micAudioFileName = null,
+        List<string>? manualPersonEmails = null,
         CancellationToken ct = default)
     {
         var now = DateTimeOffset.UtcNow;
@@ -124,6 +127,9 @@ public sealed class MeetingStore
             ScheduledStart = scheduledStartedAt,
             ScheduledEnd = scheduledStartedAt?.AddSeconds(scheduledDurationSeconds),
             CalendarEventId = googleEventId,
+            AudioFileName = audioFileName,
+            MicAudioFileName = micAudioFileName,
+            ManualPersonEmails = manualPersonEmails,
             CreatedAt = finishedAt ?? now,
             UpdatedAt = now,
         };
