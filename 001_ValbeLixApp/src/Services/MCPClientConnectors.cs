@@ -87,26 +87,26 @@ public static class MCPClientConnectors
         {
             var claude = ClaudeBinary();
             if (claude is null) return MCPConnectionState.NotInstalled;
-            // Exit code 0 is taken to mean the entry exists. Any failure reads as NotConnected,
+            // Exit code 0 is taken to mean the entry exists. Any failure reads as Disconnected,
             // but a timeout throws TimeoutException from RunAsync.
             var result = await RunAsync(claude, ["mcp", "get", EntryName], TimeSpan.FromSeconds(15));
-            return result.ExitCode == 0 ? MCPConnectionState.Connected : MCPConnectionState.NotConnected;
+            return result.ExitCode == 0 ? MCPConnectionState.Connected : MCPConnectionState.Disconnected;
         }
         if (client == MCPClient.Codex)
         {
-            // A missing file and a file without the header both count as NotConnected. The check
+            // A missing file and a file without the header both count as Disconnected. The check
             // does not parse TOML.
             var text = File.Exists(CodexConfig) ? await File.ReadAllTextAsync(CodexConfig) : "";
             return text.Contains(CodexHeader, StringComparison.Ordinal)
-                ? MCPConnectionState.Connected : MCPConnectionState.NotConnected;
+                ? MCPConnectionState.Connected : MCPConnectionState.Disconnected;
         }
 
         var path = ConfigPath(client);
         var servers = path is null ? null : ReadServers(path);
-        // A config that is missing, corrupt or has no "mcpServers" object reads as NotConnected,
+        // A config that is missing, corrupt or has no "mcpServers" object reads as Disconnected,
         // because ReadServers returns null.
         return servers?.ContainsKey(EntryName) == true
-            ? MCPConnectionState.Connected : MCPConnectionState.NotConnected;
+            ? MCPConnectionState.Connected : MCPConnectionState.Disconnected;
     }
 
     /// <exception cref="InvalidOperationException">Client config is corrupt or the CLI refused.</exception>

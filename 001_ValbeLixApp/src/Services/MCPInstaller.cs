@@ -13,16 +13,3 @@ public enum MCPConnectionState
     /// <summary>ValbeLix is wired into the installed client(s).</summary>
     Connected,
 }
-
-/// <summary>The result of checking for an update.</summary>
-public enum UpdateCheckOutcome
-{
-    /// <summary>
-    /// The values keep the order they are declared in, so code that stores them as numbers depends
-    /// on that order.
-    /// </summary>
-    NotInstalled,
-    UpToDate,
-    Ready,
-    Failed,
-}

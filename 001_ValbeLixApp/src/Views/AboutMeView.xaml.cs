@@ -776,7 +776,7 @@ public partial class AboutMeView : UserControl
             await _services.AboutMe.SaveResumeAsync(text);
             Analytics.Capture("resume_uploaded");
         }
-        catch (InvalidDataException)
+        catch (System.IO.InvalidDataException)
         {
             Analytics.Capture("resume_upload_failed");
             MessageBox.Show("No text could be extracted from that file (is it a scanned PDF?).", "ValbeLix");

@@ -79,7 +79,7 @@ public partial class MeetingsView : UserControl
     {
         try
         {
-            await _services.Calendar.FetchTodayAsync(forceRefresh: false);
+            await _services.Calendar.FetchTodayAsync(force: false);
             // Any successful fetch hides the banner, which covers a calendar connected after the
             // banner was shown.
             Dispatcher.Invoke(() => CalendarBanner.Visibility = Visibility.Collapsed);
@@ -343,7 +343,7 @@ public partial class MeetingsView : UserControl
     private UIElement EmptyState()
     {
         var panel = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 60, 0, 0) };
-        var heading = PageStyle.Text("No meetings yet", 24, Fg0, serif: true);
+        var heading = PageStyle.Text("No meetings yet", 24, Fg0, display: true);
         heading.HorizontalAlignment = HorizontalAlignment.Center;
         panel.Children.Add(heading);
         var hint = PageStyle.Text("Start a recording or import a transcript.", 14, Fg3);

@@ -10,7 +10,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using ValbeLix.App.Services;
 using ValbeLix.Audio;
-using ValbeLix.Core.Appearance;
 using ValbeLix.Core.Backend;
 using ValbeLix.Core.Diagnostics;
 using ValbeLix.Core.Models;

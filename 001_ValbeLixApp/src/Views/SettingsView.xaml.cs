@@ -221,11 +221,11 @@ public partial class SettingsView : System.Windows.Controls.UserControl {
         RenderProviderFields();
 
         SpeechModelPanel.Children.Clear();
-        SpeechModelPanel.Children.Add(BuildSpeechRow(LocalTranscriptionModel.Parakeet));
+        SpeechModelPanel.Children.Add(BuildSpeechRow(LocalTranscriptionModel.ParakeetV3));
         // Whisper is listed only on machines that can't run Parakeet. The Parakeet row is always
         // shown, but with Download disabled where it isn't supported.
         if (!LocalModelCatalog.SupportsParakeet)
-            SpeechModelPanel.Children.Add(BuildSpeechRow(LocalTranscriptionModel.Whisper));
+            SpeechModelPanel.Children.Add(BuildSpeechRow(LocalTranscriptionModel.WhisperSmall));
         SpeechModelPanel.Children.Add(BuildCloudTranscriptionRow());
         RenderGranola();
         _renderingLocalAI = false;
@@ -396,7 +396,7 @@ public partial class SettingsView : System.Windows.Controls.UserControl {
     }
 
     private Border BuildSpeechRow(LocalTranscriptionModel model) {
-        var isParakeet = model == LocalTranscriptionModel.Parakeet;
+        var isParakeet = model == LocalTranscriptionModel.ParakeetV3;
         var state = isParakeet ? _services.LocalModels.ParakeetState : _services.LocalModels.WhisperState;
         // A model is marked "Active" only if it is the engine currently in use and its files are
         // on disk. A model that is downloaded but not chosen shows no tag.
@@ -465,7 +465,7 @@ public partial class SettingsView : System.Windows.Controls.UserControl {
 
     private Border BuildCloudTranscriptionRow() {
         var offline = LocalAISettings.IsOfflineMode;
-        var isCloud = LocalAISettings.ActiveTranscriptionModel == LocalTranscriptionModel.CloudAssemblyAI;
+        var isCloud = LocalAISettings.ActiveTranscriptionModel == LocalTranscriptionModel.Cloud;
         var shell = ModelRowShell();
         var grid = (Grid)shell.Child!;
         var meta = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
@@ -493,7 +493,7 @@ public partial class SettingsView : System.Windows.Controls.UserControl {
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Right,
             };
             Grid.SetColumn(actions, 1);
-            actions.Children.Add(ActionButton("Use", (_, _) => SelectTranscriptionModel(LocalTranscriptionModel.CloudAssemblyAI), true));
+            actions.Children.Add(ActionButton("Use", (_, _) => SelectTranscriptionModel(LocalTranscriptionModel.Cloud), true));
             grid.Children.Add(actions);
         }
         return shell;
@@ -503,7 +503,7 @@ public partial class SettingsView : System.Windows.Controls.UserControl {
         if (_renderingLocalAI)
             return;
         var offline = OfflineModeCheck.IsChecked == true;
-        LocalAISettings.Mode = offline ? AIProcessingMode.Local : AIProcessingMode.Cloud;
+        LocalAISettings.Mode = offline ? AIProcessingMode.PrivateOffline : AIProcessingMode.Cloud;
         Analytics.Capture("local_ai_mode_changed", new Dictionary<string, object?> {
             ["mode"] = offline ? "private_offline" : "cloud"
         });
@@ -516,7 +516,7 @@ public partial class SettingsView : System.Windows.Controls.UserControl {
         // Turning offline mode on starts downloading the selected local engine if it is not on
         // disk, so recordings can be transcribed without cloud. The download is not awaited; its
         // progress arrives through LocalModels.Changed.
-        if (LocalAISettings.LocalEngine == LocalTranscriptionModel.Parakeet) {
+        if (LocalAISettings.LocalEngine == LocalTranscriptionModel.ParakeetV3) {
             if (_services.LocalModels.ParakeetState.Kind == LocalModelStateKind.NotDownloaded)
                 _ = _services.LocalModels.DownloadParakeetAsync();
         } else if (_services.LocalModels.WhisperState.Kind == LocalModelStateKind.NotDownloaded) {
@@ -549,7 +549,7 @@ public partial class SettingsView : System.Windows.Controls.UserControl {
     private async void DeleteSpeechModel(LocalTranscriptionModel model) {
         if (EngineBusy())
             return;
-        var name = model == LocalTranscriptionModel.Parakeet ? "Parakeet v3" : "Whisper Small";
+        var name = model == LocalTranscriptionModel.ParakeetV3 ? "Parakeet v3" : "Whisper Small";
         var confirm = System.Windows.MessageBox.Show(
             $"Delete {name} from this PC?",
             "ValbeLix", MessageBoxButton.YesNo, MessageBoxImage.Warning);
@@ -558,7 +558,7 @@ public partial class SettingsView : System.Windows.Controls.UserControl {
         // Here the unload is awaited, so the engine has released the model before its files are
         // removed.
         await Task.Run(_services.LocalTranscription.Unload);
-        if (model == LocalTranscriptionModel.Parakeet)
+        if (model == LocalTranscriptionModel.ParakeetV3)
             _services.LocalModels.DeleteParakeet();
         else
             _services.LocalModels.DeleteWhisper();
@@ -566,7 +566,7 @@ public partial class SettingsView : System.Windows.Controls.UserControl {
         // selection never points at files that are gone. In offline mode the setting is left as it
         // is. No repaint is done here; the view relies on LocalModels.Changed to refresh it.
         if (!LocalAISettings.IsOfflineMode && LocalAISettings.TranscriptionModel == model)
-            LocalAISettings.TranscriptionModel = LocalTranscriptionModel.CloudAssemblyAI;
+            LocalAISettings.TranscriptionModel = LocalTranscriptionModel.Cloud;
     }
 
     // ===== Local AI widgets =====
@@ -695,7 +695,7 @@ public partial class SettingsView : System.Windows.Controls.UserControl {
             // The fetch result itself is not used. Any success counts as connected,
             // NoCalendarAccessException means not connected, and any other failure is shown as a
             // transient error.
-            await _services.Calendar.FetchTodayAsync(forceRefresh: false);
+            await _services.Calendar.FetchTodayAsync(force: false);
             CalendarSpinner.Visibility = Visibility.Collapsed;
             CalendarIcon.Visibility = Visibility.Visible;
             CalendarIcon.Text = "✓";

@@ -119,7 +119,7 @@ internal static class ChapterCard
     {
         // A point's colour comes from whether it went well, not from the chapter's verdict. A
         // "could improve" point in a favourable chapter is still tinted unfavourable.
-        var baseV = point.IsWentWell ? ChapterVerdict.Favorable : ChapterVerdict.Unfavorable;
+        var baseV = point.IsWentWell ? ChapterVerdict.WentWell : ChapterVerdict.CouldImprove;
         var verdict = PageStyle.ColorFor(baseV);
         // A point with no time of its own plays from the chapter start.
         var at = point.At ?? chapter.Start;
@@ -371,7 +371,7 @@ internal static class ChapterCard
         heading.Children.Add(window);
 
         UIElement detailsEl = details.Count > 0
-            ? PageStyle.Bullets(details, 16, 1.55, PageStyle.Fg1, spacing: 6)
+            ? PageStyle.Bullets(details, 16, 1.55, PageStyle.Fg1, gap: 6)
             : PageStyle.Text("Nothing in the notes maps to this chapter.", 13, PageStyle.Fg3, wrap: true);
 
         // The gist line is skipped when it is null or empty. The notes block always appears, even
@@ -398,7 +398,7 @@ internal static class ChapterCard
         // The open flag lives in the shared ChapterCardState. Toggling it flips the flag and
         // rebuilds the whole card, so the new card reads the flag back.
         return PageStyle.Disclosure($"In the notes · {notes.Count}", state.NotesOpen, () => { state.NotesOpen = !state.NotesOpen; rebuild(); },
-            () => PageStyle.Bullets(notes, 14, 1.45, PageStyle.Fg1, spacing: 4), indent: true);
+            () => PageStyle.Bullets(notes, 14, 1.45, PageStyle.Fg1, gap: 4), indent: true);
     }
 
     // The per-chapter voice summary: a short observation (your behavior here) and any deliberate delivery
@@ -409,7 +409,7 @@ internal static class ChapterCard
         if (voice is not { Available: true }) return null;
         // When no line matches, FirstOrDefault returns the default tuple, whose Text is null. That
         // is the "no line" case tested below.
-        var line = (voice.ChapterLines ?? new List<(int, string)>()).FirstOrDefault(l => l.N == chapter.N).Text;
+        var line = (voice.ChapterLines ?? new List<(int, string)>()).FirstOrDefault(l => l.Chapter == chapter.N).Line;
         // Indices are taken before filtering, so each index points into the full Markers list,
         // which is what onHearMoment receives. The range is half-open: a marker exactly at a
         // chapter boundary belongs only to the later chapter.

@@ -58,7 +58,7 @@ internal sealed class ChapterTimeline : Grid
         ColumnDefinitions.Add(new ColumnDefinition());
 
         (Button play, TextBlock glyph, _) = PageStyle.RoundPlay(
-            playback.IsPlaying, playback.TogglePlayback, size: 36, icon: 14, disabled: !playback.HasAudio);
+            playback.IsPlaying, playback.TogglePlayback, size: 36, iconSize: 14, disabled: !playback.HasAudio);
         // A disabled button gets no tooltip unless this flag is set, so the "no recording" reason
         // would otherwise never show.
         if (!playback.HasAudio) ToolTipService.SetShowOnDisabled(play, true);
@@ -226,13 +226,13 @@ internal sealed class ChapterTimeline : Grid
             BorderThickness = new Thickness(1),
         };
         box.ClipToBounds = true;
-        (Grid shadow, Border shadowSlab) = PageStyle.ShadowBehind(box);
+        (Grid shadow, Border shadowSlab) = PageStyle.ShadowBehind(box, PageStyle.Shadow());
         // A click on the open chapter closes it by passing null. A click on any other chapter
         // opens that one.
         Button button = PageStyle.Plain(shadow,
             () => _select(_openChapter() == c.N ? null : c.N));
         string kind = c.IsQuiet ? c.HasReflect ? "to think about" : "context"
-            : c.Verdict == ChapterVerdict.Good ? "went well" : "could improve";
+            : c.Verdict == ChapterVerdict.WentWell ? "went well" : "could improve";
         AutomationProperties.SetName(button,
             $"Chapter {c.N + 1}, {(string.IsNullOrEmpty(c.Title) ? ShortLabel(c) : c.Title)}, {kind}");
         // The guards skip a rebuild when the pointer re-enters the same chapter. On leave, they
@@ -361,9 +361,9 @@ internal sealed class ChapterTimeline : Grid
         AnalysisChapter chapter = block.Chapter;
         string time = PageStyle.Mmss(chapter.Start) + "–" + PageStyle.Mmss(chapter.End);
         string kind = chapter.IsQuiet ? chapter.HasReflect ? "to think about" : "context"
-            : chapter.Verdict == ChapterVerdict.Good ? "went well" : "could improve";
+            : chapter.Verdict == ChapterVerdict.WentWell ? "went well" : "could improve";
         SolidColorBrush tone = chapter.IsQuiet ? PageStyle.White
-            : chapter.Verdict == ChapterVerdict.Good ? PageStyle.Hex("#9FE3BD") : PageStyle.Hex("#F2CB7A");
+            : chapter.Verdict == ChapterVerdict.WentWell ? PageStyle.Hex("#9FE3BD") : PageStyle.Hex("#F2CB7A");
         TextBlock timeText = PageStyle.Mono(PageStyle.Text(time, 12, PageStyle.BgCard, FontWeights.Bold));
         TextBlock titleText = PageStyle.Text(chapter.Title, 12, PageStyle.BgCard, FontWeights.Medium);
         // Final iteration J: the kind shares the caption's own UI face (stylebook — display

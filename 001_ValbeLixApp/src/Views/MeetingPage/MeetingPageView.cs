@@ -4,8 +4,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using ValbeLix.App.Practice;
-using ValbeLix.App.Schedule;
 using ValbeLix.Core.Models;
 
 namespace ValbeLix.App.Views.MeetingPage;
@@ -124,17 +122,17 @@ public sealed class MeetingPageView : UserControl
 
         // Default the open chapter to a coached one with that verdict, then any coached one, then
         // one with something to think about, then any at all.
-        _openChapter = (Analysis.CoachedChapters.FirstOrDefault(c => c.Verdict == ChapterVerdict.Going)
+        _openChapter = (Analysis.CoachedChapters.FirstOrDefault(c => c.Verdict == ChapterVerdict.CouldImprove)
                    ?? Analysis.CoachedChapters.FirstOrDefault()
                    ?? Analysis.Chapters.FirstOrDefault(c => c.HasReflect)
                    ?? Analysis.Chapters.FirstOrDefault())?.N;
 
         // With no voice result there are no markers, so the selection below becomes null.
         var markers = Analysis.Voice?.Markers ?? new List<VoiceMarker>();
-        // FindIndex gives -1 when no marker is Notable, and Math.Max then picks the first marker.
-        // For example, markers with no Notable verdict give 0, and a Notable one at index 2 gives
+        // FindIndex gives -1 when no marker is Undercut, and Math.Max then picks the first marker.
+        // For example, markers with no Undercut verdict give 0, and an Undercut one at index 2 gives
         // 2.
-        _voiceSelection = markers.Count == 0 ? null : Math.Max(0, markers.FindIndex(m => m.Verdict == MomentVerdict.Notable));
+        _voiceSelection = markers.Count == 0 ? null : Math.Max(0, markers.FindIndex(m => m.Verdict == MomentVerdict.Undercut));
 
         _titleBox = new TextBox
         {
@@ -331,7 +329,7 @@ public sealed class MeetingPageView : UserControl
             failed.TextTrimming = TextTrimming.CharacterEllipsis;
             failed.ToolTip = "The last analysis did not finish.";
             actions.Children.Add(failed);
-            var retry = PageStyle.OutlinePill("Try again", _actions.Rerun, tip: "Run the chaptered analysis");
+            var retry = PageStyle.OutlinePill("Try again", _actions.Rerun, tooltip: "Run the chaptered analysis");
             retry.Margin = new Thickness(10, 0, 0, 0);
             actions.Children.Add(retry);
         }
@@ -357,7 +355,7 @@ public sealed class MeetingPageView : UserControl
                 if (_compact) error.Visibility = Visibility.Collapsed;
                 actions.Children.Add(error);
             }
-            actions.Children.Add(PageStyle.OutlinePill("Try again", _actions.Rerun, tip: "Run the chaptered analysis"));
+            actions.Children.Add(PageStyle.OutlinePill("Try again", _actions.Rerun, tooltip: "Run the chaptered analysis"));
         }
         // Delete is always shown, whatever the analysis state.
         var delete = PageStyle.Plain(PageStyle.Icon("\uE74D", 15, PageStyle.Fg3), _actions.Delete, "Delete meeting");

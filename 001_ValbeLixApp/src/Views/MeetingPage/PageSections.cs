@@ -32,7 +32,7 @@ internal static class PageSections
         head.Children.Add(tile);
 
         var text = PageStyle.Stack(2, [
-            PageStyle.Text(title, 20, PageStyle.Fg0, bold: true),
+            PageStyle.Text(title, 20, PageStyle.Fg0, weight: FontWeights.Bold),
             PageStyle.Text(subtitle, 13, PageStyle.Fg3),
         ]);
         text.VerticalAlignment = VerticalAlignment.Center;
@@ -63,7 +63,7 @@ internal static class PageSections
         // accessible name, the title, is set on the outer button.
         var button = PageStyle.Plain(
             PageStyle.Card(head, new Thickness(20, 16, 20, 16), 16,
-                stroke: null, strokeThickness: 1),
+                stroke: null, strokeWidth: 1),
             onToggle);
         AutomationProperties.SetName(button, title);
         return button;
@@ -108,9 +108,9 @@ internal static class PageSections
     public static UIElement UnanalyzableCard(Unanalyzable info, Action onDelete, Action onKeep)
     {
         var delete = PageStyle.FilledPill("Delete meeting", onDelete,
-            fill: PageStyle.FgSerious, pad: 32);
+            fill: PageStyle.FgSerious, hPad: 32);
 
-        var keep = PageStyle.OutlinePill("Keep it", onKeep, pad: 32);
+        var keep = PageStyle.OutlinePill("Keep it", onKeep, hPad: 32);
         keep.Margin = new Thickness(10, 0, 0, 0);
 
         var actions = new StackPanel
@@ -122,7 +122,7 @@ internal static class PageSections
         actions.Children.Add(keep);
 
         var text = PageStyle.Stack(8, [
-            PageStyle.Text("This looks like a test recording", 20, PageStyle.Fg0, bold: true),
+            PageStyle.Text("This looks like a test recording", 20, PageStyle.Fg0, weight: FontWeights.Bold),
             PageStyle.Text(UnanalyzableMessage(info), 15, PageStyle.Fg1),
             PageStyle.Text("You can delete it, or keep it to read the notes and transcript.",
                 13, PageStyle.Fg3),
@@ -355,7 +355,7 @@ internal static class PageSections
 
         var icon = PageStyle.Icon("\uE720", 17, PageStyle.FgAccent);
         icon.VerticalAlignment = VerticalAlignment.Center;
-        var titleText = PageStyle.Text("Practice scenarios", 22, PageStyle.Fg0, bold: true, wrap: false);
+        var titleText = PageStyle.Text("Practice scenarios", 22, PageStyle.Fg0, weight: FontWeights.Bold, wrap: false);
         titleText.Margin = new Thickness(12, 0, 0, 0);
         titleText.VerticalAlignment = VerticalAlignment.Center;
 
@@ -484,7 +484,7 @@ internal static class PageSections
         // A failed launch leaves no trace anywhere else, so say so here, on
         // the row that failed.
         var text = PageStyle.Stack(4, [
-            PageStyle.Text(s.Title, 15, PageStyle.Fg0, bold: true),
+            PageStyle.Text(s.Title, 15, PageStyle.Fg0, weight: FontWeights.Bold),
             blurb,
             PageStyle.Text(meta, 12, PageStyle.Fg3),
             failed ? PageStyle.Text("Could not open the practice. Try again.", 12, PageStyle.Fg3) : null,
@@ -558,11 +558,11 @@ internal static class PageSections
         var columns = PageStyle.Columns(
             [1, 1, 1], 16, compact, 16, [
                 Column("They open with",
-                    PageStyle.Text($"“{s.OpeningLine}”", 17, PageStyle.Fg1, bold: true, italic: true, lineHeight: 1.4)),
+                    PageStyle.Text($"“{s.OpeningLine}”", 17, PageStyle.Fg1, weight: FontWeights.Bold, italic: true, lineHeight: 1.4)),
                 Column($"Brief for the {role}",
                     PageStyle.Text(s.Brief ?? "", 14, PageStyle.Fg1, lineHeight: 1.5)),
                 Column("You’re judged on",
-                    PageStyle.Bullets(s.Criteria ?? [], size: 14, lineHeight: 1.5, foreground: PageStyle.Fg1)),
+                    PageStyle.Bullets(s.Criteria ?? [], size: 14, lineHeight: 1.5, color: PageStyle.Fg1)),
             ]);
 
         var copy = PageStyle.OutlinePill(copied ? "Copied" : "Copy brief",
@@ -570,7 +570,7 @@ internal static class PageSections
             {
                 PageStyle.Copy(BriefText(s));
                 setCopied(index);
-            }, pad: 32);
+            }, hPad: 32);
 
         var body = PageStyle.TopRule(PageStyle.Stack(16, [columns, copy]), 16);
         body.Margin = new Thickness(0, 20, 0, 0);

@@ -80,7 +80,7 @@ internal static class PageStyle
         return brush;
     }
 
-    public static SolidColorBrush WithOpacity(SolidColorBrush brush, double opacity)
+    public static SolidColorBrush WithOpacity(this SolidColorBrush brush, double opacity)
     {
         Color color = brush.Color;
         // The opacity multiplies the existing alpha rather than replacing it, so it is meant to be
@@ -91,35 +91,35 @@ internal static class PageStyle
     }
 
     /// <summary>
-    /// Any verdict other than Good or Mixed falls through to the neutral colour.
+    /// Any verdict other than WentWell or CouldImprove falls through to the neutral colour.
     /// </summary>
     public static SolidColorBrush ColorFor(ChapterVerdict verdict) => verdict switch
     {
-        ChapterVerdict.Good => FgSuccess,
-        ChapterVerdict.Mixed => FgModerate,
+        ChapterVerdict.WentWell => FgSuccess,
+        ChapterVerdict.CouldImprove => FgModerate,
         _ => Fg3,
     };
 
     public static SolidColorBrush TintFor(ChapterVerdict verdict) => verdict switch
     {
-        ChapterVerdict.Good => BgSuccess,
-        ChapterVerdict.Mixed => BgModerate,
+        ChapterVerdict.WentWell => BgSuccess,
+        ChapterVerdict.CouldImprove => BgModerate,
         _ => Bg3,
     };
 
     /// <summary>
-    /// Any verdict other than Supporting or Against falls to the serious colour.
+    /// Any verdict other than For or Against falls to the serious colour.
     /// </summary>
     public static SolidColorBrush ColorFor(MomentVerdict verdict) => verdict switch
     {
-        MomentVerdict.Supporting => FgSuccess,
+        MomentVerdict.For => FgSuccess,
         MomentVerdict.Against => FgModerate,
         _ => FgSerious,
     };
 
     public static SolidColorBrush TintFor(MomentVerdict verdict) => verdict switch
     {
-        MomentVerdict.Supporting => BgSuccess,
+        MomentVerdict.For => BgSuccess,
         MomentVerdict.Against => BgModerate,
         _ => BgAgainst,
     };
@@ -144,8 +144,8 @@ internal static class PageStyle
 
     public static string VerdictText(ChapterVerdict verdict) => verdict switch
     {
-        ChapterVerdict.Good => "Went well",
-        ChapterVerdict.Mixed => "Could improve",
+        ChapterVerdict.WentWell => "Went well",
+        ChapterVerdict.CouldImprove => "Could improve",
         _ => "Context",
     };
 
@@ -287,7 +287,7 @@ internal static class PageStyle
         return (wrapper, casting);
     }
 
-    public static Border TopRule(UIElement child, double paddingTop, Brush? color = null) => new()
+    public static Border TopRule(UIElement child, double paddingTop = 24, Brush? color = null) => new()
     {
         Child = child,
         BorderBrush = color ?? Hairline,
@@ -580,8 +580,9 @@ internal static class PageStyle
     };
 
     /// <summary>"▸ summary" disclosure: a header button that toggles its content, shown below it when open.
-    /// With <paramref name="topRule"/> false there's no hairline rule above the header.</summary>
-    public static Border Disclosure(string summary, bool isOpen, Action onToggle, Func<UIElement> content, bool topRule = true)
+    /// With <paramref name="topRule"/> false there's no hairline rule above the header; with
+    /// <paramref name="indent"/> the content lines up under the summary text rather than the arrow.</summary>
+    public static Border Disclosure(string summary, bool isOpen, Action onToggle, Func<UIElement> content, bool topRule = true, bool indent = false)
     {
         StackPanel head = Row(6,
             Text(isOpen ? "▾" : "▸", 11, Fg3, wrap: false),
@@ -597,7 +598,7 @@ internal static class PageStyle
             UIElement body = content();
             if (body is FrameworkElement fe)
             {
-                fe.Margin = new Thickness(0, 6, 0, 0);
+                fe.Margin = new Thickness(indent ? 17 : 0, 6, 0, 0);
             }
             block.Children.Add(body);
         }

@@ -127,7 +127,7 @@ internal sealed class VoiceMomentsSection : ContentControl
         var sub = Text("What the transcript can’t show: where you sounded confident, excited or defensive, " +
                        "and how it probably came across.", 15, Fg2, wrap: true);
         sub.MaxWidth = 720; sub.HorizontalAlignment = HorizontalAlignment.Left;
-        return Stack(6, Text(phrase, 30, Fg0, serif: true, wrap: true), sub);
+        return Stack(6, Text(phrase, 30, Fg0, display: true, wrap: true), sub);
     }
 
     // The waveform with a pin per moment above it, a tint behind each moment,
@@ -160,7 +160,7 @@ internal sealed class VoiceMomentsSection : ContentControl
                     Fill = ColorFor(m.Verdict).WithOpacity(_selected() == i ? 0.16 : 0.08), IsHitTestVisible = false };
                 Put(bg, w * (m.At / Total), top - 6);
             }
-            var wf = new WaveformElement(voice, Markers, Total, 0, Total) { Width = w, Height = 84, Cursor = Cursors.Hand, Background = Brushes.Transparent };
+            var wf = new WaveformElement(voice, Markers, Total, 0, Total, null, null) { Width = w, Height = 84, Cursor = Cursors.Hand, Background = Brushes.Transparent };
             // Seek converts the click x into seconds; Math.Max guards against a zero width.
             wf.MouseLeftButtonUp += (_, e) => _playback.Seek(e.GetPosition(wf).X / Math.Max(1, w) * Total);
             Put(wf, 0, top);
@@ -344,11 +344,11 @@ internal sealed class VoiceMomentsSection : ContentControl
         var children = new UIElement?[]
         {
             Meta(index, marker, color),
-            Text(marker.Headline ?? "", 30, Fg0, serif: true, tracking: 1.2, wrap: true),
+            Text(marker.Headline ?? "", 30, Fg0, display: true, wrap: true),
             Sides(marker, color),
             Picked(voice, marker),
             HeardDisclosure(marker),
-            string.IsNullOrEmpty(marker.NextTime) ? null : TryBox(marker.Verdict == MomentVerdict.Good ? "Keep doing" : "Next time", marker.NextTime, 16, new Thickness(22, 18, 22, 18)),
+            string.IsNullOrEmpty(marker.NextTime) ? null : TryBox(marker.Verdict == MomentVerdict.For ? "Keep doing" : "Next time", marker.NextTime, 16, new Thickness(22, 18, 22, 18)),
         };
         var body = Stack(20, children);
 
@@ -406,7 +406,7 @@ internal sealed class VoiceMomentsSection : ContentControl
             new()
             {
                 CornerRadius = new CornerRadius(12), Background = background, Padding = new Thickness(20, 18, 20, 18),
-                Child = Stack(8, Eyebrow(eyebrow, eyebrowColor), Text(text, 16, textColor, weight, wrap: true, tracking: 1.5)),
+                Child = Stack(8, Eyebrow(eyebrow, eyebrowColor), Text(text, 16, textColor, weight, wrap: true)),
             };
 
         // Each side prefers the written text and falls back to the listener fields; when neither

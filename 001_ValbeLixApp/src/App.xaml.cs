@@ -1,0 +1,119 @@
+using System.Windows;
+using ValbeLix.App.Services;
+using ValbeLix.Audio;
+using ValbeLix.Core.Config;
+using ValbeLix.Core.Diagnostics;
+using ValbeLix.Core.Services;
+
+namespace ValbeLix.App;
+
+/// <summary>
+/// The WPF application. Program.Main builds it by hand; it owns the one service graph and the
+/// recording coordinator, and opens the main window.
+/// </summary>
+public partial class App : Application
+{
+    /// <summary>Built once for the process; every view gets this same graph.</summary>
+    public AppServices Services { get; } = AppServices.Create();
+
+    public RecordingCoordinator Coordinator { get; }
+
+    public App()
+    {
+        Coordinator = new RecordingCoordinator(Services);
+    }
+
+    protected override void OnStartup(StartupEventArgs e)
+    {
+        base.OnStartup(e);
+        Analytics.Configure(Services.Http);
+        // Subscribed before the session is restored, so a restored session is identified too.
+        Services.Auth.AuthStateChanged += signedIn =>
+        {
+            if (signedIn && Services.Auth.UserId is { } userId) Analytics.Identify(userId, Services.Auth.Email);
+        };
+        Services.Auth.TryRestoreSession();
+
+        MainWindow = new MainWindow(this);
+        MainWindow.Show();
+
+        // The OS starts the program with the link as its argument.
+        if (e.Args.FirstOrDefault(a => a.StartsWith("valbelix://", StringComparison.OrdinalIgnoreCase)) is { } link)
+        {
+            HandleDeepLink(link);
+        }
+
+        // Background work that runs with the app: recordings past retention, the unattended
+        // Parakeet setup, and the update check.
+        _ = Task.Run(() =>
+        {
+            try { RecordingPaths.DeleteOldRecordings(); }
+            catch (Exception ex) { ErrorReporter.Capture(ex, "App.DeleteOldRecordings"); }
+        });
+        _ = Task.Run(async () =>
+        {
+            try { await Services.LocalModels.AutoSetupParakeetIfNeededAsync(); }
+            catch (Exception ex) { ErrorReporter.Capture(ex, "App.AutoSetupParakeet"); }
+        });
+        _ = AppUpdateStatus.Shared.RefreshAsync();
+    }
+
+    protected override void OnExit(ExitEventArgs e)
+    {
+        // An update downloaded but not taken through Support is applied once the process exits.
+        AppUpdateStatus.Shared.ApplyOnExit();
+        base.OnExit(e);
+    }
+
+    /// <summary>Starts a manual recording, or stops the one running.</summary>
+    public void ToggleRecording()
+    {
+        if (Coordinator.IsRecording)
+        {
+            Coordinator.StopManualOrAuto();
+        }
+        else
+        {
+            Coordinator.StartManual();
+        }
+    }
+
+    /// <summary>
+    /// The sign-in callback completes the sign-in; any other valbelix:// link brings the main window
+    /// forward and opens its screen.
+    /// </summary>
+    public void HandleDeepLink(string uri)
+    {
+        if (uri.StartsWith(ValbeLixConfig.AuthCallbackUrl, StringComparison.OrdinalIgnoreCase))
+        {
+            _ = CompleteSignInAsync(uri);
+            return;
+        }
+
+        if (MainWindow is not ValbeLix.App.MainWindow window)
+        {
+            return;
+        }
+
+        if (window.WindowState == WindowState.Minimized)
+        {
+            window.WindowState = WindowState.Normal;
+        }
+
+        window.Activate();
+        window.NavigateToDeepLink(uri);
+    }
+
+    private async Task CompleteSignInAsync(string uri)
+    {
+        try
+        {
+            await Services.Auth.CompleteSignInAsync(new Uri(uri));
+            Dispatcher.Invoke(() => MainWindow?.Activate());
+        }
+        catch (Exception ex)
+        {
+            ErrorReporter.Capture(ex, "App.CompleteSignInAsync");
+        }
+    }
+}
