@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
@@ -8,9 +9,9 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
+using Microsoft.Web.WebView2.Core;
 using ValbeLix.App.Services;
 using ValbeLix.Audio;
-using ValbeLix.Core.Appearance;
 using ValbeLix.Core.Backend;
 using ValbeLix.Core.Diagnostics;
 using ValbeLix.Core.Models;
@@ -133,6 +134,98 @@ public partial class RoleplayCallWindow : Window
     private void OnTryAgain(object sender, RoutedEventArgs e) => _ = ConnectAsync();
 
     /// <summary>
+    /// Asks the token endpoint for the room's server URL and token, then loads the call page;
+    /// OnPageLoaded joins the room with them. Any failure shows the error phase with Try again.
+    /// </summary>
+    private async Task ConnectAsync()
+    {
+        if (_connecting || _ending) return;
+        _connecting = true;
+        SetPhase(Phase.Connecting);
+        try
+        {
+            var (serverUrl, token) = await _services.RoleplayTokens.GetTokenAsync(_sessionUuid.ToString(), _prompt);
+            await Web.EnsureCoreWebView2Async();
+            var webView = Web.CoreWebView2;
+            if (!_webHooked)
+            {
+                _webHooked = true;
+                var folder = Path.Combine(
+                    Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ValbeLix", "webhost");
+                Directory.CreateDirectory(folder);
+                File.WriteAllText(Path.Combine(folder, "roleplay.html"), HostPageHtml);
+                webView.SetVirtualHostNameToFolderMapping(VirtualHost, folder, CoreWebView2HostResourceAccessKind.Allow);
+                // The page joins the room with the microphone on.
+                webView.PermissionRequested += (_, args) =>
+                {
+                    if (args.PermissionKind == CoreWebView2PermissionKind.Microphone) args.State = CoreWebView2PermissionState.Allow;
+                };
+                webView.DocumentTitleChanged += (_, _) =>
+                {
+                    var title = webView.DocumentTitle;
+                    if (title.StartsWith("error:", StringComparison.Ordinal) && !_ending)
+                        ShowError(new InvalidOperationException(title["error:".Length..].Trim()), "RoleplayCallWindow.WebPage");
+                };
+                webView.NavigationCompleted += OnPageLoaded;
+            }
+            _pendingServerUrl = serverUrl;
+            _pendingToken = token;
+            webView.Navigate($"https://{VirtualHost}/roleplay.html");
+        }
+        catch (Exception ex) { ShowError(ex, "RoleplayCallWindow.ConnectAsync"); }
+    }
+
+    /// <summary>
+    /// Joins the room with the pending URL and token, then starts the recording with both lanes
+    /// transcribed (once per window) and shows the active phase. The about:blank load at the end
+    /// has nothing pending and starts nothing.
+    /// </summary>
+    private async void OnPageLoaded(object? sender, CoreWebView2NavigationCompletedEventArgs args)
+    {
+        if (_pendingServerUrl is not { } serverUrl || _pendingToken is not { } token) return;
+        _pendingServerUrl = null; _pendingToken = null;
+        try
+        {
+            if (!args.IsSuccess) throw new InvalidOperationException($"The call page did not load ({args.WebErrorStatus}).");
+            await Web.CoreWebView2.ExecuteScriptAsync($"start({JsonString(serverUrl)}, {JsonString(token)})");
+            if (_ending) return;
+            if (_micHandler is null)
+            {
+                // The partner's voice plays through the speakers, so the mic lane must not be
+                // silenced while system audio is active.
+                _services.Recording.DisableMicGating = true;
+                _services.Recording.Start(RecordingSource.Manual);
+                _services.ExternalRecordingSessionActive = true;
+                var locale = CultureInfo.CurrentCulture.Name;
+                if (string.IsNullOrEmpty(locale)) locale = "en-US";
+                _micClient = new LiveTranscriptionClient(_services.Http, _services.Supabase.TryGetValidAccessTokenAsync);
+                _systemClient = new LiveTranscriptionClient(_services.Http, _services.Supabase.TryGetValidAccessTokenAsync);
+                _micHandler = (wav, offset, rate, channels) => _ = _micClient.SendChunkAsync(wav, "me", locale, offset, rate, channels);
+                _systemHandler = (wav, offset, rate, channels) => _ = _systemClient.SendChunkAsync(wav, "them", locale, offset, rate, channels);
+                _services.Recording.MicChunkReady += _micHandler;
+                _services.Recording.SystemChunkReady += _systemHandler;
+                _startedAt = DateTimeOffset.UtcNow;
+                _timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+                _timer.Tick += (_, _) => TimerText.Text = (DateTimeOffset.UtcNow - _startedAt).ToString(@"mm\:ss");
+                _timer.Start();
+            }
+            SetPhase(Phase.Active);
+            _connecting = false;
+        }
+        catch (Exception ex) { ShowError(ex, "RoleplayCallWindow.OnPageLoaded"); }
+    }
+
+    private void ShowError(Exception ex, string where)
+    {
+        ErrorReporter.Capture(ex, where);
+        _connecting = false;
+        // Once the call is ending, the processing phase stays.
+        if (_ending) return;
+        ErrorText.Text = ex.Message;
+        SetPhase(Phase.Error);
+    }
+
+    /// <summary>
     /// Serializing the value produces a quoted, escaped JavaScript string literal that can be
     /// placed safely into a script call.
     /// </summary>
@@ -159,7 +252,7 @@ public partial class RoleplayCallWindow : Window
             FinishedRecording finished;
             try
             {
-                finished = await Task.Run(() => _services.Recording.Stop(saveMixedAudio: false));
+                finished = await Task.Run(() => _services.Recording.Stop());
             }
             finally
             {
