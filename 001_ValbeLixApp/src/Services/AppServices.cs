@@ -104,7 +104,14 @@ public sealed class AppServices
             People = new PeopleStore(supabase),
             Jobs = new JobsStore(supabase),
             Insights = new InsightStore(supabase),
-            Roleplay = new RoleplayStore(supabase),
+            Roleplay = new RoleplayStore(supabase)
+            {
+                // A deleted session takes its saved call audio (RoleplayCallWindow's mixed m4a) with it.
+                DeleteLocalAudio = session =>
+                {
+                    if (session.AudioFileName is { } name) File.Delete(Path.Combine(RecordingPaths.RecordingsDir, name));
+                },
+            },
             Feedback = new Feedback360Store(supabase),
             AboutMe = aboutMe,
             Calendar = new CalendarService(supabase),

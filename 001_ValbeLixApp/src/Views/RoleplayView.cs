@@ -1,5 +1,13 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using ValbeLix.App.Services;
+using ValbeLix.App.Views.MeetingPage;
+using ValbeLix.Core.Models;
+using ValbeLix.Core.Services;
 
 namespace ValbeLix.App.Views;
 
@@ -180,4 +188,158 @@ public static class RoleplayTemplates
     /// <summary>Looks up a template by its stable id.</summary>
     public static RoleplayTemplate? Find(string id) =>
         All.FirstOrDefault(t => t.Id == id);
+}
+
+/// <summary>
+/// The roleplay page: the built-in templates, the user's scenarios and the past practice
+/// sessions. Practising opens a RoleplayCallWindow; a scenario or a session opens its own page.
+/// </summary>
+public sealed class RoleplayView : UserControl
+{
+    private readonly AppServices _services;
+    private readonly App _app;
+    private readonly StackPanel _body = new();
+    private readonly Action _changed;
+    private bool _loading;
+
+    public RoleplayView(AppServices services, App app)
+    {
+        _services = services;
+        _app = app;
+        Background = PageStyle.Bg1;
+        Content = Page(PageStyle.Text("Roleplay", 22, PageStyle.Fg0, FontWeights.SemiBold),
+            PageStyle.Text("Practise a hard conversation out loud with a voice partner, then read the feedback.", 12, PageStyle.Fg3),
+            _body);
+        // The same delegate instance is removed on Unloaded, so the store never keeps this view.
+        _changed = () => Dispatcher.Invoke(Render);
+        Loaded += (_, _) =>
+        {
+            _services.Roleplay.Changed += _changed;
+            Analytics.Screen("Roleplay");
+            Render();
+            _ = Fetch();
+        };
+        Unloaded += (_, _) => _services.Roleplay.Changed -= _changed;
+    }
+
+    private async Task Fetch()
+    {
+        // "Loading…" shows only while nothing is cached; a refresh keeps the current lists.
+        _loading = _services.Roleplay.Sessions.Count == 0;
+        Render();
+        // FetchAsync reports its own failure, and the cached lists stay on screen.
+        try { await _services.Roleplay.FetchAsync(); }
+        catch { }
+        finally
+        {
+            _loading = false;
+            Dispatcher.Invoke(Render);
+        }
+    }
+
+    private void Render()
+    {
+        _body.Children.Clear();
+        _body.Children.Add(Section("Practise"));
+        _body.Children.Add(PageStyle.Flow(12, 12, RoleplayTemplates.All.Select(TemplateCard).ToArray()));
+
+        // Dismissed scenarios stay on the server but leave the list.
+        var scenarios = _services.Roleplay.Scenarios.Where(s => s.Status != "dismissed").ToList();
+        if (scenarios.Count > 0)
+        {
+            _body.Children.Add(Section("Your scenarios"));
+            foreach (var scenario in scenarios) _body.Children.Add(ScenarioRow(scenario));
+        }
+
+        _body.Children.Add(Section("Past sessions"));
+        var sessions = _services.Roleplay.Sessions;
+        if (sessions.Count == 0)
+            _body.Children.Add(PageStyle.Text(_loading ? "Loading…" : "No practice sessions yet. Pick a scenario above to start one.", 13, PageStyle.Fg3));
+        foreach (var session in sessions) _body.Children.Add(SessionRow(_services, session));
+    }
+
+    private UIElement TemplateCard(RoleplayTemplate template)
+    {
+        var practise = PageStyle.FilledPill("Practise", () => StartCall(_services, this, _app.Coordinator.IsRecording,
+            template.PromptTemplate, template.Title, template.Id, null, template.EvaluationCriteria));
+        practise.HorizontalAlignment = HorizontalAlignment.Left;
+        var card = PageStyle.Card(PageStyle.Stack(6,
+            PageStyle.Text($"{template.Icon}  {template.Title}", 15, PageStyle.Fg0, FontWeights.SemiBold),
+            PageStyle.Text(template.Subtitle, 12, PageStyle.Fg2),
+            PageStyle.Text($"{template.Category} · {template.CharacterRole}", 11, PageStyle.Fg4),
+            practise), new Thickness(16), 12);
+        card.Width = 250;
+        return card;
+    }
+
+    private UIElement ScenarioRow(RoleplayScenario scenario)
+    {
+        var practise = PageStyle.OutlinePill("Practise", () => StartCall(_services, this, _app.Coordinator.IsRecording,
+            scenario.PromptTemplate ?? "", scenario.Title ?? "Scenario", null, scenario.Id, scenario.EvaluationCriteria ?? new List<string>()));
+        DockPanel.SetDock(practise, Dock.Right);
+        practise.VerticalAlignment = VerticalAlignment.Center;
+        var text = PageStyle.Stack(2,
+            PageStyle.Text(scenario.Title ?? "Scenario", 14, PageStyle.Fg0, FontWeights.SemiBold),
+            PageStyle.Text(string.Join(" · ", new[] { scenario.Category, scenario.CharacterRole, scenario.Status }.Where(p => !string.IsNullOrWhiteSpace(p))), 11, PageStyle.Fg3));
+        var row = new DockPanel { Children = { practise, PageStyle.Plain(text, () => _services.Navigate?.Invoke($"roleplay/scenario/{scenario.Id}")) } };
+        return Spaced(PageStyle.Card(row, new Thickness(14, 10, 14, 10), 10), 8);
+    }
+
+    // ---- Shared with the detail pages ----
+
+    /// <summary>A scrolling page column with the given rows, the first two as its title and subtitle.</summary>
+    internal static UIElement Page(params UIElement[] rows) => new ScrollViewer
+    {
+        VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+        Content = new StackPanel { Margin = new Thickness(24), MaxWidth = 820, Children = { PageStyle.Stack(4, rows) } },
+    };
+
+    internal static UIElement Section(string title) => Spaced(PageStyle.Eyebrow(title), 24, 10);
+
+    internal static FrameworkElement Spaced(FrameworkElement element, double top, double bottom = 0)
+    {
+        element.Margin = new Thickness(0, top, 0, bottom);
+        return element;
+    }
+
+    internal static UIElement SessionRow(AppServices services, RoleplaySession session)
+    {
+        var text = PageStyle.Stack(2,
+            PageStyle.Text(session.Title ?? "Practice session", 14, PageStyle.Fg0, FontWeights.SemiBold),
+            PageStyle.Text(SessionMeta(session), 11, PageStyle.Fg3));
+        return Spaced(PageStyle.Plain(PageStyle.Card(text, new Thickness(14, 10, 14, 10), 10),
+            () => services.Navigate?.Invoke($"roleplay/session/{session.Id}")), 8);
+    }
+
+    /// <summary>"12/3/2026 4:05 PM · #2 · 3:15 · Feedback ready", leaving out what is unknown.</summary>
+    internal static string SessionMeta(RoleplaySession session) => string.Join(" · ", new[]
+    {
+        session.CreatedAt?.ToLocalTime().ToString("g"),
+        session.SessionNumber is { } n ? $"#{n}" : null,
+        session.Duration is { } d ? PageStyle.Mmss(d) : null,
+        session.AnalysisStatus switch
+        {
+            "analyzing" => "Analyzing…",
+            "failed" => "Analysis failed",
+            "ready" => "Feedback ready",
+            _ => null,
+        },
+    }.Where(p => !string.IsNullOrEmpty(p)));
+
+    /// <summary>
+    /// Opens a practice call, unless a meeting recording or another call holds the microphone.
+    /// The call window saves and analyzes the session when it ends.
+    /// </summary>
+    internal static void StartCall(AppServices services, FrameworkElement from, bool recording,
+        string prompt, string title, string? templateId, Guid? scenarioId, IReadOnlyList<string> criteria)
+    {
+        var owner = Window.GetWindow(from);
+        if (recording || services.ExternalRecordingSessionActive)
+        {
+            MessageBox.Show(owner, "Stop the current recording before starting a practice call.", "Roleplay");
+            return;
+        }
+        Analytics.Capture(AnalyticsEvents.RoleplayCallStarted, new Dictionary<string, object> { ["has_scenario"] = scenarioId.HasValue, ["template_id"] = templateId ?? "" });
+        new RoleplayCallWindow(services, prompt, title, templateId, scenarioId, criteria) { Owner = owner }.Show();
+    }
 }
