@@ -11,25 +11,11 @@ namespace ValbeLix.Tests;
 
 public class RoleplayTests
 {
-    /// <summary>A client signed in through a stored session that is valid for an hour.</summary>
-    private static SupabaseClient SignedIn(FakeHost host)
-    {
-        var secrets = new FileSecretStore(Path.Combine(TestAppData.Root, Guid.NewGuid().ToString("N") + ".json"));
-        secrets.Set("supabase.session", JsonSerializer.Serialize(new SupabaseSession
-        {
-            AccessToken = "user-jwt", RefreshToken = "refresh", UserId = "user-1",
-            ExpiresAtUnixSeconds = DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeSeconds(),
-        }));
-        var client = new SupabaseClient(new HttpClient(host), secrets, "https://backend.test");
-        Assert.True(client.TryRestoreSession());
-        return client;
-    }
-
     [Fact]
     public async Task AsksTheTokenEndpointForTheRoomsUrlAndToken()
     {
         var host = new FakeHost((_, _) => FakeHost.Json("""{"server_url":"wss://lk.test","participant_token":"room-jwt"}""", HttpStatusCode.Created));
-        var service = new RoleplayService(new HttpClient(host), SignedIn(host), "https://coach.test/token");
+        var service = new RoleplayService(new HttpClient(host), TestBackend.SignedIn(host), "https://coach.test/token");
 
         var (url, token) = await service.GetTokenAsync("room-1", "You are an interviewer.");
 
@@ -37,10 +23,10 @@ public class RoleplayTests
         var (request, body) = Assert.Single(host.Requests);
         Assert.Equal(HttpMethod.Post, request.Method);
         Assert.Equal("https://coach.test/token", request.RequestUri!.ToString());
-        Assert.Equal("Bearer user-jwt", request.Headers.Authorization!.ToString());
+        Assert.Equal("Bearer access-1", request.Headers.Authorization!.ToString());
         var sent = JsonNode.Parse(body)!;
         Assert.Equal("room-1", sent["room_name"]!.GetValue<string>());
-        Assert.Equal("user-1", sent["participant_identity"]!.GetValue<string>());
+        Assert.Equal(TestBackend.UserId, sent["participant_identity"]!.GetValue<string>());
         Assert.Equal("You are an interviewer.", sent["room_config"]!["agents"]![0]!["metadata"]!.GetValue<string>());
     }
 
@@ -48,7 +34,7 @@ public class RoleplayTests
     public async Task ARefusedTokenRequestThrowsWithItsStatus()
     {
         var host = new FakeHost((_, _) => FakeHost.Json("""{"error":"Unauthorized"}""", HttpStatusCode.Unauthorized));
-        var service = new RoleplayService(new HttpClient(host), SignedIn(host), "https://coach.test/token");
+        var service = new RoleplayService(new HttpClient(host), TestBackend.SignedIn(host), "https://coach.test/token");
 
         var ex = await Assert.ThrowsAsync<SupabaseHttpException>(() => service.GetTokenAsync("room-1", "prompt"));
         Assert.Equal(HttpStatusCode.Unauthorized, ex.HttpStatusCode);
@@ -68,7 +54,7 @@ public class RoleplayTests
             ("PATCH", "/rest/v1/roleplay_sessions") => FakeHost.Json(Row("\"ready\"", """{"score":7}""")),
             _ => new HttpResponseMessage(HttpStatusCode.NotFound),
         });
-        var store = new RoleplayStore(SignedIn(host));
+        var store = new RoleplayStore(TestBackend.SignedIn(host));
 
         var segments = new List<TranscriptSegment> { new() { Speaker = "Me", Text = "Hi", StartTime = 0, EndTime = 1 } };
         var session = await store.CreateSessionAsync("Negotiate.", "Salary Negotiation", "Me: Hi", segments, 95, null, scenarioId, "recording-1.m4a");
@@ -77,7 +63,7 @@ public class RoleplayTests
         Assert.Equal(7, analysis!.Value.GetProperty("score").GetInt32());
         Assert.Equal("ready", Assert.Single(store.Sessions).AnalysisStatus);
         var insert = JsonNode.Parse(host.Requests[0].Body)!;
-        Assert.Equal("user-1", insert["user_id"]!.GetValue<string>());
+        Assert.Equal(TestBackend.UserId, insert["user_id"]!.GetValue<string>());
         Assert.Equal(1, insert["session_number"]!.GetValue<int>());
         Assert.Equal("live", insert["session_kind"]!.GetValue<string>());
         Assert.Equal("recording-1.m4a", insert["audio_file_name"]!.GetValue<string>());
@@ -103,7 +89,7 @@ public class RoleplayTests
             ("POST", "/functions/v1/roleplay-session-analyze") => FakeHost.Json("""{"error":"model_unavailable"}""", HttpStatusCode.BadGateway),
             _ => FakeHost.Json("[]"),
         });
-        var store = new RoleplayStore(SignedIn(host));
+        var store = new RoleplayStore(TestBackend.SignedIn(host));
 
         var session = await store.CreateSessionAsync("p", "t", "Me: Hi", [], 30, "introduce-yourself");
 
