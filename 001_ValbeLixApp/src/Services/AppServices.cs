@@ -109,7 +109,7 @@ public sealed class AppServices
                 // A deleted session takes its saved call audio (RoleplayCallWindow's mixed m4a) with it.
                 DeleteLocalAudio = session =>
                 {
-                    if (session.AudioFileName is { } name) File.Delete(Path.Combine(RecordingPaths.RecordingsDir, name));
+                    if (session.AudioFileName is { } name) System.IO.File.Delete(System.IO.Path.Combine(RecordingPaths.RecordingsDir, name));
                 },
             },
             Feedback = new Feedback360Store(supabase),
