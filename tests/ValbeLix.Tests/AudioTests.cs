@@ -200,6 +200,23 @@ public class AudioTests : IDisposable
     }
 
     [Fact]
+    public void SystemAudioGate_live_state_turns_off_only_when_quiet_after_the_hold_time()
+    {
+        var gate = new SystemAudioGate();
+        gate.Update(0.0008f);
+        Assert.False(gate.IsActive);
+        gate.Update(0.002f);
+        gate.Update(0.0001f);
+        Assert.True(gate.IsActive);
+
+        Thread.Sleep(SystemAudioGate.HoldTime + TimeSpan.FromMilliseconds(100));
+        gate.Update(0.0008f);
+        Assert.True(gate.IsActive);
+        gate.Update(0.0001f);
+        Assert.False(gate.IsActive);
+    }
+
+    [Fact]
     public void WavChunkBuffer_drains_whole_chunks_that_keep_the_stream_clock()
     {
         var buffer = new WavChunkBuffer(48000, 2);
