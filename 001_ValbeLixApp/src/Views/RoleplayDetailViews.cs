@@ -87,15 +87,15 @@ public sealed class RoleplayScenarioDetailView : UserControl
 
     private async Task Dismiss()
     {
-        if (await RoleplayDetail.TryAsync(this, () => _services.Roleplay.DismissScenarioAsync(_scenarioId), "RoleplayScenarioDetailView.Dismiss"))
+        if (await RoleplayDetail.TryAsync(() => _services.Roleplay.DismissScenarioAsync(_scenarioId), "RoleplayScenarioDetailView.Dismiss"))
             _services.Navigate?.Invoke("roleplay");
     }
 
     private async Task Delete()
     {
-        if (MessageBox.Show(Window.GetWindow(this), "Delete this scenario? Its past sessions are kept.", "Roleplay",
+        if (MessageBox.Show("Delete this scenario? Its past sessions are kept.", "ValbeLix",
                 MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
-        if (await RoleplayDetail.TryAsync(this, () => _services.Roleplay.DeleteScenarioAsync(_scenarioId), "RoleplayScenarioDetailView.Delete"))
+        if (await RoleplayDetail.TryAsync(() => _services.Roleplay.DeleteScenarioAsync(_scenarioId), "RoleplayScenarioDetailView.Delete"))
             _services.Navigate?.Invoke("roleplay");
     }
 }
@@ -203,9 +203,9 @@ public sealed class RoleplaySessionDetailView : UserControl
 
     private async Task Delete()
     {
-        if (MessageBox.Show(Window.GetWindow(this), "Delete this practice session and its recording?", "Roleplay",
+        if (MessageBox.Show("Delete this practice session and its recording?", "ValbeLix",
                 MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
-        if (await RoleplayDetail.TryAsync(this, () => _services.Roleplay.DeleteSessionAsync(_sessionId), "RoleplaySessionDetailView.Delete"))
+        if (await RoleplayDetail.TryAsync(() => _services.Roleplay.DeleteSessionAsync(_sessionId), "RoleplaySessionDetailView.Delete"))
         {
             Analytics.Capture(AnalyticsEvents.RoleplaySessionDeleted);
             _services.Navigate?.Invoke("roleplay");
@@ -252,7 +252,7 @@ internal static class RoleplayDetail
     }
 
     /// <summary>Runs a store call; a failure is reported and shown, and gives false.</summary>
-    public static async Task<bool> TryAsync(FrameworkElement from, Func<Task> action, string where)
+    public static async Task<bool> TryAsync(Func<Task> action, string where)
     {
         try
         {
@@ -262,7 +262,7 @@ internal static class RoleplayDetail
         catch (Exception ex)
         {
             ErrorReporter.Capture(ex, where);
-            MessageBox.Show(Window.GetWindow(from), ex.Message, "Roleplay");
+            MessageBox.Show(ex.Message, "ValbeLix", MessageBoxButton.OK, MessageBoxImage.Warning);
             return false;
         }
     }

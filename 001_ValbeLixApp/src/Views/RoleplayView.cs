@@ -333,13 +333,12 @@ public sealed class RoleplayView : UserControl
     internal static void StartCall(AppServices services, FrameworkElement from, bool recording,
         string prompt, string title, string? templateId, Guid? scenarioId, IReadOnlyList<string> criteria)
     {
-        var owner = Window.GetWindow(from);
         if (recording || services.ExternalRecordingSessionActive)
         {
-            MessageBox.Show(owner, "Stop the current recording before starting a practice call.", "Roleplay");
+            MessageBox.Show("Stop the current recording before starting a practice call.", "ValbeLix", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
         Analytics.Capture(AnalyticsEvents.RoleplayCallStarted, new Dictionary<string, object> { ["has_scenario"] = scenarioId.HasValue, ["template_id"] = templateId ?? "" });
-        new RoleplayCallWindow(services, prompt, title, templateId, scenarioId, criteria) { Owner = owner }.Show();
+        new RoleplayCallWindow(services, prompt, title, templateId, scenarioId, criteria) { Owner = Window.GetWindow(from) }.Show();
     }
 }
