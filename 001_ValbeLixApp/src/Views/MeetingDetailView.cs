@@ -29,6 +29,7 @@ public sealed class MeetingDetailView : UserControl
     private readonly StackPanel _privateRow = new();
     private readonly Action _changed;
     private MeetingPageView? _page;
+    private Meeting? _whole;
     private string? _audioPath;
     private bool _fetched;
 
@@ -83,17 +84,32 @@ public sealed class MeetingDetailView : UserControl
         };
     }
 
-    private Meeting? Meeting => _services.Meetings.Meetings.FirstOrDefault(m => m.Id == _meetingId);
+    /// <summary>
+    /// The meeting as the page shows it. A list refresh replaces the whole row read for this page
+    /// with one that lacks the analysis, so a row without it never takes the place of one with it.
+    /// </summary>
+    private Meeting? Meeting
+    {
+        get
+        {
+            var listed = _services.Meetings.Meetings.FirstOrDefault(m => m.Id == _meetingId);
+            if (listed is null || listed.MeetingAnalysisJson is not null || _whole?.MeetingAnalysisJson is null)
+                _whole = listed;
+            return _whole;
+        }
+    }
 
     /// <summary>
     /// Fetches what the page draws from. Each fetch failing on its own leaves what is cached.
     /// </summary>
     private async Task LoadAsync()
     {
-        if (Meeting is null)
+        try
         {
-            try { await _services.Meetings.FetchMeetingsAsync(); } catch { }
+            if (_services.Meetings.Meetings.All(m => m.Id != _meetingId)) await _services.Meetings.FetchMeetingsAsync();
+            await _services.Meetings.FetchMeetingAsync(_meetingId);
         }
+        catch { }
         _fetched = true;
         UiDispatch.Run(Render);
         try { await _services.People.FetchPeopleAsync(); } catch { }
@@ -160,9 +176,9 @@ public sealed class MeetingDetailView : UserControl
             analysis.Practice = scenarios.Select(s => new PracticeScenario
             {
                 Title = s.Title ?? "",
-                Description = s.Description,
-                CharacterRole = s.CharacterRole,
-                Criteria = s.EvaluationCriteria,
+                Description = s.Description!,
+                CharacterRole = s.CharacterRole!,
+                Criteria = s.EvaluationCriteria!,
             }).ToList();
         }
 
@@ -195,8 +211,10 @@ public sealed class MeetingDetailView : UserControl
             Title = meeting.Title ?? "",
             People = people,
             OtherAttendees = others,
-            // Demo people are not real rows, so none of them can be added to a meeting.
-            Candidates = _services.People.IsShowingDemoData ? Array.Empty<PopoverPerson>() : known.Select(ToPopover).ToList(),
+            // Demo people are not real rows, and the manual list keeps emails, so only real people
+            // with an email can be added.
+            Candidates = _services.People.IsShowingDemoData ? Array.Empty<PopoverPerson>()
+                : known.Where(p => PeopleMatcher.ExtractEmail(p.CanonicalId) != null).Select(ToPopover).ToList(),
             Jobs = jobs,
             JobName = job is null ? null : JobName(job),
             // An analysis the store is running (after an import, say) shows the same as a rerun.
@@ -302,7 +320,16 @@ public sealed class MeetingDetailView : UserControl
         {
             // Decoding and clip encoding take seconds of CPU, so they run off the UI thread.
             var payload = await Task.Run(() => VoiceMomentsAudio.Measure(meeting, analysis));
-            await _services.Meetings.RunVoiceAnalysisAsync(_meetingId, payload);
+            var message = await _services.Meetings.RunVoiceAnalysisAsync(_meetingId, payload) switch
+            {
+                VoiceAnalysisResult.NoMicRecording => "The microphone recording for this meeting is not on this PC.",
+                VoiceAnalysisResult.SilentAudio => "Your microphone was silent in this recording.",
+                VoiceAnalysisResult.NoMoments => "You did not speak long enough in any chapter for voice moments.",
+                VoiceAnalysisResult.OfflineMeeting => "Voice moments are not available for meetings kept on this PC.",
+                VoiceAnalysisResult.Failed => "The voice analysis did not finish. Try again in a moment.",
+                _ => null,
+            };
+            if (message is not null) Warn(message);
         }
         catch (Exception ex)
         {
@@ -321,7 +348,7 @@ public sealed class MeetingDetailView : UserControl
         var result = await _services.Roleplay.GenerateScenariosFromMeetingAsync(_meetingId);
         if (result.Ok)
         {
-            try { await _services.Meetings.FetchMeetingsAsync(); } catch { }
+            try { await _services.Meetings.FetchMeetingAsync(_meetingId); } catch { }
         }
         else
         {

@@ -337,6 +337,105 @@ public sealed class MeetingStore
         }
     }
 
+    // ---- The meeting page ----
+
+    /// <summary>
+    /// Reads one account meeting whole (the list leaves out its analysis) and puts it in the list.
+    /// A meeting on this PC is whole already. Null when there is no such meeting.
+    /// </summary>
+    public async Task<Meeting?> FetchMeetingAsync(Guid meetingId, CancellationToken ct = default)
+    {
+        if (Find(meetingId) is { } listed && LocalMeetingRepository.IsLocal(listed)) return listed;
+        var rows = await _client.SelectAsync<Meeting>(
+            "meetings", $"?select=*&id=eq.{meetingId}&limit=1", ct).ConfigureAwait(false);
+        if (rows.FirstOrDefault() is not { } row) return null;
+        Put(row);
+        return row;
+    }
+
+    public Task RenameMeetingAsync(Guid meetingId, string title, CancellationToken ct = default) =>
+        UpdateAsync(meetingId, new() { ["title"] = title }, m => m.Title = title, ct);
+
+    /// <summary>Sets who was in the meeting: the people added by hand and the attendee strings.</summary>
+    public Task UpdatePeopleAsync(Guid meetingId, List<string> manualPersonEmails, List<string> attendees, CancellationToken ct = default)
+    {
+        var attendeesJson = JsonSerializer.SerializeToElement(attendees, SupabaseClient.JsonOptions);
+        return UpdateAsync(meetingId, new() { ["manual_person_emails"] = manualPersonEmails, ["attendees"] = attendees },
+            m => { m.ManualPersonEmails = manualPersonEmails; m.Attendees = attendeesJson; }, ct);
+    }
+
+    /// <summary>Links the meeting to a job; null unlinks it.</summary>
+    public Task LinkJobAsync(Guid meetingId, Guid? jobId, CancellationToken ct = default) =>
+        UpdateAsync(meetingId, new() { ["job_id"] = jobId }, m => m.JobId = jobId, ct);
+
+    /// <summary>
+    /// Keeps a meeting the analysis found nothing to coach in: the "unanalyzable" marker leaves
+    /// its analysis, so the meeting reads as an ordinary one with its notes and transcript.
+    /// </summary>
+    public Task KeepMeetingAsync(Guid meetingId, CancellationToken ct = default)
+    {
+        if (Find(meetingId)?.MeetingAnalysisJson is not { ValueKind: JsonValueKind.Object } analysis) return Task.CompletedTask;
+        var kept = JsonSerializer.SerializeToElement(analysis.EnumerateObject()
+            .Where(p => p.Name != "unanalyzable").ToDictionary(p => p.Name, p => p.Value));
+        return UpdateAsync(meetingId, new() { ["meeting_analysis"] = kept }, m => m.MeetingAnalysisJson = kept, ct);
+    }
+
+    /// <summary>
+    /// Sends a recording's voice measurements and clips (<see cref="VoicePayload"/>, null when
+    /// the microphone track is not on this PC) to the backend's voice analysis, then reads the
+    /// meeting back with its result. Meetings on this PC are not in the account to analyze.
+    /// </summary>
+    public async Task<VoiceAnalysisResult> RunVoiceAnalysisAsync(Guid meetingId, VoicePayload? payload, CancellationToken ct = default)
+    {
+        if (Find(meetingId) is { } listed && LocalMeetingRepository.IsLocal(listed)) return VoiceAnalysisResult.OfflineMeeting;
+        if (payload is null) return VoiceAnalysisResult.NoMicRecording;
+        if (payload.Measurements.Series.YouDb.All(db => db is null)) return VoiceAnalysisResult.SilentAudio;
+        if (payload.Clips.Count == 0) return VoiceAnalysisResult.NoMoments;
+        try
+        {
+            await _client.InvokeLongAsync("meeting-voice-analyze", new Dictionary<string, object?>
+            {
+                ["meetingId"] = meetingId,
+                ["measurements"] = payload.Measurements,
+                ["clips"] = payload.Clips,
+            }, AnalysisTimeout, ct).ConfigureAwait(false);
+            await FetchMeetingAsync(meetingId, ct).ConfigureAwait(false);
+            return VoiceAnalysisResult.Ready;
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
+        {
+            ErrorReporter.Capture(ex, "MeetingStore.RunVoiceAnalysisAsync");
+            return VoiceAnalysisResult.Failed;
+        }
+    }
+
+    /// <summary>
+    /// Changes some columns of one listed meeting: a meeting on this PC is changed and saved in
+    /// place; an account meeting is patched, and the row the backend returns replaces the listed one.
+    /// </summary>
+    private async Task UpdateAsync(Guid meetingId, Dictionary<string, object?> patch, Action<Meeting> apply, CancellationToken ct)
+    {
+        var meeting = Find(meetingId) ?? throw new InvalidOperationException("The meeting is not in the list");
+        if (LocalMeetingRepository.IsLocal(meeting))
+        {
+            apply(meeting);
+            meeting.UpdatedAt = DateTimeOffset.UtcNow;
+            LocalMeetingRepository.Save(meeting);
+            Put(meeting);
+            return;
+        }
+        try
+        {
+            var rows = await _client.UpdateAsync<Meeting>("meetings", $"?id=eq.{meetingId}", patch, ct).ConfigureAwait(false);
+            if (rows.FirstOrDefault() is { } row) Put(row);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            ErrorReporter.Capture(ex, "MeetingStore.UpdateAsync");
+            throw;
+        }
+    }
+
     // ---- Granola ----
 
     /// <summary>
