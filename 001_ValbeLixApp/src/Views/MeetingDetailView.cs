@@ -230,6 +230,8 @@ public sealed class MeetingDetailView : UserControl
                 .GroupBy(s => s.Title!)
                 .ToDictionary(g => g.Key, g => g.Sum(s => sessions.Count(x => x.ScenarioId == s.Id))),
             IsVoiceStale = !_voiceRunning && analysis.Voice?.IsStaleAnalyzing() == true,
+            // A list row stands in while the whole meeting is read; its analysis is not in it.
+            IsLoadingDocument = !_fetched && meeting.MeetingAnalysisJson is null && !LocalMeetingRepository.IsLocal(meeting),
             SpeakerRenames = meeting.SpeakerNames,
         };
     }
