@@ -1,3 +1,5 @@
+using System.IO;
+using System.IO.Pipes;
 using System.Windows;
 using ValbeLix.App.Services;
 using ValbeLix.Audio;
@@ -18,6 +20,11 @@ public partial class App : Application
 
     public RecordingCoordinator Coordinator { get; }
 
+    // One running app per user: a second start (the OS opening a valbelix:// link, such as the
+    // sign-in callback) hands its link to the first, which holds the PKCE verifier, and exits.
+    private const string InstanceName = "ValbeLix.SingleInstance";
+    private Mutex? _instance;
+
     public App()
     {
         Coordinator = new RecordingCoordinator(Services);
@@ -26,6 +33,32 @@ public partial class App : Application
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
+        var link = e.Args.FirstOrDefault(a => a.StartsWith("valbelix://", StringComparison.OrdinalIgnoreCase));
+        _instance = new Mutex(true, InstanceName, out var first);
+        if (!first)
+        {
+            try
+            {
+                using var pipe = new NamedPipeClientStream(".", InstanceName, PipeDirection.Out);
+                pipe.Connect(3000);
+                using var writer = new StreamWriter(pipe);
+                writer.Write(link ?? "valbelix://main");
+            }
+            catch (Exception ex) { ErrorReporter.Capture(ex, "App.ForwardLink"); }
+            Shutdown();
+            return;
+        }
+
+        try { ValbeLixConfig.Validate(); }
+        catch (InvalidOperationException ex)
+        {
+            MessageBox.Show(ex.Message, "ValbeLix");
+            Shutdown(1);
+            return;
+        }
+        RegisterLinkProtocol();
+        _ = ListenForLinksAsync();
+
         Analytics.Configure(Services.Http);
         // Subscribed before the session is restored, so a restored session is identified too.
         Services.Auth.AuthStateChanged += signedIn =>
@@ -38,7 +71,7 @@ public partial class App : Application
         MainWindow.Show();
 
         // The OS starts the program with the link as its argument.
-        if (e.Args.FirstOrDefault(a => a.StartsWith("valbelix://", StringComparison.OrdinalIgnoreCase)) is { } link)
+        if (link != null)
         {
             HandleDeepLink(link);
         }
@@ -63,6 +96,40 @@ public partial class App : Application
         // An update downloaded but not taken through Support is applied once the process exits.
         AppUpdateStatus.Shared.ApplyOnExit();
         base.OnExit(e);
+    }
+
+    /// <summary>Registers valbelix:// for this user, so the browser hands the sign-in callback to the program.</summary>
+    private static void RegisterLinkProtocol()
+    {
+        try
+        {
+            using var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Classes\valbelix");
+            key.SetValue("", "URL:ValbeLix");
+            key.SetValue("URL Protocol", "");
+            using var command = key.CreateSubKey(@"shell\open\command");
+            command.SetValue("", $"\"{Environment.ProcessPath}\" \"%1\"");
+        }
+        catch (Exception ex) { ErrorReporter.Capture(ex, "App.RegisterLinkProtocol"); }
+    }
+
+    /// <summary>Takes the links that later starts of the program hand over.</summary>
+    private async Task ListenForLinksAsync()
+    {
+        while (true)
+        {
+            try
+            {
+                using var pipe = new NamedPipeServerStream(InstanceName, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+                await pipe.WaitForConnectionAsync();
+                var link = await new StreamReader(pipe).ReadToEndAsync();
+                if (link.StartsWith("valbelix://", StringComparison.OrdinalIgnoreCase)) await Dispatcher.InvokeAsync(() => HandleDeepLink(link));
+            }
+            catch (Exception ex)
+            {
+                ErrorReporter.Capture(ex, "App.ListenForLinks");
+                await Task.Delay(1000);
+            }
+        }
     }
 
     /// <summary>Starts a manual recording, or stops the one running.</summary>
