@@ -33,7 +33,12 @@ public class MeetingStoreTests
         if (Directory.Exists(LocalMeetingRepository.DirectoryPath)) Directory.Delete(LocalMeetingRepository.DirectoryPath, true);
         LocalAISettings.Mode = AIProcessingMode.PrivateOffline;
         try { await test(); }
-        finally { LocalAISettings.Mode = AIProcessingMode.Cloud; }
+        finally
+        {
+            // Meetings left on this PC would show in every later listing.
+            LocalAISettings.Mode = AIProcessingMode.Cloud;
+            if (Directory.Exists(LocalMeetingRepository.DirectoryPath)) Directory.Delete(LocalMeetingRepository.DirectoryPath, true);
+        }
     }
 
     [Fact]
