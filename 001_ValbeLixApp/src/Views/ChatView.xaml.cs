@@ -61,6 +61,9 @@ public partial class ChatView : UserControl
     private async Task LoadAsync()
     {
         var chat = _services.Chat;
+        // A new chat asked for elsewhere (Home's "Set a goal") replaces the conversation this view last showed.
+        var newChatRequested = chat.ConsumeNewChatNavigationRequest();
+        if (newChatRequested) _conversationId = null;
         // A send still streaming when the view was left may have named its conversation meanwhile.
         if (_conversationId == null && chat.IsStreaming) _conversationId = chat.Streaming?.ConversationId;
 
@@ -72,7 +75,7 @@ public partial class ChatView : UserControl
                 catch { ShowError("Couldn't load this conversation."); }
             }
         }
-        else if (!chat.ConsumeNewChatNavigationRequest() && !chat.IsStreaming
+        else if (!newChatRequested && !chat.IsStreaming
                  && chat.Messages.Any(m => m.ConversationId != Guid.Empty))
         {
             // The store still holds another conversation's transcript: this view is a new chat.

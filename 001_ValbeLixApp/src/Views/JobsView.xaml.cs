@@ -54,7 +54,8 @@ public partial class JobsView : UserControl
 
     private void Render()
     {
-        var jobs = _services.Jobs.Jobs;
+        // An archived job stays a row on the server; the list leaves it out.
+        var jobs = _services.Jobs.Jobs.Where(j => j.Status != "archived").ToList();
         DemoNotice.Visibility = _services.Jobs.IsShowingDemoData ? Visibility.Visible : Visibility.Collapsed;
         List.Children.Clear();
         if (jobs.Count == 0)
