@@ -34,15 +34,6 @@ public sealed class DocRow
     [JsonPropertyName("id")]
     public Guid Id { get; set; }
 
-    [JsonPropertyName("doc_type")]
-    public string? DocType { get; set; }
-
-    [JsonPropertyName("title")]
-    public string? Title { get; set; }
-
-    [JsonPropertyName("summary")]
-    public string? Summary { get; set; }
-
     [JsonPropertyName("content")]
     public string? Content { get; set; }
 }
@@ -50,17 +41,11 @@ public sealed class DocRow
 /// <summary>A row of the <c>coaching_insights</c> table.</summary>
 public sealed class CoachingInsight
 {
-    [JsonPropertyName("id")]
-    public Guid Id { get; set; }
-
     [JsonPropertyName("title")]
     public string? Title { get; set; }
 
     [JsonPropertyName("content")]
     public string? Content { get; set; }
-
-    [JsonPropertyName("created_at")]
-    public DateTimeOffset? CreatedAt { get; set; }
 }
 
 /// <summary>One attendee of a calendar event.</summary>

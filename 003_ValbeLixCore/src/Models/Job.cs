@@ -9,17 +9,11 @@ public sealed class Job
     [JsonPropertyName("id")]
     public Guid Id { get; set; }
 
-    [JsonPropertyName("user_id")]
-    public Guid UserId { get; set; }
-
     [JsonPropertyName("title")]
     public string? Title { get; set; }
 
     [JsonPropertyName("company")]
     public string? Company { get; set; }
-
-    [JsonPropertyName("jd_text")]
-    public string? JdText { get; set; }
 
     /// <summary>"analyzing", "ready", "failed" or "archived".</summary>
     [JsonPropertyName("status")]
@@ -36,9 +30,6 @@ public sealed class Job
 
     [JsonPropertyName("version")]
     public int Version { get; set; }
-
-    [JsonPropertyName("created_at")]
-    public DateTimeOffset? CreatedAt { get; set; }
 
     [JsonPropertyName("updated_at")]
     public DateTimeOffset? UpdatedAt { get; set; }

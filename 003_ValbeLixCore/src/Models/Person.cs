@@ -8,9 +8,6 @@ public sealed class Person
     [JsonPropertyName("id")]
     public Guid Id { get; set; }
 
-    [JsonPropertyName("user_id")]
-    public Guid UserId { get; set; }
-
     /// <summary>The person's email address, trimmed and lower-case.</summary>
     [JsonPropertyName("canonical_id")]
     public string CanonicalId { get; set; } = "";

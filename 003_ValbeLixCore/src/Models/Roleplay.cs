@@ -80,10 +80,4 @@ public sealed class RoleplayScenario
     /// <summary>"suggested", "active", "dismissed" or "completed".</summary>
     [JsonPropertyName("status")]
     public string? Status { get; set; }
-
-    [JsonPropertyName("priority")]
-    public int? Priority { get; set; }
-
-    [JsonPropertyName("created_at")]
-    public DateTimeOffset? CreatedAt { get; set; }
 }
