@@ -65,14 +65,15 @@ public class MeetingPageStoreTests
     {
         var host = new FakeHost((request, body) => FakeHost.Json(request.Method == HttpMethod.Patch
             ? Row("Test", JsonDocument.Parse(body).RootElement.GetProperty("meeting_analysis").GetRawText())
+            : request.RequestUri!.Query.Contains("order=") ? Row("Test", "null")
             : Row("Test", """{"summary":"Mic check","unanalyzable":{"reason":"too_short","words":4}}""")));
         var store = Store(TestBackend.SignedIn(host));
-        await store.FetchMeetingAsync(Id);
-        Assert.NotNull(store.Meetings.Single().Analysis!.Unanalyzable);
+        // The meeting is listed as the meetings list reads it: without its analysis.
+        await store.FetchMeetingsAsync();
 
         await store.KeepMeetingAsync(Id);
 
-        var kept = store.Meetings.Single().Analysis!;
+        var kept = store.Meetings.Single(m => m.Id == Id).Analysis!;
         Assert.Null(kept.Unanalyzable);
         Assert.Equal("Mic check", kept.Summary);
     }

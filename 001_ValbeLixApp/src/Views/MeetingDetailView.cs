@@ -100,7 +100,8 @@ public sealed class MeetingDetailView : UserControl
     }
 
     /// <summary>
-    /// Fetches what the page draws from. Each fetch failing on its own leaves what is cached.
+    /// Fetches what the page draws from. Each fetch failing on its own leaves what is cached; the
+    /// meeting's own failing is said, as the page would otherwise show it without its analysis.
     /// </summary>
     private async Task LoadAsync()
     {
@@ -109,7 +110,7 @@ public sealed class MeetingDetailView : UserControl
             if (_services.Meetings.Meetings.All(m => m.Id != _meetingId)) await _services.Meetings.FetchMeetingsAsync();
             await _services.Meetings.FetchMeetingAsync(_meetingId);
         }
-        catch { }
+        catch { Warn("Could not load this meeting. Check your connection and open it again."); }
         _fetched = true;
         UiDispatch.Run(Render);
         try { await _services.People.FetchPeopleAsync(); } catch { }
@@ -222,6 +223,8 @@ public sealed class MeetingDetailView : UserControl
             CanRerun = !_rerunning && _services.Meetings.PreparingStage(_meetingId) == null && MeetingStore.CanRunChapterAnalysis(meeting),
             IsVoiceRunning = _voiceRunning,
             ChapterError = _chapterError,
+            // A rerun from this page that failed; a row marked failed shows the error itself.
+            IsAnalysisStale = _chapterError is not null && meeting.AnalysisStatus != "failed",
             Unanalyzable = _kept ? null : analysis.Unanalyzable,
             IsGeneratingPractice = _generating,
             PracticeError = _practiceError,
@@ -336,6 +339,7 @@ public sealed class MeetingDetailView : UserControl
         catch (Exception ex)
         {
             Core.Diagnostics.ErrorReporter.Capture(ex, "MeetingDetailView.RetryVoice");
+            Warn("The voice analysis did not finish. Try again in a moment.");
         }
         _voiceRunning = false;
         UiDispatch.Run(Render);

@@ -370,14 +370,16 @@ public sealed class MeetingStore
 
     /// <summary>
     /// Keeps a meeting the analysis found nothing to coach in: the "unanalyzable" marker leaves
-    /// its analysis, so the meeting reads as an ordinary one with its notes and transcript.
+    /// its analysis, so the meeting reads as an ordinary one with its notes and transcript. A listed
+    /// row without its analysis is read whole first.
     /// </summary>
-    public Task KeepMeetingAsync(Guid meetingId, CancellationToken ct = default)
+    public async Task KeepMeetingAsync(Guid meetingId, CancellationToken ct = default)
     {
-        if (Find(meetingId)?.MeetingAnalysisJson is not { ValueKind: JsonValueKind.Object } analysis) return Task.CompletedTask;
+        var meeting = Find(meetingId) is { MeetingAnalysisJson: not null } listed ? listed : await FetchMeetingAsync(meetingId, ct).ConfigureAwait(false);
+        if (meeting?.MeetingAnalysisJson is not { ValueKind: JsonValueKind.Object } analysis) return;
         var kept = JsonSerializer.SerializeToElement(analysis.EnumerateObject()
             .Where(p => p.Name != "unanalyzable").ToDictionary(p => p.Name, p => p.Value));
-        return UpdateAsync(meetingId, new() { ["meeting_analysis"] = kept }, m => m.MeetingAnalysisJson = kept, ct);
+        await UpdateAsync(meetingId, new() { ["meeting_analysis"] = kept }, m => m.MeetingAnalysisJson = kept, ct).ConfigureAwait(false);
     }
 
     /// <summary>
