@@ -353,11 +353,11 @@ public sealed class RecordingCoordinator
             Unsubscribe();
         }
 
+        session.SystemOffset = finished.SystemStartOffsetSeconds;
         await Task.WhenAll(
             session.MicClient?.WhenIdleAsync(TimeSpan.FromSeconds(15)) ?? Task.CompletedTask,
             session.SystemClient?.WhenIdleAsync(TimeSpan.FromSeconds(15)) ?? Task.CompletedTask,
             session.LocalQueue).ConfigureAwait(false);
-        session.SystemOffset = finished.SystemStartOffsetSeconds;
         PublishLive(session);
         var live = session.Transcript(finished.SystemStartOffsetSeconds);
 
@@ -487,6 +487,7 @@ public sealed class RecordingCoordinator
         catch (Exception ex)
         {
             // The marker and the WAVs stay, so the next launch recovers this recording.
+            ProcessingRecoveryStore.Remove(job.Id);
             Fail(ex, "RecordingCoordinator.Process");
         }
     }
@@ -679,10 +680,10 @@ public sealed class RecordingCoordinator
             {
                 // The live recording's own marker is not interrupted.
                 if (item.MarkerPath is not null && item.MarkerPath == _session?.MarkerPath) continue;
-                if (!InterruptedRecordings.ShouldRecoverFor(item.Marker, _services.Auth.UserId)) continue;
                 // One thing at a time: wait while a recording runs or is being processed.
                 while (IsRecording || IsProcessing) await Task.Delay(TimeSpan.FromSeconds(5)).ConfigureAwait(false);
                 if (!_services.Auth.IsAuthenticated) return;
+                if (!InterruptedRecordings.ShouldRecoverFor(item.Marker, _services.Auth.UserId)) continue;
                 // Saved in the meantime.
                 if (!item.SourcePaths.Any(File.Exists)) continue;
 
@@ -748,8 +749,13 @@ public sealed class RecordingCoordinator
             List<TranscriptSegment> mic, system;
             if (Local)
                 lock (LocalSegments) { mic = LocalSegments.ToList(); system = LocalSystemSegments.ToList(); }
-            else { mic = MicClient?.Segments.ToList() ?? []; system = SystemClient?.Segments.ToList() ?? []; }
+            else { mic = Lines(MicClient, "Me"); system = Lines(SystemClient, "Them"); }
             return RecordingManager.BuildTranscript(mic, Shift(system, systemOffset)).Segments;
         }
+
+        /// <summary>A cloud lane holds one segment per word; its words are grouped into lines at pauses.</summary>
+        private static List<TranscriptSegment> Lines(LiveTranscriptionClient? lane, string speaker) =>
+            TranscriptAssembler.GroupWords((lane?.Segments ?? []).OrderBy(w => w.StartTime)
+                .Select(w => new WordSegment(w.Text, w.StartTime, w.EndTime - w.StartTime)).ToList(), speaker);
     }
 }
