@@ -280,7 +280,8 @@ public sealed class MeetingDetailView : UserControl
         Render();
         try
         {
-            await _services.Meetings.RunMeetingAnalysisAsync(_meetingId, CultureInfo.CurrentUICulture.Name);
+            await _services.Meetings.RunMeetingAnalysisAsync(_meetingId, CultureInfo.CurrentUICulture.Name,
+                jobContext: _services.Jobs.InsightsContext(Meeting?.JobId));
         }
         catch (Exception ex)
         {

@@ -262,16 +262,16 @@ public sealed class MeetingStore
     }
 
     /// <summary>
-    /// A meeting on this PC is analyzed by the private model (with the account's known people as
-    /// context) and the insights are stored on it; an account meeting is analyzed by the
+    /// A meeting on this PC is analyzed by the private model (with the account's known people and
+    /// the linked job's <paramref name="jobContext"/> as context) and the insights are stored on it; an account meeting is analyzed by the
     /// backend's <c>meeting-analyze</c> function, and its row is read back.
     /// </summary>
-    public async Task RunMeetingAnalysisAsync(Guid meetingId, string locale, CancellationToken ct = default)
+    public async Task RunMeetingAnalysisAsync(Guid meetingId, string locale, CancellationToken ct = default, object? jobContext = null)
     {
         var meeting = Find(meetingId) ?? LocalMeetingRepository.Load(meetingId);
         if (meeting is not null && LocalMeetingRepository.IsLocal(meeting))
         {
-            await RunLocalAnalysisAsync(meeting, locale, ct).ConfigureAwait(false);
+            await RunLocalAnalysisAsync(meeting, locale, jobContext, ct).ConfigureAwait(false);
             return;
         }
 
@@ -291,7 +291,7 @@ public sealed class MeetingStore
         }
     }
 
-    private async Task RunLocalAnalysisAsync(Meeting meeting, string locale, CancellationToken ct)
+    private async Task RunLocalAnalysisAsync(Meeting meeting, string locale, object? jobContext, CancellationToken ct)
     {
         meeting.InsightsStatus = "analyzing";
         LocalMeetingRepository.Save(meeting);
@@ -299,7 +299,7 @@ public sealed class MeetingStore
         try
         {
             var people = await KnownPeopleAsync(ct).ConfigureAwait(false);
-            var result = await _localAI.GenerateInsightsAsync(meeting, people, null, locale, ct).ConfigureAwait(false);
+            var result = await _localAI.GenerateInsightsAsync(meeting, people, jobContext, locale, ct).ConfigureAwait(false);
             meeting.Insights = result.Insights;
             meeting.MeetingType = result.MeetingType;
             meeting.MeetingRole = result.MeetingRole;
