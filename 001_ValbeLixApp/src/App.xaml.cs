@@ -1,6 +1,7 @@
 using System.IO;
 using System.IO.Pipes;
 using System.Windows;
+using Sentry;
 using ValbeLix.App.Services;
 using ValbeLix.Audio;
 using ValbeLix.Core.Config;
@@ -56,6 +57,12 @@ public partial class App : Application
             Shutdown(1);
             return;
         }
+        // Errors the code captures and goes on from are reported to Sentry; a placeholder DSN leaves reporting off.
+        if (Uri.TryCreate(ValbeLixConfig.SentryDsn, UriKind.Absolute, out _))
+        {
+            SentrySdk.Init(ValbeLixConfig.SentryDsn);
+            ErrorReporter.Hook = (ex, context) => SentrySdk.CaptureException(ex, scope => scope.SetTag("context", context ?? ""));
+        }
         RegisterLinkProtocol();
         _ = ListenForLinksAsync();
 
@@ -95,6 +102,7 @@ public partial class App : Application
     {
         // An update downloaded but not taken through Support is applied once the process exits.
         AppUpdateStatus.Shared.ApplyOnExit();
+        SentrySdk.Close();
         base.OnExit(e);
     }
 
@@ -181,6 +189,7 @@ public partial class App : Application
         catch (Exception ex)
         {
             ErrorReporter.Capture(ex, "App.CompleteSignInAsync");
+            Dispatcher.Invoke(() => { if (MainWindow is ValbeLix.App.MainWindow window) window.AuthError.Text = "Sign-in did not complete. Try again."; });
         }
     }
 }
