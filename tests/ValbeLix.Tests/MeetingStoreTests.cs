@@ -64,9 +64,17 @@ public class MeetingStoreTests
         });
         var meeting = await Import(Store(TestBackend.SignedIn(host)), "Roadmap");
 
+        // A recovered recording's note is laid over the fetched row; the entry of a meeting that is gone is dropped.
+        ProcessingRecoveryStore.Set(meeting.Id, new() { UserId = TestBackend.UserId, Note = "Recovered on this PC." });
+        var gone = Guid.NewGuid();
+        ProcessingRecoveryStore.Set(gone, new() { UserId = TestBackend.UserId, Note = "Gone", WrittenAt = DateTimeOffset.UtcNow.AddDays(-1) });
+
         var store = Store(TestBackend.SignedIn(host));
         await store.FetchMeetingsAsync();
 
+        Assert.Equal("Recovered on this PC.", store.Meetings.Single().ProcessingNote);
+        Assert.Null(ProcessingRecoveryStore.Get(gone));
+        ProcessingRecoveryStore.Remove(meeting.Id);
         var saved = host.Requests[0];
         Assert.Equal("/rest/v1/meetings?on_conflict=id", saved.Request.RequestUri!.PathAndQuery);
         using var row = JsonDocument.Parse(saved.Body);

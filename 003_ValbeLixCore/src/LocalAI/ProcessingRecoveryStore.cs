@@ -45,7 +45,7 @@ public static class ProcessingRecoveryStore
             {
                 // The first write time is kept across updates, so Prune measures age from when the
                 // entry first appeared.
-                entry = entry with { WrittenAt = entry.WrittenAt ?? DateTimeOffset.UtcNow };
+                entry = entry with { WrittenAt = entry.WrittenAt ?? previous?.WrittenAt ?? DateTimeOffset.UtcNow };
                 // Skips the disk write when nothing changed; WrittenAt was already carried over,
                 // so an identical entry compares equal.
                 if (previous != null && previous.SameAs(entry)) return;

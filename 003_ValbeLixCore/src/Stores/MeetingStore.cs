@@ -24,6 +24,7 @@ public sealed class MeetingStore
         "?select=" + string.Join(",", Meeting.ListBaseColumns) + "&order=created_at.desc";
 
     readonly object _lock = new();
+    readonly DateTimeOffset _startedAt = DateTimeOffset.UtcNow;
     private readonly SupabaseClient _client;
     private readonly LocalMeetingAI _localAI;
     List<Meeting> _meetings = [];
@@ -63,7 +64,10 @@ public sealed class MeetingStore
                     rows = await _client.SelectAsync<Meeting>("meetings", BaseListQuery, ct).ConfigureAwait(false);
                 }
                 meetings.RemoveAll(local => rows.Any(row => row.Id == local.Id));
-                meetings.AddRange(rows);
+                meetings.AddRange(rows.Select(ProcessingRecoveryStore.WithRecoveryFields));
+                // Recovery entries of this account's meetings that are gone are dropped; the ones
+                // written since the app started (recordings still being processed) stay.
+                ProcessingRecoveryStore.Prune(rows.Select(row => row.Id), SignedInUserId(), _startedAt);
             }
             lock (_lock) _meetings = [.. meetings.OrderByDescending(m => m.CreatedAt ?? DateTimeOffset.MinValue)];
             Changed?.Invoke();
@@ -349,7 +353,7 @@ public sealed class MeetingStore
         var rows = await _client.SelectAsync<Meeting>(
             "meetings", $"?select=*&id=eq.{meetingId}&limit=1", ct).ConfigureAwait(false);
         if (rows.FirstOrDefault() is not { } row) return null;
-        Put(row);
+        Put(ProcessingRecoveryStore.WithRecoveryFields(row));
         return row;
     }
 
