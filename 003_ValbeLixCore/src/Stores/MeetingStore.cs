@@ -24,6 +24,7 @@ public sealed class MeetingStore
         "?select=" + string.Join(",", Meeting.ListBaseColumns) + "&order=created_at.desc";
 
     readonly object _lock = new();
+    readonly DateTimeOffset _startedAt = DateTimeOffset.UtcNow;
     private readonly SupabaseClient _client;
     private readonly LocalMeetingAI _localAI;
     List<Meeting> _meetings = [];
@@ -63,7 +64,10 @@ public sealed class MeetingStore
                     rows = await _client.SelectAsync<Meeting>("meetings", BaseListQuery, ct).ConfigureAwait(false);
                 }
                 meetings.RemoveAll(local => rows.Any(row => row.Id == local.Id));
-                meetings.AddRange(rows);
+                meetings.AddRange(rows.Select(ProcessingRecoveryStore.WithRecoveryFields));
+                // Recovery entries of this account's meetings that are gone are dropped; the ones
+                // written since the app started (recordings still being processed) stay.
+                ProcessingRecoveryStore.Prune(rows.Select(row => row.Id), SignedInUserId(), _startedAt);
             }
             lock (_lock) _meetings = [.. meetings.OrderByDescending(m => m.CreatedAt ?? DateTimeOffset.MinValue)];
             Changed?.Invoke();
@@ -262,16 +266,16 @@ public sealed class MeetingStore
     }
 
     /// <summary>
-    /// A meeting on this PC is analyzed by the private model (with the account's known people as
-    /// context) and the insights are stored on it; an account meeting is analyzed by the
+    /// A meeting on this PC is analyzed by the private model (with the account's known people and
+    /// the linked job's <paramref name="jobContext"/> as context) and the insights are stored on it; an account meeting is analyzed by the
     /// backend's <c>meeting-analyze</c> function, and its row is read back.
     /// </summary>
-    public async Task RunMeetingAnalysisAsync(Guid meetingId, string locale, CancellationToken ct = default)
+    public async Task RunMeetingAnalysisAsync(Guid meetingId, string locale, CancellationToken ct = default, object? jobContext = null)
     {
         var meeting = Find(meetingId) ?? LocalMeetingRepository.Load(meetingId);
         if (meeting is not null && LocalMeetingRepository.IsLocal(meeting))
         {
-            await RunLocalAnalysisAsync(meeting, locale, ct).ConfigureAwait(false);
+            await RunLocalAnalysisAsync(meeting, locale, jobContext, ct).ConfigureAwait(false);
             return;
         }
 
@@ -291,7 +295,7 @@ public sealed class MeetingStore
         }
     }
 
-    private async Task RunLocalAnalysisAsync(Meeting meeting, string locale, CancellationToken ct)
+    private async Task RunLocalAnalysisAsync(Meeting meeting, string locale, object? jobContext, CancellationToken ct)
     {
         meeting.InsightsStatus = "analyzing";
         LocalMeetingRepository.Save(meeting);
@@ -299,7 +303,7 @@ public sealed class MeetingStore
         try
         {
             var people = await KnownPeopleAsync(ct).ConfigureAwait(false);
-            var result = await _localAI.GenerateInsightsAsync(meeting, people, null, locale, ct).ConfigureAwait(false);
+            var result = await _localAI.GenerateInsightsAsync(meeting, people, jobContext, locale, ct).ConfigureAwait(false);
             meeting.Insights = result.Insights;
             meeting.MeetingType = result.MeetingType;
             meeting.MeetingRole = result.MeetingRole;
@@ -349,7 +353,7 @@ public sealed class MeetingStore
         var rows = await _client.SelectAsync<Meeting>(
             "meetings", $"?select=*&id=eq.{meetingId}&limit=1", ct).ConfigureAwait(false);
         if (rows.FirstOrDefault() is not { } row) return null;
-        Put(row);
+        Put(ProcessingRecoveryStore.WithRecoveryFields(row));
         return row;
     }
 
@@ -370,14 +374,16 @@ public sealed class MeetingStore
 
     /// <summary>
     /// Keeps a meeting the analysis found nothing to coach in: the "unanalyzable" marker leaves
-    /// its analysis, so the meeting reads as an ordinary one with its notes and transcript.
+    /// its analysis, so the meeting reads as an ordinary one with its notes and transcript. A listed
+    /// row without its analysis is read whole first.
     /// </summary>
-    public Task KeepMeetingAsync(Guid meetingId, CancellationToken ct = default)
+    public async Task KeepMeetingAsync(Guid meetingId, CancellationToken ct = default)
     {
-        if (Find(meetingId)?.MeetingAnalysisJson is not { ValueKind: JsonValueKind.Object } analysis) return Task.CompletedTask;
+        var meeting = Find(meetingId) is { MeetingAnalysisJson: not null } listed ? listed : await FetchMeetingAsync(meetingId, ct).ConfigureAwait(false);
+        if (meeting?.MeetingAnalysisJson is not { ValueKind: JsonValueKind.Object } analysis) return;
         var kept = JsonSerializer.SerializeToElement(analysis.EnumerateObject()
             .Where(p => p.Name != "unanalyzable").ToDictionary(p => p.Name, p => p.Value));
-        return UpdateAsync(meetingId, new() { ["meeting_analysis"] = kept }, m => m.MeetingAnalysisJson = kept, ct);
+        await UpdateAsync(meetingId, new() { ["meeting_analysis"] = kept }, m => m.MeetingAnalysisJson = kept, ct).ConfigureAwait(false);
     }
 
     /// <summary>
