@@ -66,7 +66,9 @@ public partial class App : Application
         RegisterLinkProtocol();
         _ = ListenForLinksAsync();
 
-        Analytics.Configure(Services.Http);
+        // Events go to the configured PostHog project; a placeholder key leaves Analytics dropping them.
+        var postHogKey = ValbeLixConfig.PostHogApiKey.StartsWith("YOUR_", StringComparison.Ordinal) ? null : ValbeLixConfig.PostHogApiKey;
+        Analytics.Configure(Services.Http, postHogKey, ValbeLixConfig.PostHogHost);
         // Subscribed before the session is restored, so a restored session is identified too.
         Services.Auth.AuthStateChanged += signedIn =>
         {
@@ -184,11 +186,13 @@ public partial class App : Application
         try
         {
             await Services.Auth.CompleteSignInAsync(new Uri(uri));
+            Analytics.Capture(AnalyticsEvents.SigninCompleted);
             Dispatcher.Invoke(() => MainWindow?.Activate());
         }
         catch (Exception ex)
         {
             ErrorReporter.Capture(ex, "App.CompleteSignInAsync");
+            Analytics.Capture(AnalyticsEvents.SigninFailed, new Dictionary<string, object> { ["error"] = ex.Message });
             Dispatcher.Invoke(() => { if (MainWindow is ValbeLix.App.MainWindow window) window.AuthError.Text = "Sign-in did not complete. Try again."; });
         }
     }

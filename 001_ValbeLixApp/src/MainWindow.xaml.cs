@@ -496,7 +496,7 @@ public partial class MainWindow : Window
             "roleplay" => segment.Length > 0 ? "roleplay/" + segment : "roleplay",
             "insight" or "insights" => "chat",
             "aboutme" or "about-me" or "about" => "about-me",
-            "settings" => "settings",
+            "settings" => segment.Length > 0 ? "settings/" + segment : "settings",
             _ => "home",
         };
     }

@@ -2,6 +2,7 @@ using System.Net.Http;
 using System.Threading;
 using ValbeLix.Audio;
 using ValbeLix.Core.Backend;
+using ValbeLix.Core.Config;
 using ValbeLix.Core.LocalAI;
 using ValbeLix.Core.Models;
 using ValbeLix.Core.Services;
@@ -74,7 +75,7 @@ public sealed class AppServices
         // prompt before the first token, and a 100-page pasted document is
         // minutes of prompt processing on CPU.
         PrivateInference.Configure(new HttpClient { Timeout = System.Threading.Timeout.InfiniteTimeSpan });
-        var supabase = new SupabaseClient(http, secrets);
+        var supabase = new SupabaseClient(http, secrets, ValbeLixConfig.SupabaseUrl, ValbeLixConfig.SupabaseAnonKey);
         // The chat stream asks for a valid token on each request instead of holding one, so it
         // follows refreshes and sign-outs.
         var chatStream = new SseChatClient(http, supabase.TryGetValidAccessTokenAsync);

@@ -42,15 +42,17 @@ public partial class CoachingOnboardingView : UserControl
     {
         FinishButton.IsEnabled = false;
         ErrorText.Visibility = Visibility.Collapsed;
+        Analytics.Capture(AnalyticsEvents.OnboardingSaveStarted);
         try
         {
             var markdown = await _services.Onboarding.CompleteAsync(_answers.ToDictionary(a => a.Key, a => a.Value.Text));
-            Analytics.Capture("coaching_onboarding_completed");
+            Analytics.Capture(AnalyticsEvents.OnboardingEnteredApp);
             Completed?.Invoke(markdown);
         }
         catch (Exception ex)
         {
             ErrorReporter.Capture(ex, "CoachingOnboardingView.OnFinish");
+            Analytics.Capture(AnalyticsEvents.OnboardingSaveFailed, new Dictionary<string, object> { ["error"] = ex.Message });
             ErrorText.Text = "Could not save your answers. Check your connection and try again.";
             ErrorText.Visibility = Visibility.Visible;
             FinishButton.IsEnabled = true;

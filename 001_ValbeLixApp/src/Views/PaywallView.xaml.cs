@@ -46,15 +46,17 @@ public partial class PaywallView : UserControl
     {
         UpgradeButton.IsEnabled = false;
         CheckoutError.Visibility = Visibility.Collapsed;
-        Analytics.Capture("paywall_upgrade_tapped");
+        Analytics.Capture(AnalyticsEvents.PaywallUpgradeTapped);
         try
         {
             var url = await _services.Billing.CreateCheckoutUrlAsync();
+            Analytics.Capture(AnalyticsEvents.PaywallCheckoutOpened);
             Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
         }
         catch (Exception ex)
         {
             ErrorReporter.Capture(ex, "PaywallView.OnUpgrade");
+            Analytics.Capture(AnalyticsEvents.PaywallCheckoutFailed, new Dictionary<string, object> { ["error"] = ex.Message });
             CheckoutError.Text = "Could not start checkout. Try again.";
             CheckoutError.Visibility = Visibility.Visible;
         }

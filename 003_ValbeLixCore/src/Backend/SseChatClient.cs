@@ -48,7 +48,7 @@ public sealed class SseChatClient
         var url = $"{ValbeLixConfig.FunctionsBaseUrl}/chat-message";
         using var req = new HttpRequestMessage(HttpMethod.Post, url);
         req.Headers.TryAddWithoutValidation("Authorization", $"Bearer {token}");
-        req.Headers.TryAddWithoutValidation("apikey", "SUPABASE_ANON_KEY");
+        req.Headers.TryAddWithoutValidation("apikey", ValbeLixConfig.SupabaseAnonKey);
         req.Headers.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("text/event-stream"));
         // Ask for an unencoded response so the line reader sees plain SSE text.
         req.Headers.AcceptEncoding.Clear();

@@ -39,7 +39,7 @@ public static class PrivateInference
         try
         {
             if (!BYOKSettings.IsConfigured(provider))
-                throw new LocalAIException(name + " is not set up. Finish its setup in Settings under Private mode.");
+                throw new LocalAIException(name + " is not set up. Finish its setup in Settings under Models & AI.");
             if (provider == BYOKProvider.ChatGPTPlan)
             {
                 var answer = await ChatGPTPlanEngine.GenerateAsync(instructions, input, ct).ConfigureAwait(false);
