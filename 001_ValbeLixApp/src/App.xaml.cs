@@ -102,6 +102,8 @@ public partial class App : Application
 
     protected override void OnExit(ExitEventArgs e)
     {
+        // A recording still running has its captures closed; its marker recovers it at the next start.
+        Services.Recording.Abandon();
         // An update downloaded but not taken through Support is applied once the process exits.
         AppUpdateStatus.Shared.ApplyOnExit();
         SentrySdk.Close();

@@ -221,7 +221,7 @@ public partial class MainWindow : Window
     private static string OnboardingFlagPath => System.IO.Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ValbeLix", "onboarding-complete");
 
-    private static bool OnboardingComplete => System.IO.File.Exists(OnboardingFlagPath);
+    internal static bool OnboardingComplete => System.IO.File.Exists(OnboardingFlagPath);
 
     private static string DemoOnboardingFlagPath => System.IO.Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ValbeLix", "demo-onboarding-complete");

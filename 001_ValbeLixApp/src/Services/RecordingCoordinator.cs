@@ -67,18 +67,23 @@ public sealed class RecordingCoordinator
         _calendarMonitor.MeetingStarting += ev => UiDispatch.Run(() => ShowPrompt(null, ev, RecordingSource.CalendarPrompt));
         _micDetector.ActiveChanged += active => _ = OnMicActiveChangedAsync(active);
         _checkinTimer.Tick += (_, _) => ShowCheckin();
-        // The detectors run only while someone is signed in.
+        // A recording the coordinator did not start (a roleplay call) is shown on the window too.
+        _services.Recording.RecordingStateChanged += _ => RaiseStateChanged();
+        // The private model's steps are the status line while a recording is processed.
+        _services.LocalAI.Progress += message => { if (IsProcessing) Status(message); };
+        // The detectors run only while recording is allowed: signed in and let in by the billing gate.
         _services.Auth.AuthStateChanged += _ => SyncMonitors();
+        _services.Profile.Changed += SyncMonitors;
         SyncMonitors();
     }
 
-    /// <summary>A recording may start only for a signed-in user the billing gate lets in.</summary>
-    private bool MayRecord => _services.Auth.IsAuthenticated && _services.Profile.CanUseApp
+    /// <summary>A recording may start only for a signed-in user the billing gate lets in, once the recording consent is given.</summary>
+    private bool MayRecord => _services.Auth.IsAuthenticated && _services.Profile.CanUseApp && MainWindow.OnboardingComplete
         && !IsRecording && !IsProcessing && !_services.ExternalRecordingSessionActive && !_services.Recording.IsRecording;
 
     private void SyncMonitors()
     {
-        if (_services.Auth.IsAuthenticated) { _micDetector.Start(); _calendarMonitor.Start(); }
+        if (_services.Auth.IsAuthenticated && _services.Profile.CanUseApp) { _micDetector.Start(); _calendarMonitor.Start(); }
         else { _micDetector.Stop(); _calendarMonitor.Stop(); }
     }
 
@@ -123,6 +128,7 @@ public sealed class RecordingCoordinator
             UiDispatch.Run(() => ProcessingFailed?.Invoke("The recording could not start: " + ex.Message));
             return;
         }
+        if (session.Local) _services.LocalTranscription.Prewarm();
 
         session.Marker = WithCalendar(new InterruptedRecordings.Marker
         {
@@ -481,7 +487,8 @@ public sealed class RecordingCoordinator
                 lock (_analysisPending) _analysisPending.Add(meeting.Id);
                 _services.Meetings.SetPreparingStage(meeting.Id, "Building your coaching");
             }
-            Finish(() => RecordingFinished?.Invoke(meeting));
+            // A recovered recording is saved without taking the window to it.
+            Finish(() => { if (job.FromSession) RecordingFinished?.Invoke(meeting); });
             if (analyze) await AnalyzeAsync(meeting.Id).ConfigureAwait(false);
         }
         catch (Exception ex)
@@ -591,12 +598,14 @@ public sealed class RecordingCoordinator
         lock (_analysisPending) return _analysisPending.Contains(meetingId);
     }
 
-    /// <summary>The recording is saved: its marker, WAVs and recovery entry go.</summary>
+    /// <summary>The recording is saved: its marker, recovery entry and each WAV whose m4a was made go.</summary>
     private static void Done(Job job)
     {
         InterruptedRecordings.End(job.MarkerPath);
-        foreach (var wav in new[] { job.MicWav, job.SystemWav })
+        foreach (var (wav, m4a) in new[] { (job.MicWav, job.MicOnlyM4aPath), (job.SystemWav, job.MixedM4aPath) })
         {
+            // A failed encode leaves the WAV as the only copy of that audio.
+            if (m4a is null || !File.Exists(m4a)) continue;
             try { File.Delete(wav); }
             catch (Exception ex) { ErrorReporter.Capture(ex, "RecordingCoordinator.DeleteWav"); }
         }
@@ -630,7 +639,7 @@ public sealed class RecordingCoordinator
 
     private void Status(string message) => UiDispatch.Run(() => ProcessingStatus?.Invoke(message));
 
-    private void RaiseStateChanged() => UiDispatch.Run(() => StateChanged?.Invoke());
+    internal void RaiseStateChanged() => UiDispatch.Run(() => StateChanged?.Invoke());
 
     private static string Locale => string.IsNullOrEmpty(CultureInfo.CurrentCulture.Name) ? "en-US" : CultureInfo.CurrentCulture.Name;
 

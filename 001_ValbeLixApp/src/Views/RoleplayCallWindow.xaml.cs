@@ -194,8 +194,9 @@ public partial class RoleplayCallWindow : Window
                 // The partner's voice plays through the speakers, so the mic lane must not be
                 // silenced while system audio is active.
                 _services.Recording.DisableMicGating = true;
-                _services.Recording.Start(RecordingSource.Manual);
+                // Set first, so the main window's refresh on the recording's start shows the call.
                 _services.ExternalRecordingSessionActive = true;
+                _services.Recording.Start(RecordingSource.Manual);
                 var locale = CultureInfo.CurrentCulture.Name;
                 if (string.IsNullOrEmpty(locale)) locale = "en-US";
                 _micClient = new LiveTranscriptionClient(_services.Http, _services.Supabase.TryGetValidAccessTokenAsync);
@@ -289,7 +290,8 @@ public partial class RoleplayCallWindow : Window
             catch { Analytics.Capture("roleplay_analysis_failed"); }
         }
         catch (Exception ex) { ErrorReporter.Capture(ex, "RoleplayCallWindow.OnEnd"); }
-        finally { _services.ExternalRecordingSessionActive = false; UnsubscribeMic(); }
+        // The main window leaves its roleplay state once the flag is cleared.
+        finally { _services.ExternalRecordingSessionActive = false; UnsubscribeMic(); (Application.Current as App)?.Coordinator.RaiseStateChanged(); }
         Close();
     }
 

@@ -300,6 +300,12 @@ public sealed class MeetingStore
         meeting.InsightsStatus = "analyzing";
         LocalMeetingRepository.Save(meeting);
         Put(meeting);
+        // The private model's steps become the meeting's preparing stage while one is shown.
+        Action<string> progress = message =>
+        {
+            if (message.Length > 0 && PreparingStage(meeting.Id) is not null) SetPreparingStage(meeting.Id, message.TrimEnd('…'));
+        };
+        _localAI.Progress += progress;
         try
         {
             var people = await KnownPeopleAsync(ct).ConfigureAwait(false);
@@ -317,6 +323,7 @@ public sealed class MeetingStore
         }
         finally
         {
+            _localAI.Progress -= progress;
             meeting.UpdatedAt = DateTimeOffset.UtcNow;
             LocalMeetingRepository.Save(meeting);
             Put(meeting);
