@@ -119,16 +119,23 @@ public class MeetingStoreTests
         Assert.Empty(PendingMeetingUploads.LoadAll());
     }
 
-    [Fact]
-    public Task ImportsTwoGranolaNotesOnceInPrivateMode() => InPrivateMode(async () =>
+    /// <summary>Granola with two notes, n1 "Kickoff" and n2 "Retro".</summary>
+    static GranolaImporter Granola()
     {
         var granolaHost = new FakeHost((request, _) => FakeHost.Json(request.RequestUri!.AbsolutePath switch
         {
             "/v1/notes" => """{"notes":[{"id":"n1","title":"Kickoff"},{"id":"n2","title":"Retro"}],"hasMore":false}""",
             var path => $$"""{"id":"{{path[^2..]}}","created_at":"2026-11-0{{path[^1]}}T10:00:00Z","transcript":[{"text":"Hello","speaker":{"source":"microphone"},"start_time":0,"end_time":4}]}""",
         }));
-        var granola = new GranolaImporter(new HttpClient(granolaHost), new FileSecretStore(Path.Combine(TestAppData.Root, "granola.json")));
+        var granola = new GranolaImporter(new HttpClient(granolaHost), new FileSecretStore(Path.Combine(TestAppData.Root, Guid.NewGuid() + ".json")));
         granola.SetApiKey("grn_test");
+        return granola;
+    }
+
+    [Fact]
+    public Task ImportsTwoGranolaNotesOnceInPrivateMode() => InPrivateMode(async () =>
+    {
+        var granola = Granola();
         var store = Store(SignedOut(new FakeHost((_, _) => throw new InvalidOperationException("no backend call"))));
 
         var first = await store.ImportFromGranolaAsync(granola, _ => { });
@@ -138,6 +145,58 @@ public class MeetingStoreTests
         Assert.Equal(["Retro", "Kickoff"], store.Meetings.Select(m => m.Title));
         Assert.Contains("Hello", LocalMeetingRepository.Load(GranolaImporter.MeetingId("n1"))!.Transcript);
         Assert.Equal((0, 2), (again.Imported.Count, again.SkippedExisting));
+    });
+
+    [Fact]
+    public async Task ImportsGranolaNotesToTheAccountInCloudMode()
+    {
+        var host = new FakeHost((_, _) => Created());
+        var store = Store(TestBackend.SignedIn(host));
+
+        var result = await store.ImportFromGranolaAsync(Granola(), _ => { });
+
+        Assert.Equal(2, result.Imported.Count);
+        Assert.All(host.Requests, saved => Assert.Equal("/rest/v1/meetings?on_conflict=id", saved.Request.RequestUri!.PathAndQuery));
+        using var row = JsonDocument.Parse(host.Requests[0].Body);
+        Assert.Equal(TestBackend.UserId, row.RootElement[0].GetProperty("user_id").GetString());
+        Assert.Null(LocalMeetingRepository.Load(GranolaImporter.MeetingId("n1")));
+        Assert.All(store.Meetings, meeting => Assert.True(MeetingStore.CanRunChapterAnalysis(meeting)));
+    }
+
+    [Fact]
+    public Task ListsTheMeetingsOnThisPcWhenTheAccountCannotBeRead() => InPrivateMode(async () =>
+    {
+        await Import(Store(SignedOut(new FakeHost((_, _) => Created()))), "Offline standup");
+        var store = Store(TestBackend.SignedIn(new FakeHost((_, _) => throw new HttpRequestException("no connection"))));
+
+        await Assert.ThrowsAsync<HttpRequestException>(() => store.FetchMeetingsAsync());
+
+        Assert.Equal("Offline standup", Assert.Single(store.Meetings).Title);
+    });
+
+    [Fact]
+    public Task ShowsThePrivateModelsStepsAsThePreparingStage() => InPrivateMode(async () =>
+    {
+        BYOKSettings.Configure(new FileSecretStore(Path.Combine(TestAppData.Root, Guid.NewGuid() + ".json")));
+        BYOKSettings.Provider = BYOKProvider.OpenAI;
+        BYOKSettings.SetApiKey(BYOKProvider.OpenAI, "sk-test");
+        PrivateInference.Configure(new HttpClient(new FakeHost((_, body) => FakeHost.Json(JsonSerializer.Serialize(new { choices = new[] { new { message = new { content =
+            body.Contains("You are classifying") ? """{"meeting_type":"one_on_one","meeting_role":"manager"}""" : """{"dynamic_blocks":[],"recommendations":[]}""" } } } })))));
+        var store = Store(SignedOut(new FakeHost((_, _) => throw new InvalidOperationException("no backend call"))));
+        var meeting = await Import(store, "One on one");
+        var stages = new List<string?>();
+        store.SetPreparingStage(meeting.Id, "Building your coaching");
+        store.Changed += () => stages.Add(store.PreparingStage(meeting.Id));
+
+        await store.RunMeetingAnalysisAsync(meeting.Id, "en");
+
+        Assert.Contains("Reading the meeting to classify it", stages);
+        Assert.Equal("Finishing coaching insights", store.PreparingStage(meeting.Id));
+        Assert.Equal("ready", LocalMeetingRepository.Load(meeting.Id)!.InsightsStatus);
+        // A rerun from the meeting page has no preparing stage, and the model's steps set none.
+        store.SetPreparingStage(meeting.Id, null);
+        await store.RunMeetingAnalysisAsync(meeting.Id, "en");
+        Assert.Null(store.PreparingStage(meeting.Id));
     });
 
     [Fact]

@@ -9,9 +9,9 @@ using ValbeLix.Core.Services;
 namespace ValbeLix.App.Views;
 
 /// <summary>
-/// The home screen: the active coaching playbook, the latest coaching insights, what is coming up
-/// on the calendar and the most recent meetings. It is kept alive across navigation, so every
-/// time it is shown again it refreshes from the stores.
+/// The home screen: the active coaching playbook, the latest coaching insights and what is coming
+/// up on the calendar. It is kept alive across navigation, so every time it is shown again it
+/// refreshes from the stores.
 /// </summary>
 public sealed class HomeView : UserControl
 {
@@ -20,7 +20,6 @@ public sealed class HomeView : UserControl
     private readonly ContentControl _playbookHost = new() { Focusable = false };
     private readonly StackPanel _insights = new();
     private readonly StackPanel _upcoming = new();
-    private readonly StackPanel _recent = new();
     private readonly Action _changed;
     private List<CalendarEvent>? _events;
     private string? _calendarNote;
@@ -31,20 +30,14 @@ public sealed class HomeView : UserControl
         _notice.Text = "Private mode is on. Meetings are transcribed and analyzed on this PC.";
 
         var title = PageStyle.Text("Home", 32, PageStyle.Fg0, display: true);
-        var practice = PageStyle.Plain(
-            PageStyle.Row(8, Icons.Dumbbell(20, PageStyle.FgAccent), PageStyle.Text("Practice a conversation", 14, PageStyle.FgAccent, FontWeights.SemiBold)),
-            () => _services.Navigate?.Invoke("roleplay"), "Open roleplay practice");
-        practice.HorizontalAlignment = HorizontalAlignment.Left;
-        practice.Margin = new Thickness(0, 10, 0, 22);
+        title.Margin = new Thickness(0, 0, 0, 22);
 
         var page = new StackPanel { Margin = new Thickness(32, 28, 32, 40), MaxWidth = 760 };
         page.Children.Add(_notice);
         page.Children.Add(title);
-        page.Children.Add(practice);
         page.Children.Add(_playbookHost);
         page.Children.Add(Section("Coaching insights", _insights));
         page.Children.Add(Section("Coming up", _upcoming));
-        page.Children.Add(Section("Recent meetings", _recent));
         Content = new ScrollViewer { Content = page, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Background = PageStyle.Bg0 };
 
         // The stores raise Changed off the UI thread, so every redraw goes through UiDispatch.
@@ -53,7 +46,6 @@ public sealed class HomeView : UserControl
         {
             _services.Playbooks.Changed += _changed;
             _services.Insights.Changed += _changed;
-            _services.Meetings.Changed += _changed;
             Render();
             _ = LoadAsync();
         };
@@ -61,7 +53,6 @@ public sealed class HomeView : UserControl
         {
             _services.Playbooks.Changed -= _changed;
             _services.Insights.Changed -= _changed;
-            _services.Meetings.Changed -= _changed;
         };
     }
 
@@ -93,7 +84,6 @@ public sealed class HomeView : UserControl
         RenderPlaybook();
         RenderInsights();
         RenderUpcoming();
-        RenderRecent();
     }
 
     private void RenderPlaybook()
@@ -101,9 +91,13 @@ public sealed class HomeView : UserControl
         var store = _services.Playbooks;
         if (store.ActivePlaybook is { } playbook)
         {
-            // The card opens the playbook's own conversation, or the coach chat when it has none.
-            _playbookHost.Content = PlaybookCardRenderer.Home(PlaybookCardSnapshot.FromPlaybook(playbook),
-                () => _services.Navigate?.Invoke(playbook.CanonicalConversationId is { } conversation ? $"conversation/{conversation}" : "chat"));
+            // The card opens the playbook's own conversation, or a new chat for the playbook when it
+            // has none (its id goes with the first message).
+            _playbookHost.Content = PlaybookCardRenderer.Home(PlaybookCardSnapshot.FromPlaybook(playbook), () =>
+            {
+                if (playbook.CanonicalConversationId is null) _services.Chat.StartNewChat(playbook.Id);
+                _services.Navigate?.Invoke(playbook.CanonicalConversationId is { } conversation ? $"conversation/{conversation}" : "chat");
+            });
             return;
         }
         if (store.IsLoading || !store.HasLoaded)
@@ -170,43 +164,22 @@ public sealed class HomeView : UserControl
             var when = calendarEvent.StartDate is not { } start ? ""
                 : calendarEvent.IsAllDay ? start.LocalDateTime.ToString("ddd, MMM d") + " · all day"
                 : start.LocalDateTime.ToString("ddd, MMM d · t");
-            _upcoming.Children.Add(Row(calendarEvent.Summary ?? "Untitled event", when, null));
+            _upcoming.Children.Add(Row(calendarEvent.Summary ?? "Untitled event", when));
         }
     }
 
-    private void RenderRecent()
-    {
-        _recent.Children.Clear();
-        var meetings = _services.Meetings.Meetings
-            .OrderByDescending(m => m.ScheduledStart ?? m.CreatedAt)
-            .Take(5)
-            .ToList();
-        if (meetings.Count == 0)
-        {
-            _recent.Children.Add(PageStyle.Text("Your recorded meetings show up here.", 14, PageStyle.Fg3));
-            return;
-        }
-        foreach (var meeting in meetings)
-        {
-            var date = (meeting.ScheduledStart ?? meeting.CreatedAt)?.LocalDateTime.ToString("ddd, MMM d · t") ?? "";
-            var title = string.IsNullOrWhiteSpace(meeting.Title) ? "Untitled meeting" : meeting.Title;
-            _recent.Children.Add(Row(title, date, () => _services.Navigate?.Invoke($"meeting/{meeting.Id}")));
-        }
-    }
-
-    /// <summary>A title with its date under it; clickable when it opens something.</summary>
-    private static UIElement Row(string title, string meta, Action? onOpen)
+    /// <summary>A title with its date under it.</summary>
+    private static UIElement Row(string title, string meta)
     {
         var name = PageStyle.Text(title, 15, PageStyle.Fg0, FontWeights.Medium, wrap: false);
         name.TextTrimming = TextTrimming.CharacterEllipsis;
-        var row = new Border
+        return new Border
         {
             Child = PageStyle.Stack(2, name, PageStyle.Text(meta, 12, PageStyle.Fg3)),
             Padding = new Thickness(0, 8, 0, 8),
             BorderBrush = PageStyle.Hairline,
             BorderThickness = new Thickness(0, 0, 0, 1),
         };
-        return onOpen is null ? row : PageStyle.Plain(row, onOpen);
     }
 
     private static UIElement Section(string heading, UIElement content)

@@ -121,7 +121,8 @@ public sealed class MeetingDetailView : UserControl
     private void Render()
     {
         _notice.Refresh();
-        _privateRow.Visibility = LocalAISettings.IsOfflineMode ? Visibility.Visible : Visibility.Collapsed;
+        _privateRow.Visibility = LocalAISettings.IsOfflineMode && Meeting is { } onThisPc && LocalMeetingRepository.IsLocal(onThisPc)
+            ? Visibility.Visible : Visibility.Collapsed;
 
         if (Meeting is not { } meeting)
         {
@@ -199,7 +200,9 @@ public sealed class MeetingDetailView : UserControl
             .Select(AttendeeName)
             .ToList();
 
-        var jobs = _services.Jobs.Jobs.Where(j => j.Status != "archived").Select(j => new PopoverJob(j.Id, JobName(j))).ToList();
+        // Demo jobs are not real rows either, so none is offered to link.
+        var jobs = _services.Jobs.IsShowingDemoData ? new List<PopoverJob>()
+            : _services.Jobs.Jobs.Where(j => j.Status != "archived").Select(j => new PopoverJob(j.Id, JobName(j))).ToList();
         var job = _services.Jobs.JobWithId(meeting.JobId);
         var sessions = _services.Roleplay.Sessions;
 

@@ -49,9 +49,9 @@ public sealed class MeetingStore
     /// </summary>
     public async Task FetchMeetingsAsync(CancellationToken ct = default)
     {
+        var meetings = LocalMeetingRepository.LoadAll().ToList();
         try
         {
-            var meetings = LocalMeetingRepository.LoadAll().ToList();
             if (_client.IsSignedIn)
             {
                 List<Meeting> rows;
@@ -76,6 +76,11 @@ public sealed class MeetingStore
         catch (Exception ex)
         {
             ErrorReporter.Capture(ex, "MeetingStore.FetchMeetingsAsync");
+            // The meetings on this PC are listed even when the account cannot be read; the account
+            // meetings listed before stay.
+            lock (_lock) _meetings = [.. meetings.Where(LocalMeetingRepository.IsLocal).Concat(_meetings.Where(m => !LocalMeetingRepository.IsLocal(m)))
+                .OrderByDescending(m => m.CreatedAt ?? DateTimeOffset.MinValue)];
+            Changed?.Invoke();
             throw;
         }
     }
@@ -270,7 +275,7 @@ public sealed class MeetingStore
     /// the linked job's <paramref name="jobContext"/> as context) and the insights are stored on it; an account meeting is analyzed by the
     /// backend's <c>meeting-analyze</c> function, and its row is read back.
     /// </summary>
-    public async Task RunMeetingAnalysisAsync(Guid meetingId, string locale, CancellationToken ct = default, object? jobContext = null)
+    public async Task RunMeetingAnalysisAsync(Guid meetingId, string locale, object? jobContext = null, CancellationToken ct = default)
     {
         var meeting = Find(meetingId) ?? LocalMeetingRepository.Load(meetingId);
         if (meeting is not null && LocalMeetingRepository.IsLocal(meeting))
@@ -452,8 +457,9 @@ public sealed class MeetingStore
     // ---- Granola ----
 
     /// <summary>
-    /// Imports the Granola notes not yet among the meetings. They stay on this PC, as the importer
-    /// builds them (no user id, source granola). Repaired local meetings are saved again.
+    /// Imports the Granola notes not yet among the meetings. In cloud mode, signed in, they belong to
+    /// the account and are saved to its table like recorded ones; otherwise they stay on this PC, as
+    /// the importer builds them (no user id, source granola). Repaired local meetings are saved again.
     /// A note whose save fails is counted as failed; a queued save counts as imported.
     /// </summary>
     public async Task<GranolaImporter.ImportResult> ImportFromGranolaAsync(
@@ -463,6 +469,7 @@ public sealed class MeetingStore
         foreach (var meeting in result.Repaired) await SaveMeetingAsync(meeting, ct).ConfigureAwait(false);
         foreach (var meeting in result.Imported.ToList())
         {
+            if (!LocalAISettings.IsOfflineMode && _client.IsSignedIn) meeting.UserId = SignedInUserId();
             try { await SaveMeetingAsync(meeting, ct).ConfigureAwait(false); }
             catch (MeetingSaveQueuedException) { }
             catch (Exception ex) when (ex is not OperationCanceledException)
