@@ -41,6 +41,12 @@ public partial class StillRecordingPromptWindow : Window
             if (_elapsed >= AutoStopSeconds) Resolve(TimedOut);
         };
         _timer.Start();
+        // Closing the window any other way also ends the countdown without raising an outcome.
+        Closed += (_, _) =>
+        {
+            _resolved = true;
+            _timer.Stop();
+        };
     }
 
     private void PositionBottomRight()
