@@ -51,6 +51,8 @@ public partial class AboutMeView : UserControl
     // Inline editing drafts (preserved across re-renders)
     private readonly Dictionary<Guid, string> _goalDrafts = new();
     private readonly HashSet<Guid> _expandedCompleted = new();
+    // Last server value written into each profile box, used to tell user edits apart.
+    private readonly Dictionary<TextBox, string> _filledText = new();
 
     public AboutMeView(AppServices services)
     {
@@ -144,14 +146,15 @@ public partial class AboutMeView : UserControl
             // This guard keeps OnInstructionsChanged from treating a programmatic fill as a user
             // edit.
             _loadingFields = true;
-            FullNameBox.Text = profile.FullName ?? "";
-            JobTitleBox.Text = profile.JobTitle ?? "";
-            CompanyBox.Text = profile.CompanyName ?? "";
-            BackgroundBox.Text = profile.BackgroundMarkdown ?? "";
-            InstructionsBox.Text = profile.ComputedUserSystemPrompt ?? "";
+            FillField(FullNameBox, profile.FullName ?? "");
+            FillField(JobTitleBox, profile.JobTitle ?? "");
+            FillField(CompanyBox, profile.CompanyName ?? "");
+            FillField(BackgroundBox, profile.BackgroundMarkdown ?? "");
+            if (!_instructionsEdited)
+            {
+                InstructionsBox.Text = profile.ComputedUserSystemPrompt ?? "";
+            }
             _loadingFields = false;
-            // The box now mirrors the server value, so any earlier edit flag no longer applies.
-            _instructionsEdited = false;
         }
 
         DocRow? resume = _services.AboutMe.Resume;
@@ -813,6 +816,16 @@ public partial class AboutMeView : UserControl
 
     private static string Capitalize(string s)
         => s.Length == 0 ? s : char.ToUpperInvariant(s[0]) + s[1..];
+
+    // Writes the server value only when the box still holds what was last written (no user edit).
+    private void FillField(TextBox box, string value)
+    {
+        if (!_filledText.TryGetValue(box, out string? last) || box.Text == last || box.Text == value)
+        {
+            box.Text = value;
+            _filledText[box] = value;
+        }
+    }
 
     // Frozen brushes (default alpha, RGB ctor)
     private static SolidColorBrush Frozen(byte r, byte g, byte b)
