@@ -32,7 +32,8 @@ public class MCPServerTests
             Call(3, "list_meetings", "{}"),
             Call(4, "search", """{"query":"vendor"}"""),
             Call(5, "get_meeting", $$"""{"id":"{{id}}"}"""),
-            Call(6, "delete_everything", "{}"));
+            Call(6, "delete_everything", "{}"),
+            """{"jsonrpc":"2.0","id":7,"method":7}""");
 
         var (oldIn, oldOut) = (Console.In, Console.Out);
         var output = new StringWriter();
@@ -49,9 +50,9 @@ public class MCPServerTests
             Directory.Delete(LocalMeetingRepository.DirectoryPath, true);
         }
 
-        // The notification gets no reply: six lines for six requests, in order.
+        // The notification gets no reply: seven lines for seven requests, in order.
         var replies = output.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => JsonNode.Parse(l)!).ToList();
-        Assert.Equal([1, 2, 3, 4, 5, 6], replies.Select(r => r["id"]!.GetValue<int>()));
+        Assert.Equal([1, 2, 3, 4, 5, 6, 7], replies.Select(r => r["id"]!.GetValue<int>()));
         Assert.Equal(MCPServer.ProtocolVersion, replies[0]["result"]!["protocolVersion"]!.GetValue<string>());
         Assert.Contains(replies[1]["result"]!["tools"]!.AsArray(), t => t!["name"]!.GetValue<string>() == "get_meeting");
 
@@ -65,5 +66,7 @@ public class MCPServerTests
         Assert.Equal(1, Tool(4)["transcript_lines"]!.GetValue<int>());
         Assert.True(replies[5]["result"]!["isError"]!.GetValue<bool>());
         Assert.Contains("unknown tool", Tool(5)["error"]!.GetValue<string>());
+        // A method that is not a string is an unknown method, and the server goes on.
+        Assert.Equal(-32601, replies[6]["error"]!["code"]!.GetValue<int>());
     }
 }

@@ -78,7 +78,8 @@ namespace ValbeLix.Core.LocalAI
             // attaching it to the reply object would throw while it still belongs to the parsed
             // message.
             var id = message["id"]?.DeepClone();
-            var method = message["method"]?.GetValue<string>() ?? "";
+            var method = message["method"] is JsonValue methodValue
+                && methodValue.TryGetValue<string>(out var methodName) ? methodName : "";
 
             try
             {
