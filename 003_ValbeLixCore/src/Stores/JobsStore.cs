@@ -99,7 +99,7 @@ namespace ValbeLix.Core.Stores
                     }
                     else
                     {
-                        _jobs = rows;
+                        _jobs = rows.ToList();
                         _isShowingDemoData = false;
                     }
                 }
@@ -332,6 +332,7 @@ namespace ValbeLix.Core.Stores
                 return null;
             }
 
+            bool flipped = false;
             try
             {
                 await _client.UpdateAsync(
@@ -341,6 +342,7 @@ namespace ValbeLix.Core.Stores
                     ct).ConfigureAwait(false);
                 // The local flip to analyzing happens only after the server write succeeded.
                 SetLocalStatus(jobId, "analyzing");
+                flipped = true;
 
                 await _client.InvokeAsync<Dictionary<string, object>>(
                     "job-analyze",
@@ -350,6 +352,11 @@ namespace ValbeLix.Core.Stores
             catch (Exception ex)
             {
                 ErrorReporter.Capture(ex, "JobsStore.ReanalyzeJobAsync");
+                if (flipped)
+                {
+                    SetLocalStatus(jobId, "failed");
+                    await WriteFailedStatusAsync(jobId).ConfigureAwait(false);
+                }
                 return null;
             }
 
