@@ -36,6 +36,8 @@ public partial class MicPromptWindow : Window
             if (_elapsed >= AutoDismissSeconds) OnDismiss(this, new RoutedEventArgs());
         };
         _timer.Start();
+        // Closing the window any other way also ends the countdown.
+        Closed += (_, _) => _timer.Stop();
     }
 
     private void PositionBottomRight()
