@@ -3,8 +3,8 @@ using ValbeLix.Core.Models;
 namespace ValbeLix.Core.Stores;
 
 /// <summary>
-/// Thrown by <see cref="MeetingStore.SaveMeetingAsync"/> when a save timed out before confirmation
-/// (bug 050, step 2b). The row may already be written, so the caller must finalise presentation
+/// Thrown by <see cref="MeetingStore.SaveMeetingAsync"/> when a save timed out before confirmation.
+/// The row may already be written, so the caller must finalise presentation
 /// state once, treat the outcome as uncertain, and never save again.
 /// </summary>
 [System.Diagnostics.CodeAnalysis.SuppressMessage("Design", "CA1032:Implement standard exception constructors", Justification = "Meeting record replaces the standard constructors; the queued save needs it.")]
