@@ -9,6 +9,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
+using ValbeLix.Core.Config;
 
 namespace ValbeLix.Core.Backend
 {
@@ -37,7 +38,7 @@ namespace ValbeLix.Core.Backend
         private readonly string _anonKey;
 
         private SupabaseSession? _session;
-        private string? _pendingCodeVerifier; // PKCE verifier held between Authorize() and Exchange()
+        private string? _pendingCodeVerifier; // PKCE verifier held between BuildAuthorizeUrl and ExchangeCodeAsync
         private readonly object _lock = new();
         private readonly SemaphoreSlim _refreshGate = new(1, 1);
 
@@ -117,8 +118,8 @@ namespace ValbeLix.Core.Backend
 
             var sb = new StringBuilder($"{_url}/auth/v1/authorize");
             sb.Append($"?provider={Uri.EscapeDataString(provider)}");
-            sb.Append($"&redirect_to={Uri.EscapeDataString(redirectTo ?? "valbelix://auth/callback")}");
-            sb.Append($"&scopes={Uri.EscapeDataString(scopes ?? "https://www.googleapis.com/auth/calendar.readonly")}");
+            sb.Append($"&redirect_to={Uri.EscapeDataString(redirectTo ?? ValbeLixConfig.AuthCallbackUrl)}");
+            sb.Append($"&scopes={Uri.EscapeDataString(scopes ?? ValbeLixConfig.GoogleCalendarScope)}");
             sb.Append($"&code_challenge={Uri.EscapeDataString(challenge)}");
             sb.Append("&code_challenge_method=s256");
             var extra = queryParams ?? new Dictionary<string, string>
@@ -355,9 +356,9 @@ namespace ValbeLix.Core.Backend
         /// <summary>UPSERT rows. `onConflict` is the column set forming the uniqueness constraint.</summary>
         public async Task UpsertAsync(string table, object rows, string? onConflict = null, bool ignoreDuplicates = false, CancellationToken ct = default)
         {
-            var sep = onConflict == null ? "" : "?on_conflict=" + Uri.EscapeDataString(onConflict);
+            var query = onConflict == null ? "" : "?on_conflict=" + Uri.EscapeDataString(onConflict);
             var prefer = ignoreDuplicates ? "resolution=ignore-duplicates,return=minimal" : "resolution=merge-duplicates,return=minimal";
-            using var _ = await SendRestAsync(HttpMethod.Post, table, sep, StripNulls(rows), prefer, ct).ConfigureAwait(false);
+            using var _ = await SendRestAsync(HttpMethod.Post, table, query, StripNulls(rows), prefer, ct).ConfigureAwait(false);
         }
 
         public async Task DeleteAsync(string table, string filterQuery, CancellationToken ct = default)

@@ -183,7 +183,7 @@ public sealed class AnalysisChapter
         // "n" is the only required field. Without it the chapter is dropped; every other field
         // falls back to null, "" or 0.
         if (J.Int(e, "n") is not { } n) return null;
-        var ch = new AnalysisChapter
+        return new AnalysisChapter
         {
             N = n,
             Kind = J.Str(e, "kind"),
@@ -215,7 +215,6 @@ public sealed class AnalysisChapter
             Points = J.Items(e, "points", CoachingPoint.Parse),
             Listening = J.Bool(e, "listening"),
         };
-        return ch;
     }
 }
 

@@ -164,7 +164,7 @@ public sealed class IssueTree
     {
         // An answer object whose "text" is missing or not a string yields a null Answer, so its
         // branch, opened and at values are lost with it.
-        var tree = new IssueTree
+        return new IssueTree
         {
             Root = J.Str(e, "root") ?? "",
             Nodes = J.Items(e, "nodes", IssueTreeNode.Parse) ?? new(),
@@ -175,7 +175,6 @@ public sealed class IssueTree
             Quote = J.Str(e, "quote"),
             At = J.Num(e, "at"),
         };
-        return tree;
     }
 }
 

@@ -293,7 +293,7 @@ public sealed class PlaybookCardSnapshot
         {
             var endDate = TimeZoneInfo.ConvertTime(scheduledEnd, timeZone).Date;
             // Inclusive span: activated on the 1st with target on the 14th gives 14 days, which
-            // line 265 turns into 2 total weeks; 15 days would give 3.
+            // the next line turns into 2 total weeks; 15 days would give 3.
             var scheduledDays = Math.Max(1, (endDate - activatedDate).Days + 1);
             var totalWeeks = Math.Max(1, (int)Math.Ceiling(scheduledDays / 7.0));
             // The week number is not capped at the total, so an overdue plan can read, for

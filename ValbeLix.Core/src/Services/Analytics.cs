@@ -13,6 +13,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
+using ValbeLix.Core.Config;
 using ValbeLix.Core.LocalAI;
 
 namespace ValbeLix.Core.Services;
@@ -40,7 +41,7 @@ public static class Analytics
     /// is sent until Configure supplies a real key.
     /// </summary>
     private static string _apiKey = "REPLACE_WITH_POSTHOG_API_KEY";
-    private static string _host = "https://us.i.posthog.com";
+    private static string _host = ValbeLixConfig.PostHogHost;
 
     // Captured once — the running build never changes mid-session.
     private static readonly string AppVersion = ReadAppVersion();
@@ -189,7 +190,7 @@ public static class Analytics
 
         // Platform and version overwrite a caller property of the same name;
         // the processing properties below only fill gaps.
-        properties["platform"] = "windows";
+        properties["platform"] = ValbeLixConfig.AnalyticsPlatform;
         properties["$app_version"] = AppVersion;
         if (AppBuild != null) properties["$app_build"] = AppBuild;
 

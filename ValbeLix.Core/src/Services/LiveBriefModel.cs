@@ -366,7 +366,6 @@ public sealed class LiveBriefModel
 
         RefreshCount++;
 
-        var incomingClassification = response.Classification ?? new LiveBriefClassification();
         var incomingBrief = response.Brief;
 
         // Brief and classification are independent: a thin classification never blanks the brief on screen.
@@ -379,7 +378,7 @@ public sealed class LiveBriefModel
         // Once locked, only the brief updates; the classification is final.
         if (Locked) return;
 
-        var answer = incomingClassification;
+        var answer = response.Classification ?? new LiveBriefClassification();
 
         // The user's type always wins; the model only refines the role underneath it.
         if (UserSetType && Classification?.MeetingType is { } userType && answer.MeetingType != userType)

@@ -161,7 +161,7 @@ public sealed class ChatStore
         try
         {
             // A pending playbook is only sent when the message starts a new conversation.
-            var playbookId = conversationId != null ? (Guid?)null : _pendingPlaybookId;
+            var playbookId = conversationId != null ? null : _pendingPlaybookId;
             await foreach (var evt in _sse.StreamMessageAsync(text, timezone, conversationId, playbookId, streamToken)
                                .ConfigureAwait(false))
             {

@@ -7,7 +7,7 @@ using ValbeLix.Core.Models;
 namespace ValbeLix.Core.Stores;
 
 /// <summary>
-/// Retries meeting saves whose write confirmation was lost .
+/// Retries meeting saves whose write confirmation was lost.
 /// Each queued meeting is saved as <c>{Id}.json</c> under a shared app-data folder, so the capture
 /// app (which does not sign in) can hand a queued save to the main app. Loading and
 /// removal are best-effort by the same rule as <see cref="DiskCache"/>: a failed read or delete
