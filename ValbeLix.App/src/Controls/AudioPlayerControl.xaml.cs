@@ -272,11 +272,9 @@ public partial class AudioPlayerControl : UserControl, IMeetingPagePlayer
         var menu = new ContextMenu { PlacementTarget = RateButton };
         foreach (var rate in Rates)
         {
-            // Each handler gets its own copy of the rate for its closure.
-            var r = rate;
             // Doubles are compared with a tolerance rather than by equality.
             var item = new MenuItem { Header = FormatRate(rate), IsCheckable = true, IsChecked = Math.Abs(rate - _rate) < 0.001 };
-            item.Click += (_, _) => SetRate(r);
+            item.Click += (_, _) => SetRate(rate);
             menu.Items.Add(item);
         }
 

@@ -51,7 +51,7 @@ public sealed class AppServices
     public required RemoteFileTranscriber RemoteFileTranscription { get; init; }
     public required GranolaImporter Granola { get; init; }
 
-    /// <summary>Navigation bridge: "record", "open:&lt;id&gt;", or a page name.</summary>
+    /// <summary>Navigation bridge: a route such as "home", "meeting/&lt;id&gt;" or "settings/mcp".</summary>
     public Action<string>? Navigate { get; set; }
 
     /// <summary>

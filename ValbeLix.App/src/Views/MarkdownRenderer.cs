@@ -264,8 +264,8 @@ public static class MarkdownRenderer
     /// </summary>
     private static SolidColorBrush Frozen(byte r, byte g, byte b)
     {
-        var b2 = new SolidColorBrush(Color.FromRgb(r, g, b));
-        b2.Freeze();
-        return b2;
+        var brush = new SolidColorBrush(Color.FromRgb(r, g, b));
+        brush.Freeze();
+        return brush;
     }
 }

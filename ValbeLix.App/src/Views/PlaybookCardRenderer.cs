@@ -272,7 +272,7 @@ public static class PlaybookCardRenderer
             stack.Children.Add(block);
         }
 
-        // The 46 alpha tint of Accent borders the chat bubble. MaxWidth plus left alignment keeps
+        // The 41 alpha tint of Accent borders the chat bubble. MaxWidth plus left alignment keeps
         // it from stretching across the conversation.
         var card = Surface(stack, new Thickness(14), 12, Bg2, Tint(Accent, 41));
         card.MaxWidth = 460;

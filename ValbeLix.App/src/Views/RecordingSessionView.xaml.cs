@@ -669,11 +669,11 @@ namespace ValbeLix.App.Views
                 bool mine = segment.Speaker == "Me";
                 // The "Them" label appears only on the first bubble of a run of "Them" segments,
                 // and never on the user's own segments.
-                bool label = !mine && last != "Them";
+                bool showLabel = !mine && last != "Them";
                 last = segment.Speaker;
                 // The current match is highlighted, and the other segments are dimmed only while
                 // there are matches.
-                var bubble = Bubble(segment.Text, mine, label ? "Them" : null, highlighted: scrollTarget == segment.Id, dimmed: _matches.Count > 0 && !_matches.Contains(segment.Id), segment.IsTentative);
+                var bubble = Bubble(segment.Text, mine, showLabel ? "Them" : null, highlighted: scrollTarget == segment.Id, dimmed: _matches.Count > 0 && !_matches.Contains(segment.Id), segment.IsTentative);
                 _bubbles[segment.Id] = bubble;
                 TranscriptPanel.Children.Add(bubble);
             }
@@ -872,8 +872,7 @@ namespace ValbeLix.App.Views
             _askCts = new CancellationTokenSource();
             UpdateSendButton();
             try {
-                string result = await _coordinator.AskLiveTranscriptAsync(question, _askCts.Token);
-                answer.Text = result;
+                answer.Text = await _coordinator.AskLiveTranscriptAsync(question, _askCts.Token);
                 answer.FontSize = 14;
                 answer.Foreground = Brush("Fg0");
             } catch (OperationCanceledException) {

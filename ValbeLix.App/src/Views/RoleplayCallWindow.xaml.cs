@@ -29,10 +29,10 @@ public partial class RoleplayCallWindow : Window
 {
     // VU meter: 5 bars, height = max(ratio * level^0.45 * 14, 3px).
     private static readonly double[] MeterRatios = { 0.4, 0.7, 1.0, 0.7, 0.4 };
-    private static readonly Brush MeterActive = Freeze(30, 107, 66);
-    private static readonly Brush MeterIdle = Freeze(138, 153, 144);
-    private static readonly Brush MicIdleGlyph = Freeze(138, 153, 144);
-    private static readonly Brush MicActiveGlyph = Freeze(30, 107, 66);
+    private static readonly Brush MeterActive = Frozen(30, 107, 66);
+    private static readonly Brush MeterIdle = Frozen(138, 153, 144);
+    private static readonly Brush MicIdleGlyph = Frozen(138, 153, 144);
+    private static readonly Brush MicActiveGlyph = Frozen(30, 107, 66);
 
     private enum Phase { Connecting, Active, Processing, Error }
 
@@ -384,6 +384,6 @@ public partial class RoleplayCallWindow : Window
     /// Freezing makes the brushes read-only, which lets these static instances be shared by every
     /// window and across threads.
     /// </summary>
-    private static Brush Freeze(byte r, byte g, byte b)
+    private static Brush Frozen(byte r, byte g, byte b)
     { var brush = new SolidColorBrush(Color.FromRgb(r, g, b)); brush.Freeze(); return brush; }
 }

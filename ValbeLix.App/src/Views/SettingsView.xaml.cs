@@ -336,8 +336,7 @@ public partial class SettingsView : System.Windows.Controls.UserControl {
         // The same rule applies to the model box. It is only saved on LostFocus, so overwriting it
         // while focused would throw away an edit that has not been saved yet.
         if (!ProviderModelBox.IsFocused) {
-            var model = BYOKSettings.Model(provider);
-            ProviderModelBox.Text = model;
+            ProviderModelBox.Text = BYOKSettings.Model(provider);
             ProviderModelBox.ToolTip = isCodex ? "Account default" :
                 isCustom ? "Model id from your server" : BYOKSettings.DefaultModel(provider);
         }
@@ -400,7 +399,7 @@ public partial class SettingsView : System.Windows.Controls.UserControl {
         var state = isParakeet ? _services.LocalModels.ParakeetState : _services.LocalModels.WhisperState;
         // A model is marked "Active" only if it is the engine currently in use and its files are
         // on disk. A model that is downloaded but not chosen shows no tag.
-        var isDownloaded = LocalAISettings.ActiveTranscriptionModel == model && state.Kind == LocalModelStateKind.Downloaded;
+        var isInUse = LocalAISettings.ActiveTranscriptionModel == model && state.Kind == LocalModelStateKind.Downloaded;
         // In offline mode, the engine is decided by LocalEngine rather than the user's
         // TranscriptionModel choice. This is why the "Use" button is only offered outside offline
         // mode.
@@ -418,7 +417,7 @@ public partial class SettingsView : System.Windows.Controls.UserControl {
         meta.Children.Add(new TextBlock
         {
             Text = (isParakeet ? "Parakeet v3  ·  Recommended" : "Whisper Small") +
-                   (isDownloaded ? "  ·  Active" : ""),
+                   (isInUse ? "  ·  Active" : ""),
             FontWeight = System.Windows.FontWeights.SemiBold,
             Foreground = Brush(isSelectable ? "Fg1" : "Fg3"),
         });
@@ -575,14 +574,13 @@ public partial class SettingsView : System.Windows.Controls.UserControl {
         var grid = new Grid();
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        var shell = new Border {
+        return new Border {
             Background = Brush("Bg3"),
             CornerRadius = new CornerRadius(7),
             Padding = new Thickness(10),
             Margin = new Thickness(0, 0, 0, 5),
             Child = grid,
         };
-        return shell;
     }
 
     private static Button ActionButton(string label, RoutedEventHandler handler, bool primary = false) {
