@@ -23,7 +23,7 @@ public static class AudioFinalizer
 
     /// <summary>
     /// Encode the final artifacts. <paramref name="systemStartOffsetSeconds"/> (can be negative) aligns
-    /// the system track with the mic timeline per WasapiLoopbackCapture.StartedOffsetSeconds.
+    /// the system track with the mic timeline per RecordingManager.SystemStartOffsetSeconds.
     /// </summary>
     /// <param name="deleteSourceWavs">Remove the per-track WAVs once the mixed m4a encode succeeds
     /// (the mic WAV only if the mic-only m4a also succeeded). Leave this false when a caller still
@@ -80,7 +80,7 @@ public static class AudioFinalizer
             ErrorReporter.Capture(ex, "AudioFinalizer.Mix");
             mixed = null;
             // A partial or corrupt m4a must not masquerade as the mixed artifact.
-            TryDelete(mixedOutPath); // partial/corrupt m4a must not masquerade as the mixed artifact
+            TryDelete(mixedOutPath);
         }
 
         string? micOnly = null;

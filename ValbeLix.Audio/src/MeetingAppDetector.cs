@@ -8,7 +8,7 @@ namespace ValbeLix.Audio;
 public sealed record DetectedMeetingApp(string DisplayName, string ProcessName, uint ProcessId);
 
 /// <summary>
-/// Labels an in-progress recording by the app that's capturing the mic (task 440). This is only a
+/// Labels an in-progress recording by the app that's capturing the mic. This is only a
 /// label.
 ///
 /// Heuristic, deliberately narrow:
@@ -98,7 +98,7 @@ public static class MeetingAppDetector
     /// turn, up to 5 ancestors deep. Stops early if a parent can't be determined (the process
     /// just exited between polls) rather than faking a signal.
     ///
-    /// <para>Every chain link is yielded along with its own pid (task 470): the caller needs the
+    /// <para>Every chain link is yielded along with its own pid: the caller needs the
     /// MEETING process's pid (e.g. the Zoom.exe that owns a helper process), not the
     /// snapshot's pid.</para></summary>
     private static IEnumerable<(string ProcessName, uint ProcessId)> WalkParentChain(string name, uint pid)

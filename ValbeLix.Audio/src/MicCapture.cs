@@ -53,7 +53,7 @@ public sealed class MicCapture : IDisposable
     /// <summary>Endpoint ID currently feeding this file (null before <see cref="Start"/>).</summary>
     public string CurrentDeviceId { get; private set; }
 
-    /// <summary>Stopwatch ticks at the FIRST captured buffer, 0 until one arrives (task 416).
+    /// <summary>Stopwatch ticks at the FIRST captured buffer, 0 until one arrives.
     /// Written once on the audio thread (interlocked CAS), read from whichever thread later
     /// finalizes the recording — a Stopwatch timestamp rather than a UTC <see cref="DateTime"/>
     /// because it's monotonic and immune to clock changes during a long recording.</summary>
@@ -64,7 +64,7 @@ public sealed class MicCapture : IDisposable
     public long FirstBufferTicks => Interlocked.Read(ref _firstBufferTicks);
 
     /// <summary>Total seconds of audio written so far, computed from the actual samples
-    /// that made it through the converter (task 416) — NOT wall-clock elapsed, so it reflects
+    /// that made it through the converter — NOT wall-clock elapsed, so it reflects
     /// what's really on disk. Same Interlocked/Read pattern as <see cref="FirstBufferTicks"/>.</summary>
     private long _samplesWritten = 0;
     /// <summary>
@@ -75,10 +75,10 @@ public sealed class MicCapture : IDisposable
 
     public string WavPath => _wavPath;
 
-    /// <summary>Task 469: 3s of NO buffers at all isn't silence — that's a dead/yanked device.</summary>
+    /// <summary>3s of NO buffers at all isn't silence — that's a dead/yanked device.</summary>
     public readonly AudioDataWatchdog DataWatchdog = new(TimeSpan.FromSeconds(3));
 
-    /// <summary>Sustained near-silence on what the chosen device actually delivers (task 469).</summary>
+    /// <summary>Sustained near-silence on what the chosen device actually delivers.</summary>
     public readonly MicSilenceWatchdog SilenceWatchdog = new();
 
     public MicCapture(string wavPath)
@@ -106,7 +106,7 @@ public sealed class MicCapture : IDisposable
     /// <summary>
     /// Swap to a different device WITHOUT ending the file: the writer, pull buffer and sample
     /// counter keep running, so resume-by-offset math is undisturbed — no new session on a mic
-    /// reset (task 416). A change costs only a format rebuild (a 44.1k laptop mic and a 48k USB
+    /// reset. A change costs only a format rebuild (a 44.1k laptop mic and a 48k USB
     /// headset are treated identically here).
     /// Runs on the caller's thread; the old capture object is torn down first so no DataAvailable
     /// can interleave with the new device's pipeline.
@@ -164,10 +164,10 @@ public sealed class MicCapture : IDisposable
     }
 
     /// <summary>All active capture endpoints, busiest first (most audio sessions), the system
-    /// default ALWAYS first — the fallback list when a device refuses shared activation
-    /// (task 380): a microphone taken EXCLUSIVE by some other app can't be used, so the next one
-    /// is tried. <paramref name="excludeDeviceId"/> drops the known-dead device entirely (task
-    /// 452), so a failed candidate is never re-probed within the same recovery round.</summary>
+    /// default ALWAYS first — the fallback list when a device refuses shared activation:
+    /// a microphone taken EXCLUSIVE by some other app can't be used, so the next one
+    /// is tried. <paramref name="excludeDeviceId"/> drops the known-dead device entirely,
+    /// so a failed candidate is never re-probed within the same recovery round.</summary>
     public static System.Collections.Generic.List<MMDevice> FallbackDevices(string excludeDeviceId = null)
     {
         var enumerator = new MMDeviceEnumerator();
@@ -207,7 +207,7 @@ public sealed class MicCapture : IDisposable
         _buffered = new BufferedWaveProvider(sourceFormat)
         {
             DiscardOnBufferOverflow = true,
-            // ReadFully=false pulls never leave audio stranded in the buffer (task 380);
+            // ReadFully=false pulls never leave audio stranded in the buffer;
             // 5s dwarfs any processing delay so nothing is cut off.
             BufferDuration = TimeSpan.FromSeconds(5),
             ReadFully = false,
@@ -238,13 +238,13 @@ public sealed class MicCapture : IDisposable
         // capture's start (not recording start).
         Interlocked.CompareExchange(ref _firstBufferTicks, System.Diagnostics.Stopwatch.GetTimestamp(), 0);
 
-        DataWatchdog.NoteData(); // task 469: ANY buffer counts.
+        DataWatchdog.NoteData(); // ANY buffer counts.
 
         // Levels are measured on the raw device buffer in its own format, read from the capture
         // that raised the event.
         WaveFormat srcFormat = ((WasapiCapture)sender).WaveFormat;
         (float rms, float max) = AudioLevels.Measure(e.Buffer, e.BytesRecorded, srcFormat);
-        SilenceWatchdog.Check(max); // task 469: peak-based.
+        SilenceWatchdog.Check(max); // peak-based.
 
         LevelUpdated?.Invoke(AudioLevels.MeterLevel(rms));
 

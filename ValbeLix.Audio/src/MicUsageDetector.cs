@@ -12,7 +12,7 @@ namespace ValbeLix.Audio;
 public sealed record CaptureSessionInfo(uint ProcessId, string ProcessName, string DeviceName);
 
 /// <summary>One completed recording, all file paths the mix/patch/transcribe stages need.</summary>
-/// <param name="Source">Why this recording needs a per-speaker attribution default (task 440);
+/// <param name="Source">Why this recording needs a per-speaker attribution default;
 /// see <see cref="RecordingSource"/>.</param>
 /// <param name="MicBleedGated">True when a meeting-app call was active anywhere during this
 /// recording, so an extra bleed-gated transcription pass is run. Distinct from Source: Source
@@ -29,7 +29,7 @@ public sealed record FinishedRecording(
 
 /// <summary>
 /// Detects the moment another app's session gains or loses the microphone endpoint — the
-/// "call just started/ended" signal (task 380).
+/// "call just started/ended" signal.
 ///
 /// Polls the active capture sessions and treats each idle→active / active→idle transition as a
 /// discrete event, never as session-resume logic.
@@ -56,7 +56,7 @@ public sealed class MicUsageDetector : IDisposable
     public event Action<bool> ActiveChanged;
 
     /// <summary>Every poll tick's full session snapshot, BEFORE the active→active dedupe that
-    /// gates <see cref="ActiveChanged"/> — same data, different job: task 417 needs to see a
+    /// gates <see cref="ActiveChanged"/> — same data, different job: a subscriber may need to see a
     /// meeting app's process handing a capture session off to another process WITHIN one
     /// continuous call, where the global "anyone active?" answer stays "yes" the whole time and
     /// no transition event fires. Passes the same list to every subscriber; raised on the poll
