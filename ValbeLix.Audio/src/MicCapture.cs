@@ -30,7 +30,7 @@ public sealed class MicCapture : IDisposable
     /// One second of target-format samples per pull. A 10 ms device buffer converts to about 480
     /// samples, far below this.
     /// </summary>
-    private readonly float[] _pullBuffer = new float[48000];
+    private readonly float[] _pullBuffer = new float[TargetSampleRate];
     private readonly object _lifecycleLock = new();
 
     /// <summary>Fired on the audio thread with each chunk of finished 48kHz mono float32 samples

@@ -61,10 +61,10 @@ public sealed class RecordingManager : IDisposable
         bool chunking = UseUtteranceChunking;
         // The mic is buffered as mono and system audio as stereo, both at 48000 Hz; these values
         // are reported with every chunk.
-        _micChunks = chunking ? null : new WavChunkBuffer(48000, 1);
-        _systemChunks = chunking ? null : new WavChunkBuffer(48000, 2);
-        _micUtterances = chunking ? new UtteranceSegmenter(48000, 1) : null;
-        _systemUtterances = chunking ? new UtteranceSegmenter(48000, 2) : null;
+        _micChunks = chunking ? null : new WavChunkBuffer(MicCapture.TargetSampleRate, 1);
+        _systemChunks = chunking ? null : new WavChunkBuffer(SystemAudioCapture.TargetSampleRate, 2);
+        _micUtterances = chunking ? new UtteranceSegmenter(MicCapture.TargetSampleRate, 1) : null;
+        _systemUtterances = chunking ? new UtteranceSegmenter(SystemAudioCapture.TargetSampleRate, 2) : null;
 
         _system = new SystemAudioCapture(RecordingPaths.SystemWavPath(_timestamp));
         _system.RmsUpdated += _gate.Update;

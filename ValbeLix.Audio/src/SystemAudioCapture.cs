@@ -41,7 +41,7 @@ public sealed class SystemAudioCapture : IDisposable
     /// <summary>
     /// 96,000 floats are 48,000 stereo frames, one second per pull.
     /// </summary>
-    private readonly float[] _pullBuffer = new float[16000 * 2 * 3]; // 1 second at 48kHz stereo
+    private readonly float[] _pullBuffer = new float[TargetSampleRate * 2]; // 1 second at 48kHz stereo
     private readonly object _lifecycleLock = new();
 
     /// <summary>Hard backstop for a loopback session that stops producing bytes.</summary>

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO;
 using System.Text.RegularExpressions;
 using NAudio.MediaFoundation;
@@ -59,7 +58,6 @@ public static class VoiceMomentsAudio
             return null;
         }
 
-        Stopwatch.StartNew();
         var mic = DecodeMono16k(micPath);
 
         float[]? system = null;
@@ -106,7 +104,7 @@ public static class VoiceMomentsAudio
             clips = EncodeClips(mic, ranges, wav: true);
         }
 
-        _ = VoiceFeatureExtractor.DropToFit(clips, 18 * 1024 * 1024).Count;
+        VoiceFeatureExtractor.DropToFit(clips, VoiceFeatureExtractor.MaxBase64Bytes);
         return new VoicePayload(measurements, clips);
     }
 
@@ -116,7 +114,7 @@ public static class VoiceMomentsAudio
         List<(int Chapter, double Start, double End)> allRanges,
         bool wav)
     {
-        const long budget = 18L * 1024 * 1024;
+        const long budget = VoiceFeatureExtractor.MaxBase64Bytes;
         // Estimated upload bytes per second: 16 kHz 16-bit PCM is 32,000 B/s and 96 kbit/s AAC is
         // 12,000 B/s, times 4/3 for base64, plus 3% for headers. WAV comes to about 43,947 B/s, so
         // 18 MiB holds roughly 429 s of clips.
@@ -282,16 +280,16 @@ public static class VoiceMomentsAudio
         // The encoder writes only to a file, so it writes a uniquely named temp file that is
         // always deleted afterwards. A failed delete is ignored so that it cannot hide the result
         // or the original error.
-        var wav = Path.Combine(Path.GetTempPath(), $"voice-chapter-{Guid.NewGuid():N}.m4a");
+        var m4aPath = Path.Combine(Path.GetTempPath(), $"voice-chapter-{Guid.NewGuid():N}.m4a");
         try
         {
             MediaFoundationEncoder.EncodeToAac(
                 new WdlResamplingSampleProvider(
                     new ArraySampleProvider(samples, offset, count, 16_000),
                     ClipSampleRate).ToWaveProvider16(),
-                wav,
+                m4aPath,
                 ClipBitRate);
-            var data = File.ReadAllBytes(wav);
+            var data = File.ReadAllBytes(m4aPath);
             // An empty output file is treated as a failure so the caller falls back to WAV.
             if (data.Length == 0)
             {
@@ -303,7 +301,7 @@ public static class VoiceMomentsAudio
         {
             try
             {
-                File.Delete(wav);
+                File.Delete(m4aPath);
             }
             catch
             {

@@ -24,7 +24,7 @@ public class MeetingStoreTests
         title: title, transcript: "Me: Shall we ship on Friday?\nThem: Yes, Friday.", transcriptSegments: null,
         scheduledDurationSeconds: 60, provider: null, model: null, summary: "## Decisions\n- Ship Friday", notes: "",
         attendees: ["Ana"], finishedAt: null, scheduledStartedAt: null, googleEventId: null,
-        source: LocalAISettings.IsOfflineMode ? "windows-local" : "manual", isArchived: null, transcriptionEngine: null,
+        source: LocalAISettings.IsOfflineMode ? LocalMeetingRepository.LocalSource : "manual", isArchived: null, transcriptionEngine: null,
         speakerLabels: null, audioDurationSeconds: null, audioUploadPending: null, audioUploadLastError: null,
         localAnalysisPendingAt: null);
 

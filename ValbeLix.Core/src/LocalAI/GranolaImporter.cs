@@ -53,7 +53,7 @@ public sealed class GranolaImporter
         // Only meetings already sourced from granola are indexed. TryAdd keeps the first meeting
         // when ids repeat instead of throwing.
         var byId = new Dictionary<Guid, Meeting>();
-        foreach (var meeting in existing.Where(m => m.Source == "granola")) byId.TryAdd(meeting.Id, meeting);
+        foreach (var meeting in existing.Where(m => m.Source == LocalMeetingRepository.GranolaSource)) byId.TryAdd(meeting.Id, meeting);
         var result = new ImportResult();
 
         // A null cursor requests the first page. Paging stops once hasMore is not true or the
@@ -216,7 +216,7 @@ public sealed class GranolaImporter
                 ? JsonSerializer.SerializeToElement(segments, SupabaseClient.JsonOptions) : null,
             Duration = duration,
             Notes = "",
-            Source = "granola",
+            Source = LocalMeetingRepository.GranolaSource,
             Attendees = attendees.Count > 0
                 ? JsonSerializer.SerializeToElement(attendees, SupabaseClient.JsonOptions) : null,
             InsightsStatus = "none",
