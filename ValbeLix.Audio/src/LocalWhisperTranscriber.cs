@@ -64,10 +64,9 @@ public sealed class LocalWhisperTranscriber : IDisposable
                 .WithLanguage("auto")
                 .Build();
             var segments = new List<TranscriptSegment>();
-            var ownedPcm = pcm;
             try
             {
-                await foreach (var segment in processor.ProcessAsync(ownedPcm, ct).WithCancellation(ct).ConfigureAwait(false))
+                await foreach (var segment in processor.ProcessAsync(pcm, ct).WithCancellation(ct).ConfigureAwait(false))
                 {
                     var text = segment.Text?.Trim();
                     if (string.IsNullOrWhiteSpace(text)) continue;
@@ -85,7 +84,7 @@ public sealed class LocalWhisperTranscriber : IDisposable
             {
                 // The PCM stream is owned here and disposed after processing, including on
                 // cancellation or failure.
-                if (ownedPcm != null) await ownedPcm.DisposeAsync().ConfigureAwait(false);
+                if (pcm != null) await pcm.DisposeAsync().ConfigureAwait(false);
             }
         }
         finally { _gate.Release(); }

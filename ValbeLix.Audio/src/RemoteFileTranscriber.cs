@@ -90,7 +90,7 @@ public sealed class RemoteFileTranscriber
                 catch { gate.Release(); throw; }
                 // Frame positions become seconds here: a piece starting at frame 960,000 at 48 kHz
                 // gets an offset of 20 s.
-                tasks.Add(run(wav, piece.Start / (double)sampleRate, piece.OwnedFrom / (double)sampleRate));
+                tasks.Add(TranscribePieceAsync(wav, piece.Start / (double)sampleRate, piece.OwnedFrom / (double)sampleRate));
             }
         }
         catch (Exception exception) when (exception is not OperationCanceledException || Volatile.Read(ref failure) is null)
@@ -103,7 +103,7 @@ public sealed class RemoteFileTranscriber
         }
         catch (OperationCanceledException) { }
 
-        async Task<List<WordSegment>> run(byte[] wav, double offsetSeconds, double ownedFromSeconds)
+        async Task<List<WordSegment>> TranscribePieceAsync(byte[] wav, double offsetSeconds, double ownedFromSeconds)
         {
             try
             {

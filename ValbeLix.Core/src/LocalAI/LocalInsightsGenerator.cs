@@ -367,7 +367,7 @@ internal static class LocalInsightsGenerator
                 }
             }
             if (filler is null) continue;
-            var ctx = Context(tokens, i, consumed); found.Add((filler, timestamp, ctx));
+            found.Add((filler, timestamp, Context(tokens, i, consumed)));
             // order keeps first-seen order, so the OrderByDescending in the caller breaks ties in
             // favour of the filler heard first.
             if (!counts.ContainsKey(filler)) order.Add(filler); counts[filler] = counts.GetValueOrDefault(filler) + 1;

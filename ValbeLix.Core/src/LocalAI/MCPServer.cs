@@ -102,8 +102,7 @@ namespace ValbeLix.Core.LocalAI
                     case "tools/list":
                         return RpcResult(id, new JsonObject { ["tools"] = ToolDefinitions() });
                     case "tools/call":
-                        var parameters = message["params"] as JsonObject;
-                        return CallTool(id, parameters);
+                        return CallTool(id, message["params"] as JsonObject);
                     default:
                         return RpcError(id, -32601, "unknown method " + method);
                 }
@@ -453,8 +452,7 @@ namespace ValbeLix.Core.LocalAI
                 }
                 // Speaker names are keyed by the bare name. A speaker matches an attendee entry
                 // only when that attendee had no email and the same name.
-                foreach (var speakerName in meeting.SpeakerNames?.Values ?? Enumerable.Empty<string>()
-                             .AsEnumerable())
+                foreach (var speakerName in meeting.SpeakerNames?.Values ?? Enumerable.Empty<string>())
                 {
                     if (string.IsNullOrWhiteSpace(speakerName)) continue;
                     var person = Get(speakerName,
@@ -713,7 +711,7 @@ namespace ValbeLix.Core.LocalAI
         private static List<string> Participants(Models.Meeting meeting)
             => Attendees(meeting)
                 .Concat(meeting.ManualPersonEmails ?? new())
-                .Concat(meeting.SpeakerNames?.Values.AsEnumerable() ?? Enumerable.Empty<string>())
+                .Concat(meeting.SpeakerNames?.Values ?? Enumerable.Empty<string>())
                 .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
 
         private static List<string> Attendees(Models.Meeting meeting)

@@ -501,7 +501,7 @@ public static class InterruptedRecordings
         }
 
         var chunkOffset = 12L;
-        var bytesPerSample = 1;
+        var blockAlign = 1;
         var chunkHeader = new byte[8];
         while (chunkOffset + 8 <= length)
         {
@@ -523,13 +523,13 @@ public static class InterruptedRecordings
                     return false;
                 }
                 // Bytes 12 and 13 of the fmt body hold the little-endian block alignment.
-                bytesPerSample = Math.Max(fmt[12] | (fmt[13] << 8), 1);
+                blockAlign = Math.Max(fmt[12] | (fmt[13] << 8), 1);
             }
             else if (id == "data")
             {
                 // Rounded down to whole blocks. For example, 1003 trailing bytes with a 4-byte
                 // alignment give 1000.
-                var expected = (length - bodyOffset) / bytesPerSample * bytesPerSample;
+                var expected = (length - bodyOffset) / blockAlign * blockAlign;
                 if (declaredSize == expected)
                 {
                     return false;

@@ -171,13 +171,13 @@ public static class YinPitchTracker
     }
     double[] raw = [.. db.Take(frames)];
     // With no level readings at all, the threshold becomes +infinity and every point stays NaN.
-    double inside = VoiceStats.Percentile(raw, 35) ?? double.PositiveInfinity;
+    double levelFloor = VoiceStats.Percentile(raw, 35) ?? double.PositiveInfinity;
     var result = new double[frames];
     Array.Fill(result, double.NaN);
     for (int index = 0; index < frames && index < raw.Length; index++)
     {
       float pitch = f0[index];
-      if (!(raw[index] > inside && pitch > Fmin && pitch < Fmax)) continue;
+      if (!(raw[index] > levelFloor && pitch > Fmin && pitch < Fmax)) continue;
       // Example: 110 Hz gives 12 * log2(2) = 12 semitones, and 220 Hz gives 24.
       result[index] = 12.0 * Math.Log2(Math.Max(pitch, 1.0) / 55.0);
     }
