@@ -684,7 +684,7 @@ public partial class AboutMeView : UserControl
 
         // Active cards use the translucent accent tint and border. Inactive cards use the
         // translucent beige with no border.
-        Border outer = new()
+        return new Border
         {
             Child = card,
             Background = active ? AccentBgTint() : Frozen(140, 235, 229, 218),
@@ -694,7 +694,6 @@ public partial class AboutMeView : UserControl
             Padding = new Thickness(14),
             Margin = new Thickness(0, 0, 0, 8)
         };
-        return outer;
     }
 
     /// <summary>

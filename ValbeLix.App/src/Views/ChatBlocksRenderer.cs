@@ -45,7 +45,7 @@ public static class ChatBlocksRenderer
             if (block.ValueKind != JsonValueKind.Object)
                 continue;
 
-            var node2 = Str(block, "type") switch
+            var element = Str(block, "type") switch
             {
                 "text" => TextBubble(Str(block, "text"), navigate),
 
@@ -66,8 +66,8 @@ public static class ChatBlocksRenderer
                 _ => null
             };
 
-            if (node2 is not null)
-                yield return node2;
+            if (element is not null)
+                yield return element;
         }
     }
 

@@ -91,14 +91,13 @@ public partial class DemoVideoWindow : Window
             double half = Math.Floor((areaWidth - 8) / 2);
 
             // 16:9 from that width plus 100 px for the window chrome, capped to fit vertically.
-            double w = half;
             // Example: a 1280-wide area gives half = 636, so h = floor(636 * 9 / 16) + 100 = 457,
             // unless the area is shorter than that.
-            double h = Math.Min(Math.Floor(w * 9 / 16) + 100, areaHeight);
+            double h = Math.Min(Math.Floor(half * 9 / 16) + 100, areaHeight);
 
             Left = areaLeft;
             Top = areaTop + (areaHeight - h) / 2;
-            Width = w;
+            Width = half;
             Height = h;
 
             // The main window takes the right half.

@@ -442,7 +442,7 @@ public partial class FeedbackView : UserControl
         rate = Math.Clamp(rate, 0, 1);
         // The fill is grey when there is no one or no progress, accent while partial, and success
         // at 100%.
-        var fill = total == 0 ? (System.Windows.Media.Brush)Fg4 : rate >= 1 ? Success : rate > 0 ? Accent : Fg4;
+        var fill = total == 0 ? Fg4 : rate >= 1 ? Success : rate > 0 ? Accent : Fg4;
         var grid = new Grid();
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(rate, GridUnitType.Star) });
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1 - rate, GridUnitType.Star) });
@@ -600,10 +600,10 @@ public partial class FeedbackView : UserControl
         {
             // The due moment is the last minute of the picked day, 23:59 local, so the cycle stays
             // "Due today" for that whole day. It only counts as overdue after midnight.
-            var ld = d.Date.AddHours(23).AddMinutes(59);
+            var endOfDay = d.Date.AddHours(23).AddMinutes(59);
             // The offset is taken for the picked date itself, not for today, so a date on the
             // other side of a daylight-saving change still gets its own local offset.
-            due = new DateTimeOffset(ld, TimeZoneInfo.Local.GetUtcOffset(d.Date));
+            due = new DateTimeOffset(endOfDay, TimeZoneInfo.Local.GetUtcOffset(d.Date));
         }
         try
         {

@@ -123,7 +123,7 @@ public partial class ImportTranscriptWindow : Window
                 finishedAt: null,
                 scheduledStartedAt: null,
                 googleEventId: null,
-                source: LocalAISettings.IsOfflineMode ? "windows-local" : "manual",
+                source: LocalAISettings.IsOfflineMode ? LocalMeetingRepository.LocalSource : "manual",
                 isArchived: null,
                 transcriptionEngine: null,
                 speakerLabels: null,
@@ -141,11 +141,11 @@ public partial class ImportTranscriptWindow : Window
             var locale = CultureInfo.CurrentCulture.Name;
             if (string.IsNullOrEmpty(locale)) locale = "en-US";
             var hasSummary = !string.IsNullOrWhiteSpace(summary);
-            var stores = _services.Meetings;
+            var meetingStore = _services.Meetings;
             // The preparing stage is shown only when analysis will actually run, so it is never
             // set for a meeting that will not clear it.
             var prepares = hasSummary && MeetingStore.CanRunChapterAnalysis(meeting);
-            if (prepares) stores.SetPreparingStage(meeting.Id, "Building your coaching");
+            if (prepares) meetingStore.SetPreparingStage(meeting.Id, "Building your coaching");
             // Analysis runs detached so the window can close and navigate at once; its failures go
             // to the error reporter and never reach the UI.
             _ = Task.Run(async () =>
@@ -153,7 +153,7 @@ public partial class ImportTranscriptWindow : Window
                 try
                 {
                     if (hasSummary)
-                        await stores.RunMeetingAnalysisAsync(meeting.Id, locale);
+                        await meetingStore.RunMeetingAnalysisAsync(meeting.Id, locale);
                 }
                 catch (Exception ex)
                 {
@@ -163,7 +163,7 @@ public partial class ImportTranscriptWindow : Window
                 {
                     // Clearing in finally ensures the stage label is removed even when analysis
                     // throws.
-                    if (prepares) stores.SetPreparingStage(meeting.Id, null);
+                    if (prepares) meetingStore.SetPreparingStage(meeting.Id, null);
                 }
             });
             _services.Navigate?.Invoke($"meeting/{meeting.Id}");

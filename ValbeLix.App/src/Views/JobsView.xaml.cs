@@ -70,7 +70,7 @@ public partial class JobsView : UserControl
     private UIElement JobRow(Job job)
     {
         var content = new DockPanel();
-        var chev = PageStyle.Icon("\uE76C"/*ChevronRight*/, 10, PageStyle.Fg4);
+        var chev = PageStyle.Icon(PageStyle.IconChevronRight, 10, PageStyle.Fg4);
         chev.Margin = new Thickness(14, 0, 0, 0);
         DockPanel.SetDock(chev, Dock.Right);
         content.Children.Add(chev);

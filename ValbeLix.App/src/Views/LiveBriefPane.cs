@@ -41,7 +41,7 @@ public sealed class LiveBriefPane : UserControl
             Background = Brushes.Transparent,
             Child = new TextBlock
             {
-                Text = "\uE711",
+                Text = PageStyle.IconCancel,
                 FontFamily = IconFont,
                 FontSize = 10,
                 FontWeight = FontWeights.Bold,
@@ -286,10 +286,7 @@ public sealed class LiveBriefPane : UserControl
         var summary = brief.Summary ?? [];
         if (summary.Count > 0)
         {
-            blocks.Add(PageStyle.Stack(6, [SectionLabel("So far"), .. summary.Select(line =>
-            {
-                return Bullet(line);
-            })]));
+            blocks.Add(PageStyle.Stack(6, [SectionLabel("So far"), .. summary.Select(Bullet)]));
         }
 
         // A null tracked set counts as empty, and the whole Tracked section, toggle included, is
@@ -301,7 +298,7 @@ public sealed class LiveBriefPane : UserControl
                 SectionLabel("Tracked"),
                 new TextBlock
                 {
-                    Text = _showTracked ? "\uE70D" : "\uE76C",
+                    Text = _showTracked ? "\uE70D" : PageStyle.IconChevronRight,
                     FontFamily = IconFont,
                     FontSize = 8,
                     FontWeight = FontWeights.Bold,
@@ -328,8 +325,7 @@ public sealed class LiveBriefPane : UserControl
             blocks.Add(PageStyle.Stack(8, trackedBlocks.ToArray()));
         }
 
-        var content = PageStyle.Stack(18, blocks.ToArray());
-        _body.Children.Add(content);
+        _body.Children.Add(PageStyle.Stack(18, blocks.ToArray()));
     }
 
     private UIElement NowRow(LiveBriefNowItem item)
@@ -362,7 +358,7 @@ public sealed class LiveBriefPane : UserControl
         wrap.Children.Add(icon);
         wrap.Children.Add(body);
 
-        var panel = new Border
+        return new Border
         {
             Child = wrap,
             Padding = new Thickness(10, 8, 10, 8),
@@ -370,7 +366,6 @@ public sealed class LiveBriefPane : UserControl
             // The reading stream gets a whisper of accent.
             Background = PageStyle.WithOpacity(PageStyle.BgAccent, 0.55),
         };
-        return panel;
     }
 
     private UIElement? TrackedGroup(string title, List<string> items)
@@ -382,10 +377,7 @@ public sealed class LiveBriefPane : UserControl
         }
         var stack = PageStyle.Stack(4, [
             PageStyle.Text(title, 12, PageStyle.Fg3, FontWeights.SemiBold, wrap: true),
-            ..items.Select(line =>
-            {
-                return Bullet(line);
-            })
+            ..items.Select(Bullet)
         ]);
         stack.Margin = new Thickness(0, 2, 0, 0);
         return stack;

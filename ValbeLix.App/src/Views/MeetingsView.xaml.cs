@@ -220,7 +220,7 @@ public partial class MeetingsView : UserControl
         var content = new DockPanel();
 
         // Right side: chevron, then the meeting type as a green rounded pill — e.g. "Team Meeting".
-        var chev = PageStyle.Icon("\uE76C"/*ChevronRight*/, 10, Fg4);
+        var chev = PageStyle.Icon(PageStyle.IconChevronRight, 10, Fg4);
         chev.Margin = new Thickness(14, 0, 0, 0);
         // Docked children take the right edge in the order they are added. So the chevron sits
         // outermost, then the type pill, then the counts, and the middle fills what is left.

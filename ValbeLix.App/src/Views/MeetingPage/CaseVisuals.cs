@@ -146,15 +146,15 @@ namespace ValbeLix.App.Views.MeetingPage
             bool IsFixed(FrameworkPart p) => p.Status is "missing" or "not_asked" || (p.Elapsed ?? p.Seconds ?? 0) <= 0;
 
             var sortKey = new Dictionary<string, double>();
-            double unordered = 0;
+            double runningKey = 0;
             foreach (var part in parts)
             {
                 // Parts with an Order use it as their key. Parts without one get the previous key
                 // plus 0.01, so they stay just after the part before them in stage order. For
                 // example, Clarify with no order gets 0.01, Structure with order 3 gets 3, and
                 // Analyze with no order gets 3.01.
-                if (part.Order is { } n) unordered = n; else unordered += 0.01;
-                sortKey[part.Key] = unordered;
+                if (part.Order is { } n) runningKey = n; else runningKey += 0.01;
+                sortKey[part.Key] = runningKey;
             }
             var ordered = parts.OrderBy(p => sortKey[p.Key]).ToList();
 
@@ -263,7 +263,7 @@ namespace ValbeLix.App.Views.MeetingPage
         public static UIElement IssueTree(IssueTree tree, Action<double> onSeek, bool compact)
         {
             // Root at the left, branches to its right, the answer below the diagram.
-            const double indent = 12, join = 20, top = 14;
+            const double indent = 12, spineInset = 20, stubWidth = 14;
             var root = new Border
             {
                 Width = compact ? 110 : 150, Padding = new Thickness(10), CornerRadius = new CornerRadius(8),
@@ -282,13 +282,13 @@ namespace ValbeLix.App.Views.MeetingPage
             var column = new Grid { VerticalAlignment = VerticalAlignment.Center };
             // The spine is inset 20px at the top and bottom so it stops short of the outer edges
             // of the first and last branch boxes.
-            column.Children.Add(VerticalLine(join));
+            column.Children.Add(VerticalLine(spineInset));
             column.Children.Add(branches);
 
             var diagram = new DockPanel();
             DockPanel.SetDock(root, Dock.Left);
             diagram.Children.Add(root);
-            var stub = HorizontalLine(top);
+            var stub = HorizontalLine(stubWidth);
             DockPanel.SetDock(stub, Dock.Left);
             diagram.Children.Add(stub);
             diagram.Children.Add(column);
@@ -474,10 +474,10 @@ namespace ValbeLix.App.Views.MeetingPage
                     color = PageStyle.FgSerious; glyph = "×";
                     break;
             }
-            var outer = PageStyle.Text(glyph, 12, color, FontWeights.Bold);
-            outer.HorizontalAlignment = HorizontalAlignment.Center;
-            outer.VerticalAlignment = VerticalAlignment.Center;
-            grid.Children.Add(outer);
+            var glyphText = PageStyle.Text(glyph, 12, color, FontWeights.Bold);
+            glyphText.HorizontalAlignment = HorizontalAlignment.Center;
+            glyphText.VerticalAlignment = VerticalAlignment.Center;
+            grid.Children.Add(glyphText);
             return grid;
         }
 

@@ -5,7 +5,7 @@ using ValbeLix.Core.Models;
 
 namespace ValbeLix.App.Views.MeetingPage;
 
-// The ordered sections of one chapter's data card (the original's build_chapter_card): header,
+// The ordered sections of one chapter's data card: header,
 // then either its coaching points (went-well / could-improve) or, for a quiet text-only chapter,
 // one context entry plus anything its notes say. Sections are separated by hairline rules.
 internal static class ChapterCard
@@ -20,11 +20,11 @@ internal static class ChapterCard
 
         // Sections in order (point or reflect), then the voice line as the final section.
         // A quiet chapter without coaching points shows just its reflect points.
-        bool clipTeaser = chapter.IsQuiet && !chapter.HasCoachingPoints;
+        bool reflectOnly = chapter.IsQuiet && !chapter.HasCoachingPoints;
         // A quiet chapter with no coaching points keeps only its reflect points. Every other
         // chapter keeps all ordered points, point and reflect alike. For a quiet chapter with no
         // reflect points this list is empty, and only the QuietPoint appears.
-        var sections = clipTeaser
+        var sections = reflectOnly
             ? chapter.OrderedPoints().Where(p => p.IsReflect).ToList()
             : chapter.OrderedPoints();
         var sectionElements = new List<UIElement>();
@@ -85,7 +85,7 @@ internal static class ChapterCard
             Padding = new Thickness(26, 19, 26, 24),
         };
         // Only the composed element from ShadowBehind's pair is used as the card.
-        return PageStyle.ShadowBehind(card, PageStyle.Shadow(0.07, 30, 10)).Item1;
+        return PageStyle.ShadowBehind(card, PageStyle.Shadow(0.07, 30, 10)).Wrapper;
     }
 
     private static Border Wrap(UIElement child, Thickness margin) => new Border { Child = child, Margin = margin };
@@ -188,7 +188,7 @@ internal static class ChapterCard
         return PageStyle.WithSpine(heading, verdict, num, 0.35);
     }
 
-    // The point's matching visual (the original's build_kind_visual): a mini framework (PPF / STAR / case method),
+    // The point's matching visual: a mini framework (PPF / STAR / case method),
     // the ledger view, the issue tree or the hypothesis track — or null for plain words.
     private static UIElement? Visual(AnalysisChapter chapter, CoachingPoint point, MeetingPagePlayback playback, bool compact)
     {
@@ -230,8 +230,8 @@ internal static class ChapterCard
         return sep >= 0 ? (label[..sep], label[(sep + 3)..]) : null;
     }
 
-    // "What happened" flow paragraph, then the tinted keep/next-time box — side by side on a wide panel, stacked on a narrow one
-    // (the original's coach_grid). Returns null when there's nothing to show.
+    // "What happened" flow paragraph, then the tinted keep/next-time box — side by side on a wide panel, stacked on a narrow one.
+    // Returns null when there's nothing to show.
     private static UIElement? CoachGrid(AnalysisChapter chapter, CoachingPoint point, string tryText,
         bool isLast, bool compact, ChapterCardState state, Action rebuild)
     {
@@ -293,8 +293,8 @@ internal static class ChapterCard
         UIElement? extras = null;
         if (hasWhy || note.Length > 0)
         {
-            var grid = new List<UIElement>();
-            if (hasWhy) grid.Add(PageStyle.Stack(10,
+            var columns = new List<UIElement>();
+            if (hasWhy) columns.Add(PageStyle.Stack(10,
                 body.Length > 0 ? PageStyle.Eyebrow("Why it's worth thinking about", PageStyle.Fg3, 11) : null,
                 body.Length > 0 ? PageStyle.Text(body, 17, PageStyle.Fg1, lineHeight: 1.6, wrap: true) : null,
                 showsDisclosures ? NotesDisclosure(chapter, state, rebuild) : null));
@@ -309,9 +309,9 @@ internal static class ChapterCard
                 // cool the label off to Fg3 so the box reads as neutral
                 if (noteBox.Child is StackPanel inner && inner.Children is { Count: > 0 } && inner.Children[0] is TextBlock lbl)
                     lbl.Foreground = PageStyle.Fg3;
-                grid.Add(noteBox);
+                columns.Add(noteBox);
             }
-            extras = PageStyle.TopRule(PageStyle.Columns(grid.Count == 2 ? new[] { 1.5, 1.0 } : new[] { 1.0 }, 32, compact, 20, grid.ToArray()), 24);
+            extras = PageStyle.TopRule(PageStyle.Columns(columns.Count == 2 ? new[] { 1.5, 1.0 } : new[] { 1.0 }, 32, compact, 20, columns.ToArray()), 24);
         }
 
         var heading = PageStyle.Stack(22,
@@ -345,7 +345,7 @@ internal static class ChapterCard
         _ => "\uE9CE",
     };
 
-    // A quiet text-only chapter (the original's format_text_card): one context entry instead of a verdict, the chapter gist as a lead-in,
+    // A quiet text-only chapter: one context entry instead of a verdict, the chapter gist as a lead-in,
     // and the matching notes as an accent list.
     private static FrameworkElement QuietPoint(AnalysisChapter chapter, MeetingPagePlayback playback, ChapterCardState state, Action rebuild)
     {

@@ -12,7 +12,7 @@ using ValbeLix.Core.Models;
 
 namespace ValbeLix.App.Views.MeetingPage;
 
-/// <summary>Figma 02 iteration 4: strip and ruler share ONE coordinate system, scaled by the
+/// <summary>Strip and ruler share one coordinate system, scaled by the
 /// audio — block left/width are FRACTIONS of the timeline scaled to the track width. Coached
 /// blocks are widened to a readable minimum by taking room from quiet neighbours, which keep a
 /// 28 px sliver. The play chip lives next to the time label at the start, as the reference
@@ -87,7 +87,7 @@ internal sealed class ChapterTimeline : Grid
     public void Tick()
     {
         // The glyph swaps with the playing state. Playing and paused use the two icon codes here.
-        _playGlyph.Text = _playback.IsPlaying ? "\uE769" : "\uE768";
+        _playGlyph.Text = _playback.IsPlaying ? PageStyle.IconPause : PageStyle.IconPlay;
         // The clock stays number-bold with the total quieter — a persistent wayfinding anchor
         // next to the button (the reference proposes both as provisional).
         _timeLabel.Inlines.Clear();
@@ -128,14 +128,14 @@ internal sealed class ChapterTimeline : Grid
         }
         foreach (Block block in _blocks)
         {
-            // The caption above follows the cursor (Final II, iteration C) — the block stays put.
+            // The caption above follows the cursor — the block stays put.
             BlockView view = ChapterBlock(block);
             _views.Add(view);
             // Every block shares the caption lane as its top, so strips line up with the top of
             // the play button.
             Place(view.Button, block.Left, CaptionLane);
         }
-        // A chapter segment only becomes a chapter when clicked (reference 3B) — no eager
+        // A chapter segment only becomes a chapter when clicked — no eager
         // per-chapter seek pins beside the playhead; the playhead is the whole position story.
         DrawRuler(width, open);
         // Re-applied after the rebuild so a chapter still under the cursor keeps its lift and
@@ -201,15 +201,15 @@ internal sealed class ChapterTimeline : Grid
         }
         if (block.Label.Length > 0)
         {
-            // 13px+ supporting UI, ellipsis-clipped (Final iteration F keeps 13px as a floor).
+            // 13px+ supporting UI, ellipsis-clipped (13px is the floor).
             TextBlock label = PageStyle.Text(block.Label, 13, PageStyle.Fg0, LabelWeight(c), false, false, null, true);
             // Example: a prominent 120 px block with a chevron gives 120 − 5 − 54 = 61 px. Without
             // the chevron it gives 78 px. The floor of 1 keeps MaxWidth positive on very narrow
             // blocks.
-            label.MaxWidth = Math.Max(1, block.Width - 5
+            label.MaxWidth = Math.Max(1, block.Width - BlockGap
                 - (block.Prominent ? 54 : 24) // chip padding + chevron, or a quiet label's padding
                 + (block.ShowsChevron ? 0 : 17)); // the room a dropped chevron frees up
-            label.MaxHeight = 36; // two lines at most — widened blocks reclaim height (Final iteration C)
+            label.MaxHeight = 36; // two lines at most — widened blocks reclaim height
             label.VerticalAlignment = VerticalAlignment.Center;
             content.Children.Add(label);
             texts.Add(label);
@@ -226,10 +226,10 @@ internal sealed class ChapterTimeline : Grid
             BorderThickness = new Thickness(1),
         };
         box.ClipToBounds = true;
-        (Grid shadow, Border shadowSlab) = PageStyle.ShadowBehind(box, PageStyle.Shadow());
+        (Grid wrapper, Border shadowSlab) = PageStyle.ShadowBehind(box, PageStyle.Shadow());
         // A click on the open chapter closes it by passing null. A click on any other chapter
         // opens that one.
-        Button button = PageStyle.Plain(shadow,
+        Button button = PageStyle.Plain(wrapper,
             () => _select(_openChapter() == c.N ? null : c.N));
         string kind = c.IsQuiet ? c.HasReflect ? "to think about" : "context"
             : c.Verdict == ChapterVerdict.WentWell ? "went well" : "could improve";
@@ -244,7 +244,7 @@ internal sealed class ChapterTimeline : Grid
             Shadow = shadowSlab, Texts = texts, Dot = dot, Ring = ring };
     }
 
-    /// <summary>Final iteration C: hovering previews your own range — a verdict segment mirrored
+    /// <summary>Hovering previews your own range — a verdict segment mirrored
     /// on the ruler plus a caption above pointing at it — and opening a chapter keeps its strip
     /// panel reading on the timeline's coordinates.</summary>
     private void ApplyHover()
@@ -265,7 +265,7 @@ internal sealed class ChapterTimeline : Grid
                 ? open ? PageStyle.BorderStrong : hover ? PageStyle.Hairline : PageStyle.Bg3
                 : open ? v : PageStyle.TintFor(c.Verdict);
             Brush foreground = c.IsQuiet ? (open ? PageStyle.Fg0 : hover ? PageStyle.Fg2 : PageStyle.Fg3)
-                : (open ? (Brush)PageStyle.White : v);
+                : (open ? PageStyle.White : v);
             foreach (TextBlock text in view.Texts) text.Foreground = foreground;
             if (view.Dot is not null) view.Dot.Fill = open ? PageStyle.White : v;
             if (view.Ring is not null) view.Ring.Stroke = open ? PageStyle.Fg0 : PageStyle.Fg3;
@@ -278,11 +278,11 @@ internal sealed class ChapterTimeline : Grid
             // caption at z 5 sits above both.
             view.Button.SetValue(Panel.ZIndexProperty, hover ? 2 : 1);
         }
-        // Hovering previews YOUR OWN range (the reference's 3A): faint caption above the strip
+        // Hovering previews YOUR OWN range: faint caption above the strip
         // and a ruler segment while the player still shows where you actually are.
         Block? block = _blocks.FirstOrDefault(b => b.Chapter.N == _hovered);
         if (block is null) return;
-        // The ruler strip mirrors the hovered range in the verdict colour (Final iteration F).
+        // The ruler strip mirrors the hovered range in the verdict colour.
         Brush tint = block.Chapter.IsQuiet
             ? PageStyle.WithOpacity(PageStyle.BorderStrong, 0.9)
             : PageStyle.WithOpacity(PageStyle.ColorFor(block.Chapter.Verdict), 0.45);
@@ -333,7 +333,7 @@ internal sealed class ChapterTimeline : Grid
             double x = width * (t / Total);
             Rectangle tick = new() { Width = 1, Height = 7, Fill = PageStyle.BorderStrong, IsHitTestVisible = false };
             Place(tick, x, RulerTop + 7);
-            // The time reads BELOW the ruler (Final iteration C).
+            // The time reads BELOW the ruler.
             TextBlock label = PageStyle.Mono(PageStyle.Text(PageStyle.Mmss(t), 11, PageStyle.Fg3));
             label.Width = RulerHeight * 2;
             label.TextAlignment = TextAlignment.Center;
@@ -348,12 +348,12 @@ internal sealed class ChapterTimeline : Grid
         Place(endTick, width - 1, RulerTop + 7);
         TextBlock end = PageStyle.Mono(PageStyle.Text(PageStyle.Mmss(Total), 11.0, PageStyle.Fg0, FontWeights.Bold));
         end.Width = 80; end.TextAlignment = TextAlignment.Right; end.IsHitTestVisible = false;
-        Place(end, width - 80 - 0, RulerTop + RulerHeight / 2);
+        Place(end, width - 80, RulerTop + RulerHeight / 2);
     }
 
-    /// <summary>The chapter-start label mirrored above a strip block (Final iteration F) — same
+    /// <summary>The chapter-start label mirrored above a strip block — same
     /// grain as the ruler's time marks, so a chapter's beginning reads in the timeline's own
-    /// language; hover additionally mirrors the title, time range and verdict (Final I). A pill
+    /// language; hover additionally mirrors the title, time range and verdict. A pill
     /// whose position is clamped to the track's own coordinates, so it can never run past a
     /// window edge.</summary>
     private UIElement DrawCaption(Block block, double stripWidth)
@@ -366,7 +366,7 @@ internal sealed class ChapterTimeline : Grid
             : chapter.Verdict == ChapterVerdict.WentWell ? PageStyle.Hex("#9FE3BD") : PageStyle.Hex("#F2CB7A");
         TextBlock timeText = PageStyle.Mono(PageStyle.Text(time, 12, PageStyle.BgCard, FontWeights.Bold));
         TextBlock titleText = PageStyle.Text(chapter.Title, 12, PageStyle.BgCard, FontWeights.Medium);
-        // Final iteration J: the kind shares the caption's own UI face (stylebook — display
+        // The kind shares the caption's own UI face (stylebook — display
         // type is body text never, eyebrows included); uppercase + tracking keeps it a
         // quiet eyebrow without the mono/sans seam type lint rejects.
         TextBlock kindText = PageStyle.Text(kind.ToUpperInvariant(), 10.5, tone,
@@ -374,7 +374,7 @@ internal sealed class ChapterTimeline : Grid
         kindText.Opacity = 0.80;
         // DockPanel takes the panel width the fixed padding/font estimate cannot: at
         // 1024 every chapter's caption overflowed its 24px-high pill onto the content
-        // column and the next block (reviewer render, 2026-05-14).
+        // column and the next block.
         double estimated = PageStyle.TextWidth(time, 12, FontWeights.Bold, this)
             + PageStyle.TextWidth(chapter.Title, 12, FontWeights.Medium, this)
             + PageStyle.TextWidth(kind.ToUpperInvariant(), 10.5, FontWeights.Bold, this) * 1.06
@@ -421,7 +421,7 @@ internal sealed class ChapterTimeline : Grid
         : c.Label).TrimEnd(',', '.', ';', ':');
 
     /// <summary>What fits the block — NEVER "COMEBACK" (or any authored word) half-drawn mid-letter
-    /// on a narrow coached block; a shortened word with an ellipsis instead (reviewer render, 2026-05-14).</summary>
+    /// on a narrow coached block; a shortened word with an ellipsis instead.</summary>
     private string? WordStart(string label, double width, FontWeight weight)
     {
         // Only the first word is tried. Labels made only of spaces give null.

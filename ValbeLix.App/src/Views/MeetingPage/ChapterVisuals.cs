@@ -3,7 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using WC = ValbeLix.Core.Models;
+using ValbeLix.Core.Models;
 
 namespace ValbeLix.App.Views.MeetingPage;
 
@@ -55,7 +55,7 @@ internal static class ChapterVisuals
         IsHitTestVisible = false,
     };
 
-    public static UIElement StarBar(WC.Framework framework, Action<double> onSeek, bool compact)
+    public static UIElement StarBar(Framework framework, Action<double> onSeek, bool compact)
     {
         var grid = new Grid { Height = 40 };
 
@@ -101,7 +101,7 @@ internal static class ChapterVisuals
         return PageStyle.Stack(14, grid, legend, Note(framework.Note));
     }
 
-    private static UIElement PartCell(WC.FrameworkPart part, Action<double> onSeek)
+    private static UIElement PartCell(FrameworkPart part, Action<double> onSeek)
     {
         var status = part.Status;
         var done = status == "clear";
@@ -141,7 +141,7 @@ internal static class ChapterVisuals
     }
 
     /// <summary>Past | Present | Future, three zones separated by hairlines.</summary>
-    public static UIElement Ppf(WC.Framework framework, Action<double> onSeek)
+    public static UIElement Ppf(Framework framework, Action<double> onSeek)
     {
         var keys = new[] { "Past", "Present", "Future" };
         var children = new UIElement[keys.Length];
@@ -163,7 +163,7 @@ internal static class ChapterVisuals
 
     // A circle per zone, its duration inside, then the label, the status and the
     // snippet underneath.
-    private static UIElement Zone(WC.Framework framework, string key, Action<double> onSeek)
+    private static UIElement Zone(Framework framework, string key, Action<double> onSeek)
     {
         // The zone is matched by key first and by name second, both ignoring case, so data keyed
         // either "past" or "Past" will land in the right zone.
@@ -185,7 +185,7 @@ internal static class ChapterVisuals
     }
 
     // Sized by the part's share.
-    private static UIElement Circle(WC.FrameworkPart part, Action<double> onSeek)
+    private static UIElement Circle(FrameworkPart part, Action<double> onSeek)
     {
         var missing = part.Status == "missing";
         // The diameter grows from 40 by 70 per unit of share and is clamped to 40..96, so a share
@@ -237,7 +237,7 @@ internal static class ChapterVisuals
 
     // ---- Two-column ledger ----
 
-    public static UIElement LedgerView(WC.Ledger ledger, Action<double> onSeek, bool compact)
+    public static UIElement LedgerView(Ledger ledger, Action<double> onSeek, bool compact)
     {
         var raised = new StackPanel();
         // The total counts raised plus missed, so "3 of 5" means two items from the list were
@@ -300,7 +300,7 @@ internal static class ChapterVisuals
         return element;
     }
 
-    private static FrameworkElement AskRow(WC.LedgerAsk ask, Action<double> onSeek)
+    private static FrameworkElement AskRow(LedgerAsk ask, Action<double> onSeek)
     {
         var status = ask.Status;
         var ink = StatusColor(status);

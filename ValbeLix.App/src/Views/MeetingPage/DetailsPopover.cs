@@ -47,12 +47,12 @@ internal static class DetailsPopover
         header.Children.Add(done);
         header.Children.Add(PageStyle.Text(when, 13, PageStyle.Fg0, FontWeights.SemiBold));
 
-        var people_ = new StackPanel();
-        foreach (var person in people) { people_.Children.Add(PersonRow(person, onRemovePerson)); }
-        foreach (var other in otherAttendees) { people_.Children.Add(AttendeeRow(other)); }
+        var peopleList = new StackPanel();
+        foreach (var person in people) { peopleList.Children.Add(PersonRow(person, onRemovePerson)); }
+        foreach (var other in otherAttendees) { peopleList.Children.Add(AttendeeRow(other)); }
         var field = AddField(people, candidates, onAddPerson);
         field.Margin = new Thickness(0, 6, 0, 0);
-        people_.Children.Add(field);
+        peopleList.Children.Add(field);
 
         // A null or unknown linked job leaves this null, and the field then reads "No job".
         var selected = jobs.FirstOrDefault(j => j.Id == linkedJob);
@@ -68,7 +68,7 @@ internal static class DetailsPopover
 
         var card = new Border
         {
-            Child = PageStyle.Stack(18, header, Section("People", people_), Section("Job", job)),
+            Child = PageStyle.Stack(18, header, Section("People", peopleList), Section("Job", job)),
             Width = 320,
             Padding = new Thickness(18),
             CornerRadius = new CornerRadius(14),
@@ -77,7 +77,7 @@ internal static class DetailsPopover
             BorderThickness = new Thickness(1),
         };
 
-        return PageStyle.ShadowBehind(card, PageStyle.Shadow(0.12, 24, 6)).Item1;
+        return PageStyle.ShadowBehind(card, PageStyle.Shadow(0.12, 24, 6)).Wrapper;
     }
 
     /// <summary>
@@ -87,7 +87,7 @@ internal static class DetailsPopover
     private static Button Select(string label, List<(string Name, Action Run)> items, bool separatorAfterFirst = false)
     {
         var content = new DockPanel();
-        var chevron = PageStyle.Icon("\uE8CB", 10, PageStyle.Fg3);
+        var chevron = PageStyle.Icon(PageStyle.IconUpDown, 10, PageStyle.Fg3);
         DockPanel.SetDock(chevron, Dock.Right);
         content.Children.Add(chevron);
         content.Children.Add(PageStyle.Text(label, 14, PageStyle.Fg0));
@@ -158,7 +158,7 @@ internal static class DetailsPopover
         if (person.Removable)
         {
             var remove = PageStyle.Plain(
-                new Border { Width = 22, Height = 22, Background = Brushes.Transparent, Child = PageStyle.Icon("\uE711", 9, PageStyle.Fg3) },
+                new Border { Width = 22, Height = 22, Background = Brushes.Transparent, Child = PageStyle.Icon(PageStyle.IconCancel, 9, PageStyle.Fg3) },
                 () => onRemove(person), "Remove from meeting");
             ((TextBlock)((Border)remove.Content).Child).HorizontalAlignment = HorizontalAlignment.Center;
             DockPanel.SetDock(remove, Dock.Right);

@@ -12,10 +12,10 @@ public interface IMeetingPagePlayer
     bool IsPlaying { get; }
     double CurrentSeconds { get; }
 
-    void Seek(double seconds);
     /// <summary>
     /// Seek sets the position in seconds, in the same units CurrentSeconds reports.
     /// </summary>
+    void Seek(double seconds);
     void TogglePlayback();
     void PlayFromCurrent();
     void PausePlayback();

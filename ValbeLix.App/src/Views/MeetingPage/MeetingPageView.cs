@@ -199,7 +199,7 @@ public sealed class MeetingPageView : UserControl
         {
             // Below 700 pixels wide the page uses its compact layout. Nothing is rebuilt unless
             // the width crosses that line.
-            var compact = e.NewSize.Width < 700;
+            var compact = e.NewSize.Width < PageStyle.CompactWidth;
             if (compact == _compact) return;
             _compact = compact;
             RebuildHeader();
@@ -358,7 +358,7 @@ public sealed class MeetingPageView : UserControl
             actions.Children.Add(PageStyle.OutlinePill("Try again", _actions.Rerun, tooltip: "Run the chaptered analysis"));
         }
         // Delete is always shown, whatever the analysis state.
-        var delete = PageStyle.Plain(PageStyle.Icon("\uE74D", 15, PageStyle.Fg3), _actions.Delete, "Delete meeting");
+        var delete = PageStyle.Plain(PageStyle.Icon(PageStyle.IconDelete, 15, PageStyle.Fg3), _actions.Delete, "Delete meeting");
         delete.Margin = new Thickness(12, 0, 0, 0);
         delete.Padding = new Thickness(6);
         actions.Children.Add(delete);
@@ -392,9 +392,9 @@ public sealed class MeetingPageView : UserControl
         var job = PageStyle.Text(_context.JobName ?? "No job", 13, PageStyle.Fg2, FontWeights.Medium);
         job.MaxWidth = 220;
         var content = PageStyle.Row(8,
-            PageStyle.Icon("\uE787", 13), PageStyle.Text(_context.Date.LocalDateTime.ToString("MMM d"), 13, PageStyle.Fg2, FontWeights.Medium),
-            PageStyle.Icon("\uE716", 13), PageStyle.Text(attendees > 0 ? attendees.ToString() : "–", 13, PageStyle.Fg2, FontWeights.Medium),
-            PageStyle.Icon("\uE821", 13), job);
+            PageStyle.Icon(PageStyle.IconCalendar, 13), PageStyle.Text(_context.Date.LocalDateTime.ToString("MMM d"), 13, PageStyle.Fg2, FontWeights.Medium),
+            PageStyle.Icon(PageStyle.IconPeople, 13), PageStyle.Text(attendees > 0 ? attendees.ToString() : "–", 13, PageStyle.Fg2, FontWeights.Medium),
+            PageStyle.Icon(PageStyle.IconWork, 13), job);
         ((FrameworkElement)content.Children[2]).Margin = new Thickness(14, 0, 0, 0);
         ((FrameworkElement)content.Children[4]).Margin = new Thickness(14, 0, 0, 0);
         _detailsPill = new Border

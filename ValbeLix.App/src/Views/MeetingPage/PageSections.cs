@@ -163,7 +163,7 @@ internal static class PageSections
         var words = summary.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Length;
         var column = new StackPanel();
         column.Children.Add(CollapsibleHead(
-            "\uE8A5", "Summary",
+            PageStyle.IconDocument, "Summary",
             $"Generated from the transcript · {words} words", isOpen, onCopy, onToggle));
         if (isOpen)
         {
@@ -184,7 +184,7 @@ internal static class PageSections
     {
         var column = new StackPanel();
         column.Children.Add(CollapsibleHead(
-            "\uE8A5", "Transcript",
+            PageStyle.IconDocument, "Transcript",
             $"{(int)Math.Round(analysis.Duration / 60)} min · {analysis.Turns.Count} turns",
             isOpen, onCopy, onToggle));
         if (isOpen)
@@ -292,7 +292,7 @@ internal static class PageSections
 
         // A transparent background is what makes the whole strip clickable,
         // not just the words in it.
-        var container = new Border
+        return new Border
         {
             Child = row,
             Padding = new Thickness(4, 3, 4, 3),
@@ -302,7 +302,6 @@ internal static class PageSections
             // as a control rather than as static text.
             Cursor = System.Windows.Input.Cursors.Hand
         };
-        return container;
     }
 
     private static UIElement PlainTranscript(MeetingAnalysis analysis, IReadOnlyDictionary<string, string>? renames)
@@ -340,9 +339,9 @@ internal static class PageSections
         var head = new DockPanel();
         // The label depends only on whether scenarios exist. An empty list still counts as
         // generated, so it shows "Regenerate".
-        var action = scenarios is null ? Action("Generate", "Generating…") : Action("Regenerate", "Regenerating…");
-        DockPanel.SetDock(action, Dock.Right);
-        head.Children.Add(action);
+        var generate = scenarios is null ? GenerateButton("Generate", "Generating…") : GenerateButton("Regenerate", "Regenerating…");
+        DockPanel.SetDock(generate, Dock.Right);
+        head.Children.Add(generate);
 
         var subtitle = PageStyle.Text(
             scenarios is null
@@ -353,7 +352,7 @@ internal static class PageSections
         subtitle.VerticalAlignment = VerticalAlignment.Center;
         subtitle.Margin = new Thickness(12, 0, 12, 0);
 
-        var icon = PageStyle.Icon("\uE720", 17, PageStyle.FgAccent);
+        var icon = PageStyle.Icon(PageStyle.IconMic, 17, PageStyle.FgAccent);
         icon.VerticalAlignment = VerticalAlignment.Center;
         var titleText = PageStyle.Text("Practice scenarios", 22, PageStyle.Fg0, weight: FontWeights.Bold, wrap: false);
         titleText.Margin = new Thickness(12, 0, 0, 0);
@@ -370,8 +369,8 @@ internal static class PageSections
         // list and the "none" notice are skipped.
         if (scenarios is null)
         {
-            var empty = Empty();
-            if (empty is not null) column.Children.Add(empty);
+            var errorRow = ErrorRow();
+            if (errorRow is not null) column.Children.Add(errorRow);
             return PageStyle.TopRule(column);
         }
 
@@ -398,11 +397,11 @@ internal static class PageSections
 
         // The error row shows under the list as well, so a failed regenerate is reported without
         // hiding the scenarios already made.
-        var footer = Empty();
+        var footer = ErrorRow();
         if (footer is not null) column.Children.Add(footer);
         return PageStyle.TopRule(column);
 
-        Button Action(string idle, string running)
+        Button GenerateButton(string idle, string running)
         {
             var title = isGenerating ? running : idle;
             var tooltip = isBlocked
@@ -432,7 +431,7 @@ internal static class PageSections
             return button;
         }
 
-        UIElement? Empty()
+        UIElement? ErrorRow()
         {
             // No error row is shown while a generation is running, even when an error is left over
             // from the last attempt.
@@ -529,7 +528,7 @@ internal static class PageSections
         head.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         head.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
-        var tile = PageStyle.IconTile("\uE720");
+        var tile = PageStyle.IconTile(PageStyle.IconMic);
         tile.Margin = new Thickness(0, 0, 14, 0);
         head.Children.Add(tile);
         head.Children.Add(text);

@@ -86,7 +86,7 @@ internal sealed class VoiceMomentsSection : ContentControl
         foreach (var (i, icon, disc, ring) in _rowButtons)
         {
             var playing = _playback.IsMomentPlaying(i);
-            icon.Text = playing ? "\uE769" : "\uE768";
+            icon.Text = playing ? IconPause : IconPlay;
             // Without audio the icon and disc are greyed out whatever the playing state.
             icon.Foreground = !_playback.HasAudio ? Fg3 : playing ? White : FgAccent;
             disc.Background = !_playback.HasAudio ? Bg3 : playing ? FgAccent : BgCard;
@@ -99,7 +99,7 @@ internal sealed class VoiceMomentsSection : ContentControl
         if (_cardButton is (var ci, var cl, var cd) && _selected() is { } sel)
         {
             var playing = _playback.IsMomentPlaying(sel);
-            ci.Text = playing ? "\uE769" : "\uE768";
+            ci.Text = playing ? IconPause : IconPlay;
             cl.Text = playing ? "Pause" : "Play this moment";
             cd.Background = playing ? Fg0 : FgAccent;
         }
@@ -136,8 +136,8 @@ internal sealed class VoiceMomentsSection : ContentControl
     {
         var pins = PinLayout();
         // A second row of pins needs 24 more pixels above the waveform, hence 68 instead of 44.
-        var race = pins.Any(p => p.Row == 1); // a second row of pins pushes the waveform down
-        var top = race ? 68.0 : 44.0;
+        var hasSecondRow = pins.Any(p => p.Row == 1); // a second row of pins pushes the waveform down
+        var top = hasSecondRow ? 68.0 : 44.0;
         var wave = new Canvas { Height = top + 84, ClipToBounds = false };
 
         // Everything depends on the actual width, so the waveform is redrawn on every resize, and
@@ -378,7 +378,7 @@ internal sealed class VoiceMomentsSection : ContentControl
         close.Margin = new Thickness(12, 0, 0, 0); DockPanel.SetDock(close, Dock.Right);
         row.Children.Add(close);
 
-        var glyph = Icon("\uE768", 12, White);
+        var glyph = Icon(IconPlay, 12, White);
         var label = Text("Play this moment", 14, White, FontWeights.Bold);
         var times = Mono(Text(range, 12, White, FontWeights.Medium)); times.Opacity = 0.8;
         var content = Row(8, glyph, label, times);
@@ -392,9 +392,9 @@ internal sealed class VoiceMomentsSection : ContentControl
 
         var chip = new Border { CornerRadius = new CornerRadius(14), Padding = new Thickness(13, 4, 13, 4), Background = color, Child = Text(marker.Name, 13, White, FontWeights.Bold), Margin = new Thickness(0, 0, 12, 0) };
         DockPanel.SetDock(chip, Dock.Left); row.Children.Add(chip);
-        var where2 = Text(range + (where != null ? " · in " + where : "") +
+        var whereText = Text(range + (where != null ? " · in " + where : "") +
             (string.IsNullOrEmpty(marker.QuoteThem) ? "" : "   after “" + marker.QuoteThem + "”"), 14, Fg2);
-        row.Children.Add(where2);
+        row.Children.Add(whereText);
 
         foreach (FrameworkElement child in row.Children) child.VerticalAlignment = VerticalAlignment.Center;
         return row;
@@ -411,10 +411,10 @@ internal sealed class VoiceMomentsSection : ContentControl
 
         // Each side prefers the written text and falls back to the listener fields; when neither
         // exists the panel is left empty.
-        var you_ = marker.HowYouSounded ?? marker.Heard?.Evidence ?? "";
+        var youText = marker.HowYouSounded ?? marker.Heard?.Evidence ?? "";
         var they = marker.HowTheyHeard ??
             (marker.Heard is { } h ? $"{Capitalized(h.Emotion ?? "")}. {h.Sounded}." : "");
-        var youSide = Side("How you sounded", Fg3, you_, Fg1, FontWeights.Normal, Bg1);
+        var youSide = Side("How you sounded", Fg3, youText, Fg1, FontWeights.Normal, Bg1);
         var themSide = Side("How they likely heard it", color, they, Fg0, FontWeights.Medium, TintFor(marker.Verdict));
 
         if (_compact)
@@ -450,8 +450,8 @@ internal sealed class VoiceMomentsSection : ContentControl
             Math.Max(1, (int)Math.Ceiling(length / 160.0)), marker) { Height = 48 };
 
         var axis = new DockPanel();
-        var close = Mono(Text(Mmss(end), 10, Fg3));
-        DockPanel.SetDock(close, Dock.Right); axis.Children.Add(close);
+        var endLabel = Mono(Text(Mmss(end), 10, Fg3));
+        DockPanel.SetDock(endLabel, Dock.Right); axis.Children.Add(endLabel);
         axis.Children.Add(Mono(Text(Mmss(start), 10, Fg3)));
 
         var panel = new Border
@@ -463,18 +463,18 @@ internal sealed class VoiceMomentsSection : ContentControl
         UIElement? chips = null;
         if (marker.Chips is { Count: > 0 } c) chips = Flow(8, 8, c.Select(chip =>
         {
-            var five = new StackPanel { Orientation = Orientation.Horizontal };
-            five.Children.Add(Text(chip.Label, 12, Fg2));
+            var chipContent = new StackPanel { Orientation = Orientation.Horizontal };
+            chipContent.Children.Add(Text(chip.Label, 12, Fg2));
             var value = Text(chip.Value, 13, Fg0, FontWeights.Bold);
             value.Margin = new Thickness(6, 0, 0, 0);
-            five.Children.Add(value);
+            chipContent.Children.Add(value);
             if (!string.IsNullOrEmpty(chip.Note))
             {
                 var note = Text(chip.Note, 12, Fg3);
                 note.Margin = new Thickness(6, 0, 0, 0);
-                five.Children.Add(note);
+                chipContent.Children.Add(note);
             }
-            return (UIElement)new Border { CornerRadius = new CornerRadius(8), Background = Bg2, Padding = new Thickness(10, 6, 10, 6), Child = five };
+            return (UIElement)new Border { CornerRadius = new CornerRadius(8), Background = Bg2, Padding = new Thickness(10, 6, 10, 6), Child = chipContent };
         }).ToArray());
 
         return Stack(10, Eyebrow("What the audio picked up"), panel, chips);
@@ -486,7 +486,7 @@ internal sealed class VoiceMomentsSection : ContentControl
         var emotion = Capitalized(heard.Emotion ?? "");
         return Disclosure($"What the listener heard · {emotion} · confidence {heard.Confidence ?? 0}/5", _heardOpen,
             () => { _heardOpen = !_heardOpen; Rebuild(); },
-            () => (UIElement)Text(heard.Sounded + ". " + heard.Evidence, 13, Fg3, wrap: true));
+            () => Text(heard.Sounded + ". " + heard.Evidence, 13, Fg3, wrap: true));
     }
 
     // The callout floating over the ghost lanes while there is nothing to play.
@@ -494,9 +494,9 @@ internal sealed class VoiceMomentsSection : ContentControl
     {
         var reason = Voice?.Reason ?? "";
         // A stale "analyzing" state counts as unfinished only when nothing is running now.
-        var analyzing = !_isRunning && Voice?.IsStaleAnalyzing() == true;
+        var stale = !_isRunning && Voice?.IsStaleAnalyzing() == true;
         // Running wins over every other state, including a stale reason.
-        var running = _isRunning || (reason == "analyzing" && !analyzing);
+        var running = _isRunning || (reason == "analyzing" && !stale);
 
         string headline;
         string? detail;
@@ -506,11 +506,11 @@ internal sealed class VoiceMomentsSection : ContentControl
             headline = "Listening to the recording…";
             detail = null;
         }
-        else if (analyzing)
+        else if (stale)
         {
             headline = "Voice analysis did not finish.";
             // Retry is offered only when the page supplied a handler.
-            retry = _onRetry is null ? null : _onRetry;
+            retry = _onRetry;
             detail = null;
         }
         else if (Voice is null || reason == "imported")
@@ -526,7 +526,7 @@ internal sealed class VoiceMomentsSection : ContentControl
         else
         {
             headline = "Voice analysis did not run.";
-            retry = _onRetry is null ? null : _onRetry;
+            retry = _onRetry;
             detail = null;
         }
 

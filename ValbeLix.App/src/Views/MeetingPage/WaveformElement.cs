@@ -56,9 +56,6 @@ internal sealed class WaveformElement : FrameworkElement
         // Samples merged per bar, aiming at about 700 bars: 7,200 visible samples give a span of
         // 11, 300 give 1.
         int span = _step ?? Math.Max(1, (int)Math.Ceiling((last - first) / 700.0));
-        // Bars are centred vertically by halving, so this is the full height rather than the
-        // mid-line.
-        double midY = size.Height;
 
         for (int i = first; i < last; i += span)
         {
@@ -72,14 +69,14 @@ internal sealed class WaveformElement : FrameworkElement
             double you = youWindow.Count == 0
                 ? 0 : Math.Clamp((youWindow.Max() - floor) / 38, 0, 1);
             // The other track needs 4 dB more than the mic to reach the same level.
-            double them0 = themWindow.Count == 0
+            double themLevel = themWindow.Count == 0
                 ? 0 : Math.Clamp((themWindow.Max() - floor - 4) / 38, 0, 1);
             double t = i * frame;
 
             // A detail row always draws the mic track; otherwise the louder
             // track wins
-            bool youLoudest = _highlight is not null || you >= them0 * 0.9;
-            double level = youLoudest ? you : them0;
+            bool youLoudest = _highlight is not null || you >= themLevel * 0.9;
+            double level = youLoudest ? you : themLevel;
             // Bars under 5% of full height are skipped, leaving a gap instead of a sliver.
             if (level < 0.05) continue;
 
@@ -87,7 +84,7 @@ internal sealed class WaveformElement : FrameworkElement
             // square-edged fragments under gaps of contrasting colour read as
             // glitching squares rather than a continuous line.
             if (_highlight is not null && youWindow.Count == 0) continue;
-            double barW = Math.Max(2, level * (size.Height - 6));
+            double barHeight = Math.Max(2, level * (size.Height - 6));
             // Bar position is the span's start time mapped linearly across the visible seconds.
             double x = (t - _from) / seconds * size.Width;
             // Width fills the span's share of the width minus a small gap, never narrower than 1.4
@@ -105,7 +102,7 @@ internal sealed class WaveformElement : FrameworkElement
                 fill = youLoudest ? PageStyle.Fg4 : PageStyle.Bg3;
             dc.DrawRoundedRectangle(
                 fill, null,
-                new Rect(x, (midY - barW) / 2, w, barW), 1, 1);
+                new Rect(x, (size.Height - barHeight) / 2, w, barHeight), 1, 1);
         }
     }
 
